@@ -1,0 +1,4 @@
+namespace VoiceInput.Core.Tray;
+
+/// <summary>系統匣圖示狀態。</summary>
+public enum TrayState { Idle, Recording, Thinking, Paused }
