@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using VoiceInput.Core.Agent;
 using VoiceInput.Core.Dictation;
-using VoiceInput.Core.Polish;
 
 namespace VoiceInput.Core;
 

@@ -150,7 +150,7 @@ public static class CudaRuntimeManager
             foreach (var (fileName, url, expected) in archives)
             {
                 var archivePath = Path.Combine(downloads, fileName);
-                await ResilientDownload.ToFileAsync(url, archivePath, expected,
+                await ResilientDownload.ToFileAsync([url], archivePath, expected,
                     percent =>
                     {
                         // Progress is weighted by expected bytes; for example with all three

@@ -198,7 +198,7 @@ public sealed class HotkeyBinding {
         var candidate = FromKeys(gameChatKeys);
         if (candidate is null) return null;
         var result = HotkeyBindingRules.ValidateAgainst(candidate.Keys, HotkeyRole.GameChat,
-            (dictate, "Dictate"), (translate, "Translate"));
+            [(dictate, "Dictate"), (translate, "Translate")]);
         return result.IsValid ? candidate : null;
     }
 

@@ -218,7 +218,7 @@ public sealed class AccountController : IAccountController
             {
                 // Success goes back to Idle instead of a separate done state; the error is kept
                 // either way for Snapshot.
-                _delete = ok ? DeleteProgress.Idle : DeleteProgress.Failed;
+                _delete = ok ? DeleteProgress.None : DeleteProgress.Failed;
                 _deleteErr = err;
                 if (ok) _appleClaim = null;
             }
@@ -298,7 +298,7 @@ public sealed class AccountController : IAccountController
     {
         try
         {
-            var r = await _cloud.UsageAsync().ConfigureAwait(false);
+            var r = await _cloud.UsageAsync(CancellationToken.None).ConfigureAwait(false);
             lock (_lock)
             {
                 // Only a parsed, successful reply replaces the status. A failure keeps the last

@@ -65,7 +65,7 @@ public sealed record AccountUiModel(
         var googleBusy = i.GoogleState == GoogleSignInState.SigningIn;
         // RedirectReady and Waiting both count as busy, so the Apple button stays hidden for the
         // whole browser round trip, not just the request.
-        var appleBusy  = i.AppleState is AppleLoginState.Requesting or AppleLoginState.RedirectReady or AppleLoginState.Waiting;
+        var appleBusy  = i.AppleState is AppleLoginState.Starting or AppleLoginState.WaitingBrowser or AppleLoginState.Redeeming;
 
         var deleting = i.Delete == DeleteProgress.Deleting;
         var busy = googleBusy || appleBusy || deleting;
@@ -93,16 +93,16 @@ public sealed record AccountUiModel(
         // Only a non-empty claim error counts; an empty string falls through to the refresh-side
         // borrow error.
         if (error == null && i.AppleClaimError is { Length: > 0 } claim && !BorrowErrorPolicy.IsNothingToBorrow(claim))
-            error = LoginText.ForCloudError(claim, codexMode: true);
+            error = LoginText.ForCloudError(claim, apple: true);
         if (error == null && i.GoogleBorrowError is { Length: > 0 } gborrow && !BorrowErrorPolicy.IsNothingToBorrow(gborrow))
-            error = LoginText.ForCloudError(gborrow, codexMode: false);
+            error = LoginText.ForCloudError(gborrow, apple: false);
         // Any non-Idle delete, including Failed, clears the login error so the delete error is the
         // only message shown.
-        if (googleBusy || appleBusy || i.Delete != DeleteProgress.Idle) error = null;
+        if (googleBusy || appleBusy || i.Delete != DeleteProgress.None) error = null;
 
         // The card stays visible while a delete is running or has failed, even after sign-out
         // hides both buttons.
-        var card = showGoogle || showApple || googleIn || appleIn || googleBusy || appleBusy || i.Delete != DeleteProgress.Idle;
+        var card = showGoogle || showApple || googleIn || appleIn || googleBusy || appleBusy || i.Delete != DeleteProgress.None;
 
         var showBorrowCard = borrow.ShowGoogleLogin || borrow.ShowAppleLogin || googleIn || appleIn || borrow.IsBorrowing;
 

@@ -45,11 +45,11 @@ public sealed record AppleLoginResult(
     CloudAccountStatus? Account)
 {
     /// <summary>
-    /// A claim error wins even when LoggedIn is true, and it is phrased with codexMode on, as for
+    /// A claim error wins even when LoggedIn is true, and it is phrased with apple on, as for
     /// the claim path in AccountUiModel.
     /// </summary>
     public string? Message =>
-        ClaimError != null ? LoginText.ForCloudError(ClaimError, codexMode: true)
+        ClaimError != null ? LoginText.ForCloudError(ClaimError, apple: true)
         : Error != AppleLoginError.None ? AppleSession.TextFor(Error)
         : null;
 }

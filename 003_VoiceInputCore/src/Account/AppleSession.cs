@@ -87,7 +87,7 @@ public sealed class AppleSession
         if (deleteTicket is null)
             return (false, r.Error == AppleLoginError.None ? AppleLoginError.Unknown : r.Error);
         var body = new Dictionary<string, string> { ["delete_ticket"] = deleteTicket };
-        var res = await _http.SendAsync(HttpMethod.Post, "/account/apple/delete", body, auth: true, ct: ct, timeoutMs: 15000).ConfigureAwait(false);
+        var res = await _http.SendAsync(HttpMethod.Post, "/account/apple/delete", body, withDevice: true, ct: ct, timeoutMs: 15000).ConfigureAwait(false);
         if (!res.Ok)
         {
             var e = Map(res.Error);
@@ -103,7 +103,7 @@ public sealed class AppleSession
     public async Task<bool> SignOutAsync(CancellationToken ct = default)
     {
         var res = await _http.SendAsync(HttpMethod.Post, "/account/apple/release", new Dictionary<string, string>(),
-            auth: true, ct: ct, timeoutMs: 15000).ConfigureAwait(false);
+            withDevice: true, ct: ct, timeoutMs: 15000).ConfigureAwait(false);
         // not_linked means the server already has no login for this device, so it counts as a
         // successful sign-out.
         bool ok = res.Ok || res.Error == "not_linked";
@@ -187,7 +187,7 @@ public sealed class AppleSession
                 if (_clock.MonotonicMs - start >= total) { fail = AppleLoginError.Timeout; break; }
                 var body = new Dictionary<string, object> { ["state"] = state, ["verifier"] = verifier };
                 if (wait > 0) body["wait_ms"] = wait;
-                var (st, raw) = await _http.RawAsync(HttpMethod.Post, "/auth/apple/poll", body, auth: false, ct: token, timeoutMs: 15000 + wait).ConfigureAwait(false);
+                var (st, raw) = await _http.RawAsync(HttpMethod.Post, "/auth/apple/poll", body, withDevice: false, ct: token, timeoutMs: 15000 + wait).ConfigureAwait(false);
                 int interval = (int)_o.PollInterval.TotalMilliseconds;
                 if (st == 0)
                 {
@@ -254,7 +254,7 @@ public sealed class AppleSession
             var rb = delete
                 ? new Dictionary<string, string> { ["ticket"] = ticket, ["nonce"] = nonce, ["verifier"] = verifier }
                 : new Dictionary<string, string> { ["ticket"] = ticket, ["nonce"] = nonce, ["verifier"] = verifier, ["kind"] = "windows", ["claim"] = "use" };
-            var (rs, rbody) = await _http.RawAsync(HttpMethod.Post, "/auth/apple/redeem", rb, auth: true, ct: token, timeoutMs: 15000).ConfigureAwait(false);
+            var (rs, rbody) = await _http.RawAsync(HttpMethod.Post, "/auth/apple/redeem", rb, withDevice: true, ct: token, timeoutMs: 15000).ConfigureAwait(false);
             if (rs == 429 && Str(rbody, "error") == "rate_limited")
             { _active = null; return Done(AppleLoginError.RateLimited); }
             // A status of 0 is mapped explicitly because Parse is only given real HTTP responses
@@ -299,7 +299,7 @@ public sealed class AppleSession
         if (e is AppleLoginError.Cancelled or AppleLoginError.Timeout or AppleLoginError.Network)
         {
             try { await _http.RawAsync(HttpMethod.Post, "/auth/apple/cancel",
-                new Dictionary<string, string> { ["state"] = state, ["verifier"] = verifier }, auth: false, ct: CancellationToken.None, timeoutMs: 5000).ConfigureAwait(false); }
+                new Dictionary<string, string> { ["state"] = state, ["verifier"] = verifier }, withDevice: false, ct: CancellationToken.None, timeoutMs: 5000).ConfigureAwait(false); }
             catch { }
         }
         // A user cancel returns to the prior settled state (not Error), while still recording

@@ -178,8 +178,8 @@ public sealed class GoogleAccountService
         // result with status 0.
         if (id == null)
             return LastCall = new CloudCallResult(
-                Status: 0, Ok: false, Error: "no_id_token", AuthDecision: null, ServerVersion: null,
-                Account: CloudAccountStatus.Empty, OldVersionWarning: false, AuthApiVersion: 0);
+                Status: 0, Ok: false, Error: "no_id_token", Reason: null, ClaimError: null,
+                Account: CloudAccountStatus.Empty);
         var r = await _borrow.BorrowAsync(id, nonce, ct).ConfigureAwait(false);
         LastCall = r;
         // The cache is replaced only when the account block parsed; a failed or unparsed response

@@ -28,7 +28,7 @@ public sealed class CloudTokenExchange : ITokenExchange
         if (!string.IsNullOrEmpty(nonce)) body["nonce"] = nonce!;
         // The call is authenticated and has a 15000 ms timeout; a status of 0 means no HTTP
         // response came back.
-        var (st, text) = await _c.RawAsync(HttpMethod.Post, ExchangePath, body, auth: true, ct, 15000).ConfigureAwait(false);
+        var (st, text) = await _c.RawAsync(HttpMethod.Post, ExchangePath, body, withDevice: true, ct, 15000).ConfigureAwait(false);
         return Interpret(st, text);
     }
 
@@ -40,7 +40,7 @@ public sealed class CloudTokenExchange : ITokenExchange
             ["refresh_token"] = refreshToken,
         };
         // clientId and needsSecret are not sent; only the refresh token goes to the cloud service.
-        var (st, text) = await _c.RawAsync(HttpMethod.Post, RefreshPath, body, auth: true, ct, 15000).ConfigureAwait(false);
+        var (st, text) = await _c.RawAsync(HttpMethod.Post, RefreshPath, body, withDevice: true, ct, 15000).ConfigureAwait(false);
         return Interpret(st, text);
     }
 

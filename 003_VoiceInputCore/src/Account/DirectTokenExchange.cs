@@ -34,7 +34,7 @@ public sealed class DirectTokenExchange : ITokenExchange
     /// request as invalid_client or missing client_secret.
     /// </summary>
     public Task<TokenOutcome> ExchangeCodeAsync(string clientId, string code, string verifier,
-        string redirectUri, string nonce, CancellationToken ct)
+        string redirectUri, string? nonce, CancellationToken ct)
         => PostAsync(new Dictionary<string, string>
         {
             ["grant_type"] = "authorization_code", ["code"] = code, ["code_verifier"] = verifier,
@@ -96,7 +96,7 @@ public sealed class DirectTokenExchange : ITokenExchange
                     int exp = root.TryGetProperty("expires_in", out var e) && e.TryGetInt32(out var n) ? n : 3600;
                     return new TokenOutcome(new GoogleTokens(at,
                         Str("refresh_token"), Str("id_token"), Str("scope"), exp),
-                        TokenFailure.None, ExchangeKind: "direct", StateWriteResult: "not_attempted", WasClientSecretInjected: withSecret, NeedsClientSecret: false);
+                        TokenFailure.None, Source: "direct", CloudStatus: "not_attempted", UsedSecret: withSecret);
                 }
             }
             // Reached on a non-2xx status, or a 2xx body that has no access_token string.
@@ -125,6 +125,5 @@ public sealed class DirectTokenExchange : ITokenExchange
         return Fail(failure);
     }
 
-    internal static TokenOutcome Fail(TokenFailure f) => new(null, f, ExchangeKind: "direct", StateWriteResult: "not_attempted",
-        WasClientSecretInjected: false, NeedsClientSecret: false);
+    internal static TokenOutcome Fail(TokenFailure f) => new(null, f, Source: "direct", CloudStatus: "not_attempted");
 }

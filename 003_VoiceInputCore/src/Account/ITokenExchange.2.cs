@@ -1,24 +1,5 @@
 namespace VoiceInput.Core.Account;
 
-/// <summary>OAuth token 端點抽象(回 <see cref="TokenOutcome"/>)。</summary>
-public interface ITokenExchange
-{
-    /// <summary>
-    /// A label for the exchange path; DirectTokenExchange uses "direct".
-    /// </summary>
-    string Name { get; }
-
-    Task<TokenOutcome> ExchangeCodeAsync(
-        string clientId, string code, string verifier, string redirectUri, string nonce,
-        CancellationToken ct);
-
-    /// <summary>
-    /// needsSecret decides whether client_secret goes on the first request.
-    /// </summary>
-    Task<TokenOutcome> RefreshAsync(
-        string clientId, string refreshToken, bool needsSecret, CancellationToken ct);
-}
-
 /// <summary>token 交換的統一錯誤分類。
 /// <list type="bullet">
 /// <item>InvalidGrant:token 被撤/刷新失敗</item>

@@ -24,11 +24,6 @@ public sealed record AgentBackendContext(
     IReadOnlyDictionary<string, JsonElement> Options);
 
 /// <summary>
-/// Every event carries the session it belongs to.
-/// </summary>
-public abstract record AgentEvent(string SessionId);
-
-/// <summary>
 /// Text holds only the newly streamed piece, not the accumulated text.
 /// </summary>
 public sealed record AgentTextDelta(string SessionId, string Text) : AgentEvent(SessionId);

@@ -66,9 +66,9 @@ public static class DeviceIdPolicy
         // case-only difference as a mismatch.
         if (backupValid) backup = backup!.ToLowerInvariant();
 
-        // An Ok read holding a malformed value is not trusted; it falls to the Error path below,
+        // A Found read holding a malformed value is not trusted; it falls to the Error path below,
         // not to minting.
-        if (primary.Status == SecretReadStatus.Ok && IsValid(primary.Value))
+        if (primary.Status == SecretReadStatus.Found && IsValid(primary.Value))
         {
             var id = primary.Value.ToLowerInvariant();
             // Only heal a missing or differing backup; an equal one needs no write,

@@ -669,7 +669,7 @@ public sealed class DictationController
 
             // Every submitted segment must have an item. Sending only the returned ones would
             // transcribe a prefix and silently drop the rest.
-            bool complete = wait == SegWait.Completed && te.Success && te.Data is not null
+            bool complete = wait == SegWait.AllDone && te.Success && te.Data is not null
                          && up.Submitted > 0 && up.Items.Count == up.Submitted;
             _log.Write($"segmented finish sec={sec:F1} cuts={seg.CutCount} wait={wait} tailSec={tail.RealSec:F1} tailSilent={tail.Silent} long={longRec} ok={complete}");
 

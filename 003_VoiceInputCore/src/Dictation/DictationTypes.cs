@@ -5,6 +5,13 @@ public interface IDictationLog
     void Write(string line);
 }
 
+/// <summary>
+/// The raw UI Automation facts of the focused control, as <see cref="Delivery.FocusClassifier.Classify"/>
+/// takes them, plus whether the control accepts several lines.
+/// </summary>
+public sealed record FocusFieldInfo(string? ControlType, bool IsPassword, bool HasValuePattern,
+    bool ValueWritable, bool HasTextPattern, bool IsMultiline);
+
 public interface IFocusFieldProbe
 {
     FocusFieldInfo Probe();

@@ -1,6 +1,5 @@
 using VoiceInput.Core.Dictation;
 using VoiceInput.Core.Recent;
-using VoiceInput.Core.Text;
 
 namespace VoiceInput.Core.Queue;
 

@@ -1,5 +1,3 @@
-using RetryPolicy;
-
 namespace VoiceInput.Core.Segmentation;
 
 /// <summary>

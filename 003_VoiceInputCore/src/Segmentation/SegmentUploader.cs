@@ -176,7 +176,7 @@ public sealed class SegmentUploader
         // On a timeout the chain keeps running; call Cancel to stop it.
         var winner = await Task.WhenAny(chain, Task.Delay(timeout)).ConfigureAwait(false);
         if (winner != chain) return SegWait.TimedOut;
-        return Failure == null ? SegWait.Completed : SegWait.Failed;
+        return Failure == null ? SegWait.AllDone : SegWait.Failed;
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ public interface ISegmentApi
     Task<SegCallResult> SendAsync(ReadOnlyMemory<byte> m4a, string script, CancellationToken ct);
 }
 
-public enum SegFailKind { None, NotEnabled, Quota, Pending, Rejected, Failed, Server, Network, Encode, Timeout }
+public enum SegFailKind { None, NotEnabled, Quota, Pending, Rejected, Failed, Server, Grey, Network, Encode, Timeout }
 
 public enum SegWait { AllDone, Failed, TimedOut }
 

@@ -1,6 +1,6 @@
 using VoiceInput.Core.Dictation;
 using VoiceInput.Core.Queue;
-using RetryPolicy;
+using static VoiceInput.Core.RetryPolicy;
 
 namespace VoiceInput.Core.Segmentation;
 
@@ -59,7 +59,7 @@ public sealed class SegmentedResender(RecordingQueue queue, SegmentationOptions 
             return new TranscribeResult(TranscribeOutcome.Cancelled, "", 0,
                 "cancelled", null, false, ident.RecId, ident.Attempts, null, null, null, null);
         }
-        if (wait != SegWait.Ok)
+        if (wait != SegWait.AllDone)
         {
             uploader.Cancel();
             // A wait that ends without a recorded failure is treated as a timeout.

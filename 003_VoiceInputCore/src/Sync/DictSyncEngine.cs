@@ -227,7 +227,7 @@ public sealed class DictSyncEngine
             // non-item fields.
             var newest = docs.OrderBy(x => x.f.Modified).ThenBy(x => x.f.Created).LastOrDefault().d;
             var items = new List<IEnumerable<DictItem>> { localItems }.Concat(docs.Select(x => x.d.Items)).ToList();
-            var dels = new List<IReadOnlyDictionary<string, long>> { snap.Del }.Concat(docs.Select(x => x.d.Del)).ToList();
+            var dels = new List<IReadOnlyDictionary<string, long>> { snap.Deleted }.Concat(docs.Select(x => x.d.Del)).ToList();
             var merged = DictMerge.Merge(items, dels, now);
 
             // Local apply: manual↔manual, learned↔learned, no cross-list promotion; fixes return to the sidecar.

@@ -19,7 +19,7 @@ public sealed class TermsSyncSource : ISyncSource
         _store.Changed += () => LocalChanged?.Invoke();
     }
 
-    public (List<DictItem> Items, Dictionary<string, long> Del, long Revision) Snapshot(long now)
+    public (List<DictItem> Items, Dictionary<string, long> Deleted, long Revision) Snapshot(long now)
     {
         var d = _store.ReadForSync();
         var manual = d.Manual; var learned = d.Learned; var tsIn = d.Ts; var delIn = d.Del;

@@ -180,7 +180,7 @@ public sealed class UpdateService
             // only this download.
             try { File.Delete(part); File.Delete(final); } catch { /* clean */ }
 
-            await _net.DownloadToFileAsync(o.Url, part, expectedSize: o.Size, ct).ConfigureAwait(false);
+            await _net.DownloadToFileAsync(o.Url, part, maxBytes: o.Size, ct).ConfigureAwait(false);
             if (!VerifyFile(part, o)) { TryDelete(part); Fail("update download verify failed"); return; }
             // The file gets its final name only after it passes the size and hash check.
             File.Move(part, final, overwrite: true);

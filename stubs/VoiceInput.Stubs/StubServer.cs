@@ -1,0 +1,58 @@
+using System.Collections.Concurrent;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+
+namespace VoiceInput.Stubs;
+
+/// <summary>One device of the stand-in's own API, keyed by its X-Device-Id.</summary>
+public sealed class StubDevice
+{
+    public required string Id { get; init; }
+    /// <summary>Units counted from what was transcribed for this device.</summary>
+    public int Units;
+    /// <summary>Billing answers unpaid; only a test's own call sets this.</summary>
+    public bool Subscribed;
+}
+
+/// <summary>The stand-in's in-memory state, shared by every endpoint group.</summary>
+public sealed class StubState
+{
+    public readonly ConcurrentDictionary<string, StubDevice> Devices = new();
+    /// <summary>Each endpoint group adds its fields to the <c>GET /usage</c> reply.</summary>
+    public readonly List<Action<StubDevice, Dictionary<string, object?>>> UsageParts = new();
+
+    public StubDevice Device(HttpContext c)
+    {
+        var id = c.Request.Headers["X-Device-Id"].ToString();
+        if (id.Length == 0) id = "anonymous";
+        return Devices.GetOrAdd(id, k => new StubDevice { Id = k });
+    }
+}
+
+public static class StubServer
+{
+    public static WebApplication Build(string[] args)
+    {
+        var app = WebApplication.CreateBuilder(args).Build();
+        var state = new StubState();
+        app.MapGet("/usage", (HttpContext c) =>
+        {
+            var dev = state.Device(c);
+            var body = new Dictionary<string, object?>();
+            lock (dev) foreach (var part in state.UsageParts) part(dev, body);
+            return Results.Json(body);
+        });
+        return app;
+    }
+
+    /// <summary>Starts the stand-in on 127.0.0.1 with a free port (tests); returns it and its base URL.</summary>
+    public static async Task<(WebApplication App, string BaseUrl)> StartAsync()
+    {
+        var app = Build(["--urls", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        var url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        return (app, url.TrimEnd('/'));
+    }
+}
