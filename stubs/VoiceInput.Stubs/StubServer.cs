@@ -44,6 +44,9 @@ public static class StubServer
             lock (dev) foreach (var part in state.UsageParts) part(dev, body);
             return Results.Json(body);
         });
+        DictationApi.Map(app, state);
+        AccountApi.Map(app, state);
+        DiagApi.Map(app, state);
         return app;
     }
 
