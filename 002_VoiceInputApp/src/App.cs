@@ -26,6 +26,8 @@ using VoiceInput.Core.Update;
 using VoiceInput.Platform.Account;
 using VoiceInput.Platform.Audio;
 using VoiceInput.Platform.Delivery;
+using VoiceInput.Platform.Hotkey;
+using VoiceInput.Platform.Startup;
 
 namespace VoiceInput.App;
 
@@ -39,7 +41,7 @@ public sealed class App : Application
     private FileLog _log = null!;
     private RunFlag _runFlag = null!;
     private TrayIcon? _tray;
-    private LowLevelKeyboardHook? _hook;
+    private KeyboardHook? _hook;
 
     [STAThread]
     public static void Main(string[] args) => new App().Run();
@@ -158,7 +160,7 @@ public sealed class App : Application
         // 熱鍵：鍵盤鉤子 → CtrlKeyTracker／DoubleCtrlDetector → 控制器
         var detector = new DoubleCtrlDetector();
         var tracker = new CtrlKeyTracker(detector);
-        _hook = new LowLevelKeyboardHook();
+        _hook = new KeyboardHook();
         _hook.Input += e => Dispatcher.BeginInvoke(() =>
         {
             var o = tracker.Process(e);
@@ -170,8 +172,7 @@ public sealed class App : Application
                 case HotkeyKind.Slow: log.Write($"slow double-ctrl gap={o.GapMs}"); break;
             }
         });
-        bool hookOk = _hook.Install();
-        log.Write("hotkey hook " + (hookOk ? "ok" : "failed"));
+        try { _hook.Install(); } catch (Exception x) { log.Write("hotkey hook failed " + x.GetType().Name); }
 
         // 更新
         var update = new UpdateService(UpdateConfig.FromEnvironment(Environment.GetEnvironmentVariable), settings,
@@ -196,7 +197,7 @@ public sealed class App : Application
         }
         void Onboard() { var w = new OnboardingWindow(host); w.Closed += (_, _) => ShowMain(); w.Show(); w.Activate(); }
         host = new MainWindowHost(settings, new AccountActions(account), usage, update, terms, diag, dictation, queue, recent,
-            flusher, browser, deviceId, () => hookOk, Onboard);
+            flusher, browser, deviceId, () => _hook.IsInstalled, Onboard);
 
         // 系統匣
         string Ui() => settings.LanguageCode;

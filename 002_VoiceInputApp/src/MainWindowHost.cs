@@ -4,6 +4,7 @@ using VoiceInput.App.Account;
 using VoiceInput.App.Ui;
 using VoiceInput.Core;
 using VoiceInput.Core.Account;
+using VoiceInput.Core.Device;
 using VoiceInput.Core.Diag;
 using VoiceInput.Core.Dictation;
 using VoiceInput.Core.Gate;
