@@ -91,7 +91,7 @@ public sealed class App : Application
                 Cloud = googleOptions.Cloud, Client = googleOptions.Client,
                 AuthEndpoint = server + "/o/oauth2/v2/auth", TokenEndpoint = server + "/token", RevokeEndpoint = server + "/revoke",
             };
-        var google = new GoogleAccountService(new GoogleSession(googleOptions, secrets, browser, log: log), cloud);
+        var google = new GoogleAccountService(new GoogleSession(http, secrets, browser, clock, log: log, options: googleOptions), cloud);
         var apple = new AppleSession(cloud, browser, clock, log: log);
         var drive = server is null ? new DriveAppData(http, google.Session) : new DriveAppData(http, google.Session, server);
         var sync = new DictSyncEngine(drive, new TermsSyncSource(terms), new FileSyncMetaStore(Path.Combine(dir, "sync.json")), clock,
