@@ -16,7 +16,7 @@ public static class MailHandler
         var exe = ExeOf(Environment.ExpandEnvironmentVariables(cmd.Trim()));
         if (exe.Length == 0) return false;
         // 只有檔名（如 rundll32.exe）時由 PATH 解析，無從檢查
-        return !Path.IsPathRooted(exe) || exists(exe);
+        return exe.IndexOfAny(['\\', '/', ':']) < 0 || exists(exe);
     }
 
     /// <summary>命令字串的執行檔：引號內的路徑，或到 ".exe" 為止，或第一個空白前。</summary>
