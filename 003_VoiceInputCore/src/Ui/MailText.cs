@@ -12,7 +12,7 @@ public static class MailText
     public static string LabelSystem(string code) => Loc.TIn(code, Diag.DiagText.OsVersion);
     public static string LabelLang(string code) => Loc.TIn(code, UiText.LangCard);
     public static string LabelDiag(string code) => Loc.TIn(code, Diag.DiagText.CodeLabel);
-    public static string NotAvailable(string code) => Loc.TIn(code, UiText.UsageUnknown);
+    public static string NotAvailable(string code) => UiText.UsageUnknown;
     public static string Hint(string code) => Loc.TIn(code, UiText.MailHint);
     public static string Divider(string code) => "— — — — — — — — — —";
 }
