@@ -1,12 +1,12 @@
 namespace VoiceInput.Core.Segmentation;
 
 /// <summary>
-/// 靜音判定 + 「說了話」開關。每次檢查呼叫一次 <see cref="Tick"/>：
+/// 靜音判定 + 「說了話」開關。每次檢查呼叫一次 <see cref="Tick"/>（或 <see cref="Push"/>）：
 /// - 電平高於自適應閾値才算有聲；
 /// - 停頓計時從最後一次有聲算起，開始說話前不會判定停頓；
 /// - 即時字幕在最近 <c>CaptionHold</c> 秒內有變動時不判定停頓。
 /// </summary>
-public sealed class PauseEngine
+public sealed class SpeechGate
 {
     public const double CaptionHold = 2.0;
 
@@ -17,10 +17,21 @@ public sealed class PauseEngine
     double _lastVoice;
     public double LastVoice => _lastVoice;
     double? _captionAt;
+    double _now;
+
+    /// <summary>錄音中的一次檢查：時間從第一段音訊算起（秒）。</summary>
+    public void Push(double elapsedSec, double db) => Tick(db, elapsedSec, elapsedSec);
+
+    /// <summary>說過話後，距最後一次有聲的秒數；還沒說話時為 0。</summary>
+    public double SilenceSec => SpeechSeen ? _now - _lastVoice : 0;
+
+    /// <summary>目前的自適應閾値（dB）。</summary>
+    public double Threshold => Gate.Threshold;
 
     /// <summary>輸入一次電平。經過 0.3 秒後的有聲才算開始說話。</summary>
     public void Tick(double db, double now, double elapsed)
     {
+        _now = now;
         var t = Gate.Push(db);
         if (db > t)
         {
