@@ -14,6 +14,10 @@ public sealed class StubDevice
     public int Units;
     /// <summary>Billing answers unpaid; only a test's own call sets this.</summary>
     public bool Subscribed;
+    /// <summary>Replies already given, by recording id: a repeated id gets the same reply, counted once.</summary>
+    public readonly Dictionary<string, string> Replies = new();
+    /// <summary>Bodies received on POST /trace.</summary>
+    public readonly List<string> Traces = new();
 }
 
 /// <summary>The stand-in's in-memory state, shared by every endpoint group.</summary>
