@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
@@ -19,7 +20,7 @@ public sealed class OverlayWindow : Window, IOverlay
     /// </summary>
     private const double PanelW = 640, PanelH = 230, BottomGap = 60;
 
-    private readonly Brush _orange;
+    private readonly Brush _orange = Hex("#E8A04C");
     private readonly Border _card;
     private readonly System.Windows.Threading.DispatcherTimer _dots;
     private Ellipse[]? _dotShapes;
@@ -243,8 +244,8 @@ public sealed class OverlayWindow : Window, IOverlay
 
         switch (v.Kind)
         {
-            case OverlayKind.Idle:
-            case OverlayKind.Transcribing:
+            case OverlayKind.Warming:
+            case OverlayKind.Thinking:
                 row.Children.Add(BuildDots());
                 row.Children.Add(Label(v.Text, Text, 16, new(12, 0, 0, 0)));
                 _dots.Start();
@@ -262,13 +263,13 @@ public sealed class OverlayWindow : Window, IOverlay
                 _card.Child = row;
                 UpdateRecording(v);
                 return;
-            case OverlayKind.Written:
+            case OverlayKind.Done:
                 row.Children.Add(Circle(Green, "✓", Colors.White, 22, 14));
                 var doneText = Label(v.Text, Text, 16, new(10, 0, 0, 0));
                 Announce(doneText);
                 row.Children.Add(doneText);
                 break;
-            case OverlayKind.Notice:
+            case OverlayKind.Error:
                 row.Children.Add(new TextBlock
                 {
                     Text = "!",

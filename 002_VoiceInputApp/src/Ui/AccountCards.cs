@@ -352,9 +352,9 @@ public static class AccountCards
         // only the status message is shown.
         if (b.IsBorrowing || (b.Subscribed && b.Source != BorrowSourceKind.None))
         {
-            // Any source other than Ios is labelled as an Android phone. None cannot reach here
+            // Any source other than Apple is labelled as an Android phone. None cannot reach here
             // unless IsBorrowing is true.
-            Row(body, "訂閱來源", b.Source == BorrowSourceKind.Ios ? "iPhone" : "Android 手機", true);
+            Row(body, "訂閱來源", b.Source == BorrowSourceKind.Apple ? "iPhone" : "Android 手機", true);
             string plan = AccountText.PlanName(b.PlanKey);
             if (plan != null)
             {
@@ -377,11 +377,11 @@ public static class AccountCards
         }
         else
         {
-            // The message is bold for every status except NotSubscribed. It is orange only for
-            // Suspended, Paused and Error.
+            // The message is bold for every status except NotBorrowing. It is orange only for
+            // PoolInvalid, LenderUnlinked and Error.
             body.Children.Add(Kit.Text(b.MessageKey, 14,
-                b.Status != BorrowStatus.NotSubscribed,
-                (b.Status is BorrowStatus.Suspended or BorrowStatus.Paused or BorrowStatus.Error)
+                b.Status != BorrowStatus.NotBorrowing,
+                (b.Status is BorrowStatus.PoolInvalid or BorrowStatus.LenderUnlinked or BorrowStatus.Error)
                     ? Theme.Orange
                     : null));
         }

@@ -66,7 +66,7 @@ public static class HelpPage
             var chev = Kit.Icon(open ? "chevrond" : "chevron", Theme.Orange, 12);
             DockPanel.SetDock(chev, Dock.Right);
             head.Children.Add(chev);
-            head.Children.Add(Kit.Text(UiText.Faq[i].Q, 15));
+            head.Children.Add(Kit.Text(UiText.Faq[i].q, 15));
             var faqBtn = new Button
             {
                 Content = head, Cursor = Cursors.Hand, Background = Brushes.Transparent, BorderThickness = new Thickness(0),
@@ -74,7 +74,7 @@ public static class HelpPage
             };
             // The button's content is a panel, so screen readers get the question text from here
             // instead.
-            AutomationProperties.SetName(faqBtn, Loc.T(UiText.Faq[i].Q));
+            AutomationProperties.SetName(faqBtn, Loc.T(UiText.Faq[i].q));
             // Clicking the open entry closes it; clicking another one opens it and so closes the
             // previous one. At most one answer is ever shown.
             faqBtn.Click += (_, _) => { OpenFaq = OpenFaq == idx ? -1 : idx; rebuild(); };
@@ -83,7 +83,7 @@ public static class HelpPage
                 stack.Children.Add(new Border
                 {
                     Background = Theme.Tile, CornerRadius = new CornerRadius(8), Padding = new Thickness(10),
-                    Margin = new Thickness(14, 0, 14, 12), Child = Kit.Text(UiText.Faq[i].A, 14, false, Theme.Gray, null, true),
+                    Margin = new Thickness(14, 0, 14, 12), Child = Kit.Text(UiText.Faq[i].a, 14, false, Theme.Gray, null, true),
                 });
             col.Children.Add(new Border
             {

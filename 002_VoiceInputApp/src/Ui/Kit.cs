@@ -61,15 +61,25 @@ public static class Kit
 
     // ── Text primitives ─────────────────────────────────────────────
 
-    public static TextBlock Text(string s, double size = 15, bool bold = false, Brush? fg = null, Thickness? margin = null, bool wrap = true, FontWeight? weight = null) =>
-        new()
+    public static TextBlock Text(string s, double size = 15, bool bold = false, Brush? fg = null, Thickness? margin = null, bool wrap = true, FontWeight? weight = null, Brush? color = null, bool selectable = false)
+    {
+        var t = new TextBlock
         {
             Text = VoiceInput.Core.Ui.Loc.T(s), FontSize = size, FontWeight = weight ?? (bold ? FontWeights.Bold : FontWeights.Normal),
-            Foreground = fg ?? Theme.Text, Margin = margin ?? new Thickness(0),
+            Foreground = color ?? fg ?? Theme.Text, Margin = margin ?? new Thickness(0),
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, FontFamily = Theme.Font, LineHeight = double.NaN,
         };
+        // A TextBlock cannot select text; a selectable one offers copying its whole text instead.
+        if (selectable)
+        {
+            var copy = new MenuItem { Header = VoiceInput.Core.Ui.Loc.T("複製") };
+            copy.Click += (_, _) => { try { Clipboard.SetText(t.Text); } catch { } };
+            t.ContextMenu = new ContextMenu { Items = { copy } };
+        }
+        return t;
+    }
 
-    public static TextBlock Heavy(string s, double size, Brush? fg = null, Thickness? margin = null)
+    public static TextBlock Heavy(string s, double size = 18, Brush? fg = null, Thickness? margin = null)
         => Text(s, size, true, fg, margin, weight: FontWeights.ExtraBold);
 
     public static TextBlock Gray(string s, double size = 12, Thickness? margin = null)
@@ -151,7 +161,7 @@ public static class Kit
         return b;
     }
 
-    public static Button Primary(string text, Action click, bool enabled = true, bool wide = false)
+    public static Button Primary(string text, Action click, bool enabled = true, bool wide = false, bool compact = false)
     {
         var label = Text(text, 14, true, enabled ? Theme.OnOrange : Theme.Gray, null, false);
         label.HorizontalAlignment = HorizontalAlignment.Center;
@@ -159,7 +169,7 @@ public static class Kit
         {
             Background = enabled ? Theme.Orange : Theme.FuncKey,
             CornerRadius = new CornerRadius(9),
-            Padding = wide ? new Thickness(20, 12, 20, 12) : new Thickness(20, 8, 20, 8),
+            Padding = wide ? new Thickness(20, 12, 20, 12) : compact ? new Thickness(14, 6, 14, 6) : new Thickness(20, 8, 20, 8),
             Child = label,
         };
         // Disabled buttons get no handler and are also set not enabled, so they neither react nor
@@ -172,12 +182,12 @@ public static class Kit
         return b;
     }
 
-    public static Button Secondary(string text, Action click, bool enabled = true)
+    public static Button Secondary(string text, Action click, bool enabled = true, bool compact = false)
     {
         var p = new Border
         {
             Background = Theme.FuncKey, CornerRadius = new CornerRadius(8),
-            Padding = new Thickness(14, 6, 14, 6),
+            Padding = compact ? new Thickness(10, 4, 10, 4) : new Thickness(14, 6, 14, 6),
             Child = Text(text, 13, false, Theme.Text, null, false, FontWeights.SemiBold),
             Opacity = enabled ? 1 : .45,
         };

@@ -90,11 +90,11 @@ public static class SettingsPage
         // checked) means no translation.
         switch (Tr.Hint(sel))
         {
-            case OutHint.One:
+            case OutHint.OnlyOneLanguage:
                 stack.Children.Add(Kit.Gray("只勾了一種語言：固定輸出這個語言，左鍵不會切換", 12,
                     margin: new(0, 8, 0, 0)));
                 break;
-            case OutHint.MultiKey:
+            case OutHint.Order:
                 stack.Children.Add(new Border
                 {
                     Background = Theme.OrangeTint(0),
@@ -169,14 +169,14 @@ public static class SettingsPage
         talk.Children.Add(keyRow);
         talk.Children.Add(Kit.Divider());
         talk.Children.Add(Kit.Text("錄音結束方式", 15, margin: new(0, 6, 0, 8)));
-        // Index order must match the labels. Any EndMode other than Auto or Manual maps to the
+        // Index order must match the labels. Any EndMode other than Pause or Ctrl maps to the
         // third option, "both".
         talk.Children.Add(Kit.Segmented(new[] { "停頓自動送出", "手動送出（按 Ctrl）", "兩種都開" },
-            s.EndMode switch { EndMode.Auto => 0, EndMode.Manual => 1, _ => 2 },
-            i => { s.EndMode = i switch { 0 => EndMode.Auto, 1 => EndMode.Manual, _ => EndMode.Both }; rebuild(); }));
+            s.EndMode switch { EndMode.Pause => 0, EndMode.Ctrl => 1, _ => 2 },
+            i => { s.EndMode = i switch { 0 => EndMode.Pause, 1 => EndMode.Ctrl, _ => EndMode.Both }; rebuild(); }));
         // With manual-only ending, pauses never submit, so the pause-length picker is hidden.
         // Choosing another mode rebuilds the page and shows it.
-        if (s.EndMode == EndMode.Manual)
+        if (s.EndMode == EndMode.Ctrl)
         {
             talk.Children.Add(Kit.Gray("不會自動停頓送出", 12, margin: new(0, 8, 0, 0)));
         }
@@ -201,8 +201,8 @@ public static class SettingsPage
             talk.Children.Add(Kit.Divider(new(0, 12, 0, 6)));
             var outRow = new DockPanel { Margin = new(0, 4, 0, 0) };
             var scriptSeg = Kit.Segmented(new[] { "繁體", "简体" },
-                s.Script == ScriptKind.Traditional ? 0 : 1,
-                i => { s.Script = i == 0 ? ScriptKind.Traditional : ScriptKind.Simplified; rebuild(); },
+                s.Script == ScriptKind.Hant ? 0 : 1,
+                i => { s.Script = i == 0 ? ScriptKind.Hant : ScriptKind.Hans; rebuild(); },
                 width: 180);
             DockPanel.SetDock(scriptSeg, Dock.Right);
             outRow.Children.Add(scriptSeg);
