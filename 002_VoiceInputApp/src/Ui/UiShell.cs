@@ -23,13 +23,13 @@ public sealed class MailFallbackWindow : Window
         var panel = new StackPanel { Margin = new Thickness(24) };
         panel.Children.Add(Kit.Heavy("找不到郵件 App"));
         panel.Children.Add(Kit.Text("請用任何信箱寄信到下面這個地址：", size: 14, color: Theme.Gray, margin: new Thickness(0, 10, 0, 6)));
-        panel.Children.Add(Kit.Text("support@voicetool.example", size: 16, bold: true));
+        panel.Children.Add(Kit.Text(UiText.MailTo, size: 16, bold: true));
         var web = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
         void Web(string label, WebMail w)
         {
             // The URL is built at click time from the captured subject and body, so every web-mail
             // button sends the same draft to the support address.
-            var b = Kit.Secondary(label, () => openUrl(MailCompose.Url(w, "support@voicetool.example", subject, body)));
+            var b = Kit.Secondary(label, () => openUrl(MailCompose.Url(w, UiText.MailTo, subject, body)));
             b.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left; b.Margin = new Thickness(0, 0, 0, 8);
             web.Children.Add(b);
         }
@@ -38,7 +38,7 @@ public sealed class MailFallbackWindow : Window
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         // Clipboard access can throw while another process holds the clipboard; the failure is
         // swallowed so a click never crashes the dialog.
-        var copyMail = Kit.Secondary("複製信箱", () => { try { System.Windows.Clipboard.SetText("support@voicetool.example"); } catch { } });
+        var copyMail = Kit.Secondary("複製信箱", () => { try { System.Windows.Clipboard.SetText(UiText.MailTo); } catch { } });
         copyMail.Margin = new Thickness(0, 0, 10, 0);
         row.Children.Add(copyMail);
         row.Children.Add(Kit.Secondary("複製診斷資訊", () => { try { System.Windows.Clipboard.SetText(diag); } catch { } }));
