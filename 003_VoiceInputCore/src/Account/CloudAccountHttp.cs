@@ -184,7 +184,7 @@ public sealed class GoogleAccountService
         LastCall = r;
         // The cache is replaced only when the account block parsed; a failed or unparsed response
         // keeps the previous status.
-        if (r.Account.Parsed)
+        if (r.Ok && r.Account.Parsed)
         {
             Status = r.Account;
             StatusStale = false;

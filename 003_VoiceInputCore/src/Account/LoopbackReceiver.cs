@@ -167,3 +167,7 @@ public sealed class LoopbackReceiver : IDisposable
     /// </summary>
     public void Dispose() { try { _l.Stop(); } catch { } }
 }
+
+/// <summary>Outcome of one wait: the code, or the provider's error / "cancelled" / "timeout", and
+/// how many requests were rejected on the way.</summary>
+public sealed record LoopbackResult(string? Code, string? Error, int Rejected);

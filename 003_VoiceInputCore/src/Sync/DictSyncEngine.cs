@@ -171,7 +171,7 @@ public sealed class DictSyncEngine
             try { outcome = await SyncCoreAsync(ct).ConfigureAwait(false); }
             catch (DriveException e) when (e.Kind == DriveFailure.Auth) { outcome = new(SyncState.NeedsRelink, false, false, 0, 0); }
             catch (DriveException) { outcome = new(SyncState.RetryLater, false, false, 0, 0); }
-            if (outcome.State == SyncState.Synced) LastSyncWallMs = _clock.WallMs;
+            if (outcome.State == SyncState.Synced) { LastSyncWallMs = _clock.WallMs; LastRemoteItems = outcome.FileItems; }
             SetState(outcome.State);
             // Only transient failures re-arm; NeedsRelink and RemoteUnreadable wait for a local
             // change, a startup run or a manual call.
@@ -227,7 +227,7 @@ public sealed class DictSyncEngine
             // non-item fields.
             var newest = docs.OrderBy(x => x.f.Modified).ThenBy(x => x.f.Created).LastOrDefault().d;
             var items = new List<IEnumerable<DictItem>> { localItems }.Concat(docs.Select(x => x.d.Items)).ToList();
-            var dels = new List<IReadOnlyDictionary<string, long>> { snap.Deleted }.Concat(docs.Select(x => x.d.Del)).ToList();
+            var dels = new List<IReadOnlyDictionary<string, long>> { snap.Del }.Concat(docs.Select(x => x.d.Del)).ToList();
             var merged = DictMerge.Merge(items, dels, now);
 
             // Local apply: manual↔manual, learned↔learned, no cross-list promotion; fixes return to the sidecar.
