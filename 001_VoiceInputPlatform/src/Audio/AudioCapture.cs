@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using VoiceInput.Core;
@@ -29,6 +30,8 @@ public sealed class WasapiAudioInput : IAudioInput, IDisposable
 
     // 0x80070005
     private const int E_ACCESSDENIED = unchecked((int)0x80070005);
+    // 0x80070490：裝置不存在
+    private const int E_NOTFOUND = unchecked((int)0x80070490);
 
     /// <summary>
     /// AudioCapture builds its converter from Format after input.Start, so Format must describe the
@@ -41,6 +44,36 @@ public sealed class WasapiAudioInput : IAudioInput, IDisposable
 
     public event EventHandler<AudioInputDataEventArgs>? DataAvailable;
     public event EventHandler<Exception?>? Stopped;
+
+    /// <summary>找不到裝置、麥克風權限被拒時丟 AudioCaptureException；其他裝置錯誤原樣上拋。</summary>
+    public void Start()
+    {
+        try
+        {
+            MMDevice device;
+            if (_deviceFactory is not null) device = _deviceFactory();
+            else
+            {
+                _enumerator ??= new MMDeviceEnumerator();
+                if (!_enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console))
+                    throw new AudioCaptureException(AudioCaptureError.NoDevice, "找不到麥克風");
+                device = _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
+            }
+            _capture = new WasapiCapture(device);
+            Format = _capture.WaveFormat;            // 共享模式混音格式（WAVEFORMATEX）
+            _capture.DataAvailable += OnData;
+            _capture.RecordingStopped += OnStopped;
+            _capture.StartRecording();
+        }
+        catch (COMException e) when (e.HResult == E_ACCESSDENIED)
+        {
+            throw new AudioCaptureException(AudioCaptureError.PermissionDenied, "麥克風權限被拒", e);
+        }
+        catch (COMException e) when (e.HResult == E_NOTFOUND)
+        {
+            throw new AudioCaptureException(AudioCaptureError.NoDevice, "找不到麥克風", e);
+        }
+    }
 
     public void Stop()
     {

@@ -62,7 +62,7 @@ public sealed class MediaFoundationAacEncoder : IAudioEncoder
             if (!found)
             {
                 message = "Media Foundation 沒有可用的 AAC 編碼器（Windows N 版需安裝 Media Feature Pack）。";
-                return AudioEncodeError.EncoderNotAvailable;
+                return AudioEncodeError.AacEncoderMissing;
             }
             message = null;
             return AudioEncodeError.None;
@@ -70,7 +70,7 @@ public sealed class MediaFoundationAacEncoder : IAudioEncoder
         catch (Exception e) when (e is COMException or InvalidOperationException or DllNotFoundException)
         {
             message = e.Message;
-            return AudioEncodeError.EncoderNotAvailable;
+            return AudioEncodeError.AacEncoderMissing;
         }
     }
 
@@ -78,7 +78,7 @@ public sealed class MediaFoundationAacEncoder : IAudioEncoder
     {
         // 16-bit samples are two bytes each, so an odd length cannot be whole PCM.
         if (pcm.Length == 0 || pcm.Length % 2 != 0)
-            return EncodeResult.Fail(AudioEncodeError.NothingToEncode, "輸入必須是非空的 16-bit PCM。", null);
+            return EncodeResult.Fail(AudioEncodeError.InvalidInput, "輸入必須是非空的 16-bit PCM。", null);
 
         var availability = CheckAvailability(out var message);
         if (availability != AudioEncodeError.None)
@@ -100,7 +100,7 @@ public sealed class MediaFoundationAacEncoder : IAudioEncoder
             var seconds = PcmFormat.SecondsOf(pcm.Length);
             var problem = AudioLimits.Check(bytes);
             if (problem is not null)
-                return EncodeResult.Fail(AudioEncodeError.ExceedsLimits,
+                return EncodeResult.Fail(AudioEncodeError.LimitViolation,
                     $"編出的檔案不符合雲端限制：{problem.Error}（{bytes.Length} 位元組，{seconds:F1} 秒）。",
                     problem);
             // 回報實際位元率（檔案大小 / 秒數），不是設定值。
@@ -115,8 +115,8 @@ public sealed class MediaFoundationAacEncoder : IAudioEncoder
             // whose message mentions "No suitable" is reported as a missing encoder rather than a
             // general failure.
             var error = e is InvalidOperationException && e.Message.Contains("No suitable", StringComparison.OrdinalIgnoreCase)
-                ? AudioEncodeError.EncoderNotAvailable
-                : AudioEncodeError.Failed;
+                ? AudioEncodeError.AacEncoderMissing
+                : AudioEncodeError.EncodeFailed;
             return EncodeResult.Fail(error, e.Message, null);
         }
         finally

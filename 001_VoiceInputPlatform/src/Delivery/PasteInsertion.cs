@@ -194,7 +194,7 @@ public sealed class TextInserter : ITextDeliverer
         {
             // 交付絕不丟例外出去（Principle 1：文字保住）。文字一律留在剪貼簿。
             _log("insert exception " + e.GetType().Name);
-            return Hold(text, HeldReason.Failed, "exception");
+            return Hold(text, HeldReason.PasteFailed, "exception");
         }
     }
 
@@ -206,13 +206,13 @@ public sealed class TextInserter : ITextDeliverer
         if (fg == 0 || (IsOwn(fg) && !AllowOwnForeground))
         {
             if (_target == 0 || !IsWindow(_target) || !IsWindowVisible(_target))
-                return Hold(text, HeldReason.Failed, "no-target");
+                return Hold(text, HeldReason.PasteFailed, "no-target");
             // SetForegroundWindow may be refused, so the loop checks whether the target actually
             // came back, for up to 16 × 50 ms = 800 ms.
             SetForegroundWindow(_target);
             var back = false;
             for (var i = 0; i < 16 && !back; i++) { await Task.Delay(50, ct).ConfigureAwait(false); back = GetForegroundWindow() == _target; }
-            if (!back) return Hold(text, HeldReason.Failed, "target-not-back");
+            if (!back) return Hold(text, HeldReason.PasteFailed, "target-not-back");
             await Task.Delay(120, ct).ConfigureAwait(false);              // 讓焦點落定
             fg = _target;
         }
@@ -247,8 +247,8 @@ public sealed class TextInserter : ITextDeliverer
         var probeMs = Ms(probeSw);
         _log($"insert focus={focus} app={ProcName(fg)}");
 
-        if (focus == FocusKind.Readonly) return Hold(text, HeldReason.NoInputTarget, "probe");
-        if (focus == FocusKind.NotReady) return Hold(text, HeldReason.AppNotReady, "probe");
+        if (focus == FocusKind.NotEditable) return Hold(text, HeldReason.NotEditable, "probe");
+        if (focus == FocusKind.Password) return Hold(text, HeldReason.Password, "probe");
 
         var swBackup = System.Diagnostics.Stopwatch.GetTimestamp();
         var backup = ClipboardService.Backup();                        // RX-2
@@ -258,7 +258,7 @@ public sealed class TextInserter : ITextDeliverer
         var setMs = Ms(swBackup);
         // A zero sequence number is treated as a failed clipboard write, and nothing is pasted.
         // The -1 values mark the Ctrl wait and send steps as not reached.
-        if (seq == 0) { LogTiming(probeMs, probes, backupMs, setMs, -1, -1); return new DeliverResult(DeliverKind.Held, HeldReason.Failed, "clipboard-write"); }
+        if (seq == 0) { LogTiming(probeMs, probes, backupMs, setMs, -1, -1); return new DeliverResult(DeliverKind.Held, HeldReason.PasteFailed, "clipboard-write"); }
 
         // RX-7 Ctrl 競態：等使用者放手再送；逾時就照送。
         swBackup = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -272,19 +272,19 @@ public sealed class TextInserter : ITextDeliverer
         // Anything short of all four events counts as failure. The text is already on the
         // clipboard from the successful SetText.
         if (injected != 4)
-            return new DeliverResult(DeliverKind.Held, HeldReason.Failed, "sendinput:" + injected);
+            return new DeliverResult(DeliverKind.Held, HeldReason.PasteFailed, "sendinput:" + injected);
 
         // Only a confirmed Ready focus restores the old clipboard; in every other case the text
         // stays on it.
-        if (focus == FocusKind.Ready)
+        if (focus == FocusKind.Editable)
         {
             // Restore 自己會看剪貼簿序號，被別人改過就不還。
             if (!backup.Unsafe) _ = RestoreLaterAsync(backup, seq); else _log("clipboard backup unsafe, not restoring");
-            return new DeliverResult(DeliverKind.Done, null, "paste");
+            return new DeliverResult(DeliverKind.Pasted, null, "paste");
         }
         // 焦點未確認：照樣貼，但不還原剪貼簿，文字留在剪貼簿上；
         // 標 Paste（沒把握）比硬標 Done 更老實（Principle 1）。
-        return new DeliverResult(DeliverKind.Paste, null, "paste-unconfirmed");
+        return new DeliverResult(DeliverKind.PastedUnconfirmed, null, "paste-unconfirmed");
     }
 
     /// <summary>
