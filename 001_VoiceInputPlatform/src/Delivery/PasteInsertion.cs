@@ -283,7 +283,7 @@ public sealed class TextInserter : ITextDeliverer
             return new DeliverResult(DeliverKind.Pasted, null, "paste");
         }
         // 焦點未確認：照樣貼，但不還原剪貼簿，文字留在剪貼簿上；
-        // 標 Paste（沒把握）比硬標 Done 更老實（Principle 1）。
+        // 標 PastedUnconfirmed（沒把握）比硬標 Pasted 更老實（Principle 1）。
         return new DeliverResult(DeliverKind.PastedUnconfirmed, null, "paste-unconfirmed");
     }
 
@@ -301,7 +301,7 @@ public sealed class TextInserter : ITextDeliverer
     private async Task RestoreLaterAsync(ClipboardBackup backup, uint seq)
     {
         // The caller does not await this, so the delay runs after DeliverAsync has already
-        // returned Done.
+        // returned Pasted.
         try { await Task.Delay(RestoreDelayMs).ConfigureAwait(false); _log("clipboard restore " + (ClipboardService.Restore(backup, seq) ? "ok" : "skipped")); }
         catch { /* 尾巴失敗只留下「文字在剪貼簿」，不影響已送出的貼上 */ }
     }
