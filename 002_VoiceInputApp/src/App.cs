@@ -73,7 +73,7 @@ public sealed class App : Application
         var browser = new SystemBrowserLauncher();
         var secrets = new DpapiSecretStore(Path.Combine(dir, "secrets"));
 
-        var (deviceId, idSource) = DeviceIdPolicy.Resolve(new SecretDeviceIdStorage(secrets, Path.Combine(dir, "device.id")));
+        var (deviceId, idSource) = DeviceIdPolicy.Resolve(new DeviceIdStorage(secrets, Path.Combine(dir, "device.id")));
         log.Write("device " + DeviceIdPolicy.LogForm(deviceId, idSource));
         var device = DeviceIdentity.Create(deviceId);
 
@@ -89,11 +89,11 @@ public sealed class App : Application
             googleOptions = new GoogleSignInOptions
             {
                 Cloud = googleOptions.Cloud, Client = googleOptions.Client,
-                AuthEndpoint = server + "/o/oauth2/v2/auth", TokenEndpoint = server + "/token", RevokeEndpoint = server + "/revoke",
+                AuthEndpoint = server + "/google/auth", TokenEndpoint = server + "/google/token", RevokeEndpoint = server + "/google/revoke",
             };
         var google = new GoogleAccountService(new GoogleSession(http, secrets, browser, clock, log: log, options: googleOptions), cloud);
         var apple = new AppleSession(cloud, browser, clock, log: log);
-        var drive = server is null ? new DriveAppData(http, google.Session) : new DriveAppData(http, google.Session, server);
+        var drive = new DriveAppData(http, google.Session, server);
         var sync = new DictSyncEngine(drive, new TermsSyncSource(terms), new FileSyncMetaStore(Path.Combine(dir, "sync.json")), clock,
             () => google.Session.State == GoogleSignInState.SignedIn && google.Session.DriveGranted, log);
         var account = new AccountController(google, apple, sync, cloud, log);
