@@ -145,13 +145,14 @@ public sealed class App : Application
         tick.Start();
 
         // 結果卡片
-        async Task Paste(string text)
+        async Task Paste(string text, bool again)
         {
             inserter.CaptureTarget();
             var r = await inserter.DeliverAsync(text);
-            if (r.Kind == DeliverKind.Held) card.ShowHeld(text, r.Reason!.Value, r.Reason == HeldReason.NotEditable ? DeliverText.StillNotEditable : DeliverText.DefaultNote(r.Reason.Value));
+            if (r.Kind == DeliverKind.Held)
+                card.ShowHeld(text, r.Reason!.Value, again && r.Reason == HeldReason.NotEditable ? DeliverText.StillNotEditable : DeliverText.DefaultNote(r.Reason.Value));
         }
-        card.PasteClicked += () => { if (card.CurrentText is { } t) { card.Hide(); _ = Paste(t); } };
+        card.PasteClicked += () => { if (card.CurrentText is { } t) { card.Hide(); _ = Paste(t, true); } };
         card.CopyClicked += () => { try { if (card.CurrentText is { } t) Clipboard.SetText(t); } catch { } };
         card.ResendClicked += () => _ = dictation.ResendAsync();
 
@@ -204,7 +205,7 @@ public sealed class App : Application
         TrayVisual Visual() => TrayLabel.Compute(TrOn(), settings.TrSelCsv, settings.TrCur, Ui(), settings.Paused, dictation.Phase);
         async Task Repaste()
         {
-            if (recent.Load().OrderByDescending(x => x.CreatedAt).FirstOrDefault() is { } last) await Paste(last.Text);
+            if (recent.Load().OrderByDescending(x => x.CreatedAt).FirstOrDefault() is { } last) await Paste(last.Text, false);
         }
         void Run(string cmd)
         {
