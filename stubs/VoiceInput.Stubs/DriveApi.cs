@@ -87,9 +87,10 @@ public static class DriveApi
             var boundary = HeaderUtilities.RemoveQuotes(MediaTypeHeaderValue.Parse(r.ContentType).Boundary).ToString();
             var reader = new MultipartReader(boundary, r.Body);
             var metaPart = await reader.ReadNextSectionAsync();
-            var dataPart = await reader.ReadNextSectionAsync();
-            if (metaPart is null || dataPart is null) return Error(400, "multipart");
+            if (metaPart is null) return Error(400, "multipart");
             var meta = await JsonSerializer.DeserializeAsync<JsonElement>(metaPart.Body);
+            var dataPart = await reader.ReadNextSectionAsync();
+            if (dataPart is null) return Error(400, "multipart");
             var name = GoogleStub.S(meta, "name");
             if (name is null || !meta.TryGetProperty("parents", out var p) || p.ValueKind != JsonValueKind.Array
                 || !p.EnumerateArray().Any(x => x.GetString() == "appDataFolder"))
