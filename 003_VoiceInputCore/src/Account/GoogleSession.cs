@@ -91,7 +91,7 @@ public sealed class GoogleSession
     public async Task<GoogleSignInError> SignInAsync(CancellationToken ct = default)
     {
         var client = _o.Client();
-        if (!client.IsConfigured) return Fail(GoogleSignInError.NotConfigured);
+        if (!client.IsConfigured) { Set(GoogleSignInState.NotConfigured, GoogleSignInError.NotConfigured); return GoogleSignInError.NotConfigured; }
         CancellationTokenSource cts;
         lock (_lock)
         {
