@@ -180,5 +180,7 @@ public class AccountTests(StubFixture f) : IClassFixture<StubFixture>
         File.WriteAllText(file, "not an id");
         Assert.Equal((id, DeviceIdSource.Primary), DeviceIdPolicy.Resolve(st));
         Assert.Equal(id, File.ReadAllText(file));
+        // Job 6: the device code shown in the main window stays the same across starts.
+        Assert.Matches("^[0-9a-f]{12}$", DeviceIdPolicy.CloudCode(id));
     }
 }
