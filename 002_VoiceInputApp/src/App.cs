@@ -188,7 +188,8 @@ public sealed class App : Application
         MainWindowHost host = null!;
         void ShowMain(MainTab? tab = null)
         {
-            main ??= new MainWindow(host);
+            // 對話框以 Application.MainWindow 為 owner；不設就是最先建立的浮條。
+            this.MainWindow = main ??= new MainWindow(host);
             if (tab is { } t) main.Navigate(t);
             main.Show();
             if (main.WindowState == WindowState.Minimized) main.WindowState = WindowState.Normal;
@@ -252,11 +253,12 @@ public sealed class App : Application
             },
             LeftClick, Run, log.Write);
 
-        // 設定套用到控制器、熱鍵、開機啟動、系統匣；狀態變化時重畫系統匣
+        // 設定套用到介面語言、控制器、熱鍵、開機啟動、系統匣；狀態變化時重畫系統匣
         var runKey = new RunKeyStore();
         bool? autoApplied = null;
         void Apply()
         {
+            Loc.Set(settings.LanguageCode);
             dictation.Paused = settings.Paused;
             dictation.PauseAutoSend = settings.EndMode != EndMode.Ctrl;
             dictation.PauseSec = settings.PauseSec;

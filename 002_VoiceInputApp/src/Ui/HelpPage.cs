@@ -190,7 +190,7 @@ public static class HelpPage
         {
             // A failing clipboard call is ignored, and the confirmation text is shown anyway.
             try { Clipboard.SetText(code); } catch { }
-            tb.Text = "已複製";
+            tb.Text = Loc.T("已複製");
             // Each click starts its own timer. With two quick clicks both timers restore the code,
             // and the first one to fire cuts the second confirmation short.
             var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1500) };

@@ -258,12 +258,12 @@ public static class MinePage
             // The clipboard can throw when another process holds it. The failure is swallowed and
             // the label still switches to the copied state.
             try { System.Windows.Clipboard.SetText(url); } catch { }
-            tb.Text = "已複製"; AutomationProperties.SetName(b, Loc.T("已複製"));
+            tb.Text = Loc.T("已複製"); AutomationProperties.SetName(b, Loc.T("已複製"));
             // The previous timer is stopped first, so a quick second click does not get its label
             // restored early by the first timer.
             restore?.Stop();
             restore = new() { Interval = TimeSpan.FromMilliseconds(1500) };
-            restore.Tick += (_, _) => { restore.Stop(); tb.Text = "複製連結"; AutomationProperties.SetName(b, Loc.T("複製連結")); };
+            restore.Tick += (_, _) => { restore.Stop(); tb.Text = Loc.T("複製連結"); AutomationProperties.SetName(b, Loc.T("複製連結")); };
             restore.Start();
         };
         return b;
