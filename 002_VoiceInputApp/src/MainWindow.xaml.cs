@@ -123,8 +123,10 @@ public partial class MainWindow : Window
         }
         Tab = t;
         if (t == MainTab.Mine) try { _h.Account.RefreshAsync(); } catch { }
-        // A tab switch starts at the top. Rebuild restores this offset, which is now zero.
+        // A tab switch starts at the top. Rebuild restores this offset, which is now zero: the
+        // scroll is only queued, so layout runs once to apply it before Rebuild reads it.
         Scroller.ScrollToTop();
+        Scroller.UpdateLayout();
         Rebuild();
     }
 
