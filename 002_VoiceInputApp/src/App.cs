@@ -121,7 +121,7 @@ public sealed class App : Application
         {
             Api = client, Transcribe = async (a, id, s, ct) => Count(await client.TranscribeSegmentsAsync(a, id, s, ct)),
             SegAsr = () => usage.Last?.SegAsr == true,
-            Script = () => settings.Script == ScriptKind.Hans ? "hans" : "hant",
+            Script = () => settings.ScriptHeader,
             Subtitles = () => settings.Subtitles,
         };
         var queue = new RecordingQueue(Path.Combine(dir, "queue"), clock);

@@ -79,4 +79,11 @@ public class SettingsTests
         Assert.Equal(expected, Tr.ShortCode(item, ui));
         if (expected != null && item != "ja") Assert.NotEqual(expected, TrayBlock.Text(expected, 16));
     }
+
+    [Theory]
+    [InlineData("zh", false, "hant")]
+    [InlineData("zh", true, "hans")]
+    [InlineData("zh-Hans", false, "hans")]
+    public void ScriptHeaderFollowsTheChoiceAndTheSimplifiedUi(string ui, bool hans, string expected)
+        => Assert.Equal(expected, Tr.ScriptHeader(ui, hans, translating: false));
 }

@@ -104,6 +104,7 @@ public static class Tr
         return (sel, sel.Contains(cur) ? cur : "");
     }
 
-    /// <summary>辨識的簡繁標頭："hans"／"hant"。翻譯時目標語言另由 OutputCode 送出。</summary>
-    public static string ScriptHeader(string lang, bool hans, bool translating) => hans ? "hans" : "hant";
+    /// <summary>辨識的簡繁標頭："hans"／"hant"。簡體介面一律簡體；繁簡選項只在 zh 介面出現。
+    /// 翻譯時目標語言另由 OutputCode 送出。</summary>
+    public static string ScriptHeader(string lang, bool hans, bool translating) => lang == "zh-Hans" || hans ? "hans" : "hant";
 }
