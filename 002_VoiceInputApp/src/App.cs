@@ -140,6 +140,7 @@ public sealed class App : Application
             u => { usage.Update(u); diagState.OnUsage(200, u); },
             () => flusher.FlushAsync(true), seg, new MultilineDetector(probe));
         dictation.OnTextInserted = _runFlag.Touch;
+        dictation.HintProvider = () => settings.EndMode switch { EndMode.Ctrl => DictationText.HintCtrl, EndMode.Pause => DictationText.HintPause, _ => DictationText.Hint };
         var tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
         tick.Tick += (_, _) => dictation.Tick();
         tick.Start();
@@ -257,6 +258,7 @@ public sealed class App : Application
         bool? autoApplied = null;
         void Apply()
         {
+            Loc.Set(settings.LanguageCode);
             dictation.Paused = settings.Paused;
             dictation.PauseAutoSend = settings.EndMode != EndMode.Ctrl;
             dictation.PauseSec = settings.PauseSec;
