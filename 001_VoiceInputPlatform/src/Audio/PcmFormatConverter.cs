@@ -25,6 +25,8 @@ public sealed class PcmFormatConverter
     public PcmFormatConverter(WaveFormat inputFormat)
     {
         InputFormat = inputFormat;
+        // WASAPI 的混音格式多半是 WAVEFORMATEXTENSIBLE；NAudio 的轉換只認一般 PCM／float 格式。
+        if (inputFormat is WaveFormatExtensible ext) inputFormat = ext.ToStandardWaveFormat();
         // With ReadFully false, Read returns only what has been buffered, and that is what ends
         // the Convert loop. The buffer holds at least four seconds of input or 64 KiB, and
         // anything beyond that is discarded. For 48 kHz stereo float, four seconds is 1,536,000
