@@ -140,6 +140,7 @@ public sealed class App : Application
             u => { usage.Update(u); diagState.OnUsage(200, u); },
             () => flusher.FlushAsync(true), seg, new MultilineDetector(probe));
         dictation.OnTextInserted = _runFlag.Touch;
+        dictation.HintProvider = () => settings.EndMode switch { EndMode.Ctrl => DictationText.HintCtrl, EndMode.Pause => DictationText.HintPause, _ => DictationText.Hint };
         var tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
         tick.Tick += (_, _) => dictation.Tick();
         tick.Start();
