@@ -173,6 +173,11 @@ public sealed class App : Application
             }
         });
         try { _hook.Install(); } catch (Exception x) { log.Write("hotkey hook failed " + x.GetType().Name); }
+        // 鎖定畫面期間放掉的 Ctrl 鉤子看不到：解鎖時重同步。
+        Microsoft.Win32.SystemEvents.SessionSwitch += (_, x) =>
+        {
+            if (x.Reason == Microsoft.Win32.SessionSwitchReason.SessionUnlock) Dispatcher.BeginInvoke(tracker.SyncCtrlReleased);
+        };
 
         // 更新
         var update = new UpdateService(UpdateConfig.FromEnvironment(Environment.GetEnvironmentVariable), settings,
