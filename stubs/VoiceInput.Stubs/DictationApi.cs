@@ -96,14 +96,6 @@ public static class DictationApi
             lock (dev) dev.Traces.Add(body);
             return Results.NoContent();
         });
-
-        // Test only: sets the units this device has used, so a test can reach the quota.
-        app.MapPost("/test/units/{used:int}", (HttpContext c, int used) =>
-        {
-            var dev = state.Device(c);
-            lock (dev) dev.Units = used;
-            return Results.NoContent();
-        });
     }
 
     static async Task<byte[]> Body(HttpContext c)

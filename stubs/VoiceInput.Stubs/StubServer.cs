@@ -39,8 +39,11 @@ public static class StubServer
 {
     public static WebApplication Build(string[] args)
     {
-        var app = WebApplication.CreateBuilder(args).Build();
+        var builder = WebApplication.CreateBuilder(args);
         var state = new StubState();
+        // In-process tests reach the state here; no endpoint changes units or the plan.
+        builder.Services.AddSingleton(state);
+        var app = builder.Build();
         app.MapGet("/usage", (HttpContext c) =>
         {
             var dev = state.Device(c);

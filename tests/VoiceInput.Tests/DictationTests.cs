@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using VoiceInput.Core;
 using VoiceInput.Core.Dictation;
 using VoiceInput.Core.Segmentation;
+using Microsoft.Extensions.DependencyInjection;
+using VoiceInput.Stubs;
 
 namespace VoiceInput.Tests;
 
@@ -77,11 +79,8 @@ public class DictationTests(StubFixture stub) : IClassFixture<StubFixture>
     public async Task QuotaUsedUpKeepsTheAudioHeldFromAutomaticResend()
     {
         using var rig = new DictationRig(stub.BaseUrl);
-        using (var req = new HttpRequestMessage(HttpMethod.Post, $"{stub.BaseUrl}/test/units/600"))
-        {
-            req.Headers.Add("X-Device-Id", rig.DeviceId);
-            (await new HttpClient().SendAsync(req)).EnsureSuccessStatusCode();
-        }
+        var state = stub.App.Services.GetRequiredService<StubState>();
+        state.Devices.GetOrAdd(rig.DeviceId, id => new StubDevice { Id = id }).Units = 600;
         rig.Open();
         rig.Feed(1, true);
         rig.C.OnSingleCtrl();
