@@ -295,13 +295,28 @@ public sealed class App : Application
 
         // 佇列：啟動時與網路恢復時自動重送一次
         async Task AutoFlush() { await flusher.FlushAsync(false); _ = Dispatcher.BeginInvoke(tray.Refresh); }
+        // 額度、翻譯與診斷開關：啟動與網路恢復時讀 /usage（辨識回覆之外的來源）
+        async Task FetchUsage()
+        {
+            var (st, body) = await cloud.RawAsync(HttpMethod.Get, "/usage", null, true, CancellationToken.None);
+            if (st != 200) return;
+            try
+            {
+                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                var u = UsageInfo.FromJson(doc.RootElement);
+                usage.Update(u); diagState.OnUsage(st, u);
+                _ = Dispatcher.BeginInvoke(tray.Refresh);
+            }
+            catch (System.Text.Json.JsonException) { }
+        }
         NetworkChange.NetworkAvailabilityChanged += (_, x) =>
         {
             host.Online = x.IsAvailable;
-            if (x.IsAvailable) _ = AutoFlush();
+            if (x.IsAvailable) { _ = AutoFlush(); _ = FetchUsage(); }
         };
         _ = AutoFlush();
         _ = account.RefreshAsync();
+        _ = FetchUsage();
         _ = sync.RunStartupAsync();
 
         if (!settings.Onboarded) Onboard();

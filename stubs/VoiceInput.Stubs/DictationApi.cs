@@ -29,6 +29,7 @@ public static class DictationApi
             u["remaining_units"] = Math.Max(0, FreeUnits - dev.Units);
             u["subscribed"] = dev.Subscribed;
             u["seg_asr"] = true;
+            u["tr"] = new { on = true };
         });
 
         app.MapPost("/transcribe", async (HttpContext c) =>
@@ -56,6 +57,8 @@ public static class DictationApi
                 segs = items.Count;
             }
             if (segs == 0 || c.Request.Headers["X-Tail-Silent"] != "1") { text.Append(Sentence(sec, audio.Length, hans)); total += sec; }
+            // No translation model either: a chosen output language only tags the sentence.
+            if (c.Request.Headers["X-Output-Lang"].ToString() is { Length: > 0 } outLang) text.Insert(0, $"[{outLang}] ");
 
             int units = (int)Math.Ceiling(total);
             string reply;
