@@ -295,10 +295,9 @@ public sealed class App : Application
 
         // 佇列：啟動時與網路恢復時自動重送一次
         async Task AutoFlush() { await flusher.FlushAsync(false); _ = Dispatcher.BeginInvoke(tray.Refresh); }
-        // 額度、翻譯與診斷開關：啟動與網路恢復時讀 /usage（辨識回覆之外的來源）
-        async Task FetchUsage()
+        // 額度、翻譯與診斷開關：帳號每次讀 /usage 時一併更新（辨識回覆之外的來源）
+        cloud.UsageReplied += (st, body) =>
         {
-            var (st, body) = await cloud.RawAsync(HttpMethod.Get, "/usage", null, true, CancellationToken.None);
             if (st != 200) return;
             try
             {
@@ -308,15 +307,14 @@ public sealed class App : Application
                 _ = Dispatcher.BeginInvoke(tray.Refresh);
             }
             catch (System.Text.Json.JsonException) { }
-        }
+        };
         NetworkChange.NetworkAvailabilityChanged += (_, x) =>
         {
             host.Online = x.IsAvailable;
-            if (x.IsAvailable) { _ = AutoFlush(); _ = FetchUsage(); }
+            if (x.IsAvailable) { _ = AutoFlush(); _ = account.RefreshAsync(); }
         };
         _ = AutoFlush();
         _ = account.RefreshAsync();
-        _ = FetchUsage();
         _ = sync.RunStartupAsync();
 
         if (!settings.Onboarded) Onboard();

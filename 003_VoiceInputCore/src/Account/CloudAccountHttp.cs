@@ -93,7 +93,15 @@ public sealed class CloudAccountHttp
     /// <summary>
     /// Usage uses a shorter 10 s timeout instead of the 15 s default.
     /// </summary>
-    public Task<CloudCallResult> UsageAsync(CancellationToken ct) => SendAsync(HttpMethod.Get, "/usage", null, true, ct, 10000);
+    public async Task<CloudCallResult> UsageAsync(CancellationToken ct)
+    {
+        var (st, text) = await RawAsync(HttpMethod.Get, "/usage", null, true, ct, 10000).ConfigureAwait(false);
+        if (st == 0) return CloudCallResult.NetworkFail;
+        UsageReplied?.Invoke(st, text);
+        return CloudCallResult.Parse(st, text);
+    }
+    /// <summary>每次 /usage 的回复（状态、原文）：额度与诊断开关由宿主从同一个回复读取。</summary>
+    public event Action<int, string>? UsageReplied;
 }
 /// <summary>
 /// Google 连接（借用模式）：仅上传 ID Token（及可选 nonce），不上传 Google Refresh Token。
