@@ -61,12 +61,12 @@ public static class Kit
 
     // ── Text primitives ─────────────────────────────────────────────
 
-    public static TextBlock Text(string s, double size = 15, bool bold = false, Brush? fg = null, Thickness? margin = null, bool wrap = true, FontWeight? weight = null, Brush? color = null, bool selectable = false)
+    public static TextBlock Text(string s, double size = 15, bool bold = false, Brush? color = null, Thickness? margin = null, bool wrap = true, FontWeight? weight = null, bool selectable = false)
     {
         var t = new TextBlock
         {
             Text = VoiceInput.Core.Ui.Loc.T(s), FontSize = size, FontWeight = weight ?? (bold ? FontWeights.Bold : FontWeights.Normal),
-            Foreground = color ?? fg ?? Theme.Text, Margin = margin ?? new Thickness(0),
+            Foreground = color ?? Theme.Text, Margin = margin ?? new Thickness(0),
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, FontFamily = Theme.Font, LineHeight = double.NaN,
         };
         // A TextBlock cannot select text; a selectable one offers copying its whole text instead.
