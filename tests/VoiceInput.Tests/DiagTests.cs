@@ -9,7 +9,7 @@ public class DiagTests(StubFixture fx) : IClassFixture<StubFixture>
 {
     static DiagSession Session(string baseUrl, string line, out DiagState state, out HttpClient http)
     {
-        var s = new SettingsStore(Path.Combine(Path.GetTempPath(), "vi-diag-" + Guid.NewGuid().ToString("N"), "settings.json"));
+        var s = new SettingsStore(Path.Combine(Kit.TempDir(), "settings.json"));
         long now = 1_700_000_000_000;
         state = new DiagState(s, () => now);
         http = new HttpClient();

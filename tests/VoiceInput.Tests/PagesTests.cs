@@ -12,12 +12,10 @@ namespace VoiceInput.Tests;
 /// <summary>The Core rules under the main window's pages (jobs 7, 11, 12, 13, 16).</summary>
 public class PagesTests
 {
-    static string Dir() => Directory.CreateTempSubdirectory("vi-pages-").FullName;
-
     [Fact]
     public void HomeCountsTodaysUnitsAndStartsAgainTomorrow()
     {
-        var s = new SettingsStore(Path.Combine(Dir(), "settings.json"));
+        var s = new SettingsStore(Path.Combine(Kit.TempDir(), "settings.json"));
         var day = new DateTime(2026, 12, 13, 9, 0, 0);
         s.AddToday(12, day); s.AddToday(0, day); s.AddToday(5, day.AddHours(10));
         Assert.Equal(17, s.TodayUnits(day));
@@ -29,7 +27,7 @@ public class PagesTests
     [Fact]
     public void RecentListShowsEachRecordingOnceNewestFirstAndClearWaitsForWork()
     {
-        var dir = Dir();
+        var dir = Kit.TempDir();
         var clock = new DictationRig.Clock();
         var now = clock.WallMs;
         var recent = new RecentStore(Path.Combine(dir, "recent.json"), clock);
@@ -74,7 +72,7 @@ public class PagesTests
     [Fact]
     public void OnboardingConsentOpensTheStartGateAndStaysOnRestart()
     {
-        var file = Path.Combine(Dir(), "settings.json");
+        var file = Path.Combine(Kit.TempDir(), "settings.json");
         var s = new SettingsStore(file);
         var usage = new UsageState();
         Assert.NotNull(StartGate.Check(new ConsentStore(s).Granted, usage.Locked));

@@ -6,7 +6,7 @@ namespace VoiceInput.Tests;
 
 public class SettingsTests
 {
-    static string TempFile() => Path.Combine(Path.GetTempPath(), "vi-" + Guid.NewGuid().ToString("N"), "settings.json");
+    static string TempFile() => Path.Combine(Kit.TempDir(), "settings.json");
 
     [Fact]
     public void SettingsChangedAreReadBackByANewStoreAndOutputLanguageRoundTrips()

@@ -56,7 +56,7 @@ public class UpdateTests
 
     static (UpdateService Svc, SettingsStore S, Launcher L, List<int> Exits) Service(Feed feed, ECDsa key)
     {
-        var dir = Path.Combine(Path.GetTempPath(), "vi-upd-" + Guid.NewGuid().ToString("N"));
+        var dir = Kit.TempDir();
         var s = new SettingsStore(Path.Combine(dir, "settings.json"));
         var cfg = new UpdateConfig(feed.Base, ["127.0.0.1"], true, [Convert.ToBase64String(key.ExportSubjectPublicKeyInfo())]);
         var l = new Launcher(); var exits = new List<int>();
