@@ -69,7 +69,7 @@ public static class DictationApi
                 reply = JsonSerializer.Serialize(new Dictionary<string, object?>
                 {
                     ["text"] = text.ToString(),
-                    ["usage"] = Usage(state, dev),
+                    ["usage"] = state.Usage(dev),
                     ["spec"] = "",
                     ["metrics"] = new { timing = new { audio_ms = (long)(total * 1000), segs, units } },
                 });
@@ -114,15 +114,8 @@ public static class DictationApi
     {
         lock (dev)
             return !dev.Subscribed && dev.Units >= FreeUnits
-                ? Results.Json(new Dictionary<string, object?> { ["error"] = "quota_exceeded", ["usage"] = Usage(state, dev) }, statusCode: 402)
+                ? Results.Json(new Dictionary<string, object?> { ["error"] = "quota_exceeded", ["usage"] = state.Usage(dev) }, statusCode: 402)
                 : null;
-    }
-
-    static Dictionary<string, object?> Usage(StubState state, StubDevice dev)
-    {
-        var u = new Dictionary<string, object?>();
-        foreach (var part in state.UsageParts) part(dev, u);
-        return u;
     }
 
     static string Sentence(double sec, int bytes, bool hans) => hans

@@ -27,6 +27,14 @@ public sealed class StubState
     /// <summary>Each endpoint group adds its fields to the <c>GET /usage</c> reply.</summary>
     public readonly List<Action<StubDevice, Dictionary<string, object?>>> UsageParts = new();
 
+    /// <summary>The usage fields of one device, as <c>GET /usage</c> and the transcription replies carry them (caller holds the device's lock).</summary>
+    public Dictionary<string, object?> Usage(StubDevice dev)
+    {
+        var u = new Dictionary<string, object?>();
+        foreach (var part in UsageParts) part(dev, u);
+        return u;
+    }
+
     public StubDevice Device(HttpContext c)
     {
         var id = c.Request.Headers["X-Device-Id"].ToString();
@@ -47,9 +55,7 @@ public static class StubServer
         app.MapGet("/usage", (HttpContext c) =>
         {
             var dev = state.Device(c);
-            var body = new Dictionary<string, object?>();
-            lock (dev) foreach (var part in state.UsageParts) part(dev, body);
-            return Results.Json(body);
+            lock (dev) return Results.Json(state.Usage(dev));
         });
         DictationApi.Map(app, state);
         AccountApi.Map(app, state);
