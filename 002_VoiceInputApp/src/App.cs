@@ -201,7 +201,14 @@ public sealed class App : Application
             if (main.WindowState == WindowState.Minimized) main.WindowState = WindowState.Normal;
             main.Activate();
         }
-        void Onboard() { var w = new OnboardingWindow(host); w.Closed += (_, _) => ShowMain(); w.Show(); w.Activate(); }
+        // 引導第 4 步「試一次」要貼進引導視窗自己的輸入框：開著時允許貼到自己的視窗。
+        void Onboard()
+        {
+            var w = new OnboardingWindow(host);
+            inserter.AllowOwnForeground = true;
+            w.Closed += (_, _) => { inserter.AllowOwnForeground = false; ShowMain(); };
+            w.Show(); w.Activate();
+        }
         host = new MainWindowHost(settings, new AccountActions(account), usage, update, terms, diag, dictation, queue, recent,
             flusher, browser, deviceId, () => _hook.IsInstalled, Onboard);
 
@@ -259,6 +266,9 @@ public sealed class App : Application
             },
             LeftClick, Run, log.Write);
 
+        // 浮條的輸出語言標籤與系統匣一起更新（翻譯開關來自額度回覆）
+        void Refresh() { overlay.OutTag = TrayCycle.OverlayTag(Visual().Label); tray.Refresh(); }
+
         // 設定套用到介面語言、控制器、熱鍵、開機啟動、系統匣；狀態變化時重畫系統匣
         var runKey = new RunKeyStore();
         bool? autoApplied = null;
@@ -269,7 +279,6 @@ public sealed class App : Application
             dictation.PauseAutoSend = settings.EndMode != EndMode.Ctrl;
             dictation.PauseSec = settings.PauseSec;
             detector.SingleEndsRecording = settings.EndMode != EndMode.Pause;
-            overlay.OutTag = TrayCycle.OverlayTag(Visual().Label);
             if (autoApplied != settings.AutoStart)
             {
                 autoApplied = settings.AutoStart;
@@ -281,15 +290,19 @@ public sealed class App : Application
                 }
                 catch (Exception x) { log.Write("autostart failed " + x.GetType().Name); }
             }
-            tray.Refresh();
+            Refresh();
         }
         settings.Changed += () => Dispatcher.BeginInvoke(Apply);
         Apply();
         dictation.PhaseChanged += p =>
         {
+            // 提示音：開始錄音與錄音結束時各播一次系統提示音
+            if (settings.Sound && (p == Phase.Recording) != detector.Recording)
+                (detector.Recording ? System.Media.SystemSounds.Exclamation : System.Media.SystemSounds.Asterisk).Play();
             detector.Recording = p == Phase.Recording;
             detector.RecStartMs = dictation.RecStartMs;
-            Dispatcher.BeginInvoke(tray.Refresh);
+            // 辨識回覆的額度（翻譯開關）在狀態變化前已更新
+            Dispatcher.BeginInvoke(Refresh);
         };
         dictation.QueueChanged += () => Dispatcher.BeginInvoke(tray.Refresh);
 
@@ -304,7 +317,7 @@ public sealed class App : Application
                 using var doc = System.Text.Json.JsonDocument.Parse(body);
                 var u = UsageInfo.FromJson(doc.RootElement);
                 usage.Update(u); diagState.OnUsage(st, u);
-                _ = Dispatcher.BeginInvoke(tray.Refresh);
+                _ = Dispatcher.BeginInvoke(Refresh);
             }
             catch (System.Text.Json.JsonException) { }
         };
