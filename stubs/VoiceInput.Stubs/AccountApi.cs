@@ -54,9 +54,10 @@ public static class AccountApi
             b["account_linked"] = l.Apple != null;
             b["account_devices"] = l.Apple == null ? 0 : links.Count(kv => kv.Value.Apple == l.Apple);
             b["account_pool_state"] = l.Apple == null ? "" : Subscribed(x => x.Apple == l.Apple) ? "valid" : "none";
-            b.TryAdd("subscribed", d.Subscribed);
+            b.TryAdd("subscribed", state.Paid(d));
         }
         state.UsageParts.Add(Fields);
+        state.Borrowing = d => L(d).Borrow;
 
         IResult Reply(StubDevice d, int status = 200, string? error = null, Dictionary<string, object?>? extra = null)
         {

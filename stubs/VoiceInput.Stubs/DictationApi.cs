@@ -27,9 +27,12 @@ public static class DictationApi
             u["used_units"] = dev.Units;
             u["limit_units"] = FreeUnits;
             u["remaining_units"] = Math.Max(0, FreeUnits - dev.Units);
-            u["subscribed"] = dev.Subscribed;
+            u["subscribed"] = state.Paid(dev);
             u["seg_asr"] = true;
             u["tr"] = new { on = true };
+            var now = DateTimeOffset.UtcNow;
+            u["month_used_units"] = dev.Counted.Where(x => x.At.Year == now.Year && x.At.Month == now.Month).Sum(x => x.Units);
+            u["week_report"] = Week(dev.Counted, now);
         });
 
         app.MapPost("/transcribe", async (HttpContext c) =>
@@ -66,6 +69,7 @@ public static class DictationApi
             {
                 if (dev.Replies.TryGetValue(recId, out var raced)) return Results.Text(raced, "application/json");
                 dev.Units += units;
+                dev.Counted.Add((DateTimeOffset.UtcNow, units, total));
                 reply = JsonSerializer.Serialize(new Dictionary<string, object?>
                 {
                     ["text"] = text.ToString(),
@@ -113,9 +117,31 @@ public static class DictationApi
     static IResult? Exhausted(StubState state, StubDevice dev)
     {
         lock (dev)
-            return !dev.Subscribed && dev.Units >= FreeUnits
+            return !state.Paid(dev) && dev.Units >= FreeUnits
                 ? Results.Json(new Dictionary<string, object?> { ["error"] = "quota_exceeded", ["usage"] = state.Usage(dev) }, statusCode: 402)
                 : null;
+    }
+
+    /// <summary>
+    /// The last 7 days against the 7 days before. Typing is taken at 35 units a minute (the rate the
+    /// Mine page falls back to); saved = typing minutes less the minutes spoken, over all records.
+    /// </summary>
+    static Dictionary<string, object?> Week(List<(DateTimeOffset At, int Units, double Sec)> all, DateTimeOffset now)
+    {
+        var from = now.AddDays(-7);
+        var week = all.Where(x => x.At > from).ToList();
+        int units = week.Sum(x => x.Units), before = all.Where(x => x.At > from.AddDays(-7) && x.At <= from).Sum(x => x.Units);
+        static long Typing(int u) => (long)Math.Ceiling(u / 35.0);
+        return new()
+        {
+            ["units"] = units,
+            ["up_pct"] = before > 0 && units > before ? (units - before) * 100L / before : 0,
+            ["from"] = from.ToUnixTimeMilliseconds(),
+            ["to"] = now.ToUnixTimeMilliseconds(),
+            ["spoken_sec"] = (long)Math.Ceiling(week.Sum(x => x.Sec)),
+            ["typing_min"] = Typing(units),
+            ["total_saved_min"] = Math.Max(0, Typing(all.Sum(x => x.Units)) - (long)Math.Ceiling(all.Sum(x => x.Sec) / 60)),
+        };
     }
 
     static string Sentence(double sec, int bytes, bool hans) => hans

@@ -14,6 +14,8 @@ public sealed class StubDevice
     public int Units;
     /// <summary>Billing answers unpaid; only a test's own call sets this.</summary>
     public bool Subscribed;
+    /// <summary>What each transcription counted, and when (this month's units, the week report).</summary>
+    public readonly List<(DateTimeOffset At, int Units, double Sec)> Counted = new();
     /// <summary>Replies already given, by recording id: a repeated id gets the same reply, counted once.</summary>
     public readonly Dictionary<string, string> Replies = new();
     /// <summary>Bodies received on POST /trace.</summary>
@@ -26,6 +28,11 @@ public sealed class StubState
     public readonly ConcurrentDictionary<string, StubDevice> Devices = new();
     /// <summary>Each endpoint group adds its fields to the <c>GET /usage</c> reply.</summary>
     public readonly List<Action<StubDevice, Dictionary<string, object?>>> UsageParts = new();
+    /// <summary>Whether a device borrows the subscription of another device (the account endpoints set it).</summary>
+    public Func<StubDevice, bool> Borrowing = _ => false;
+
+    /// <summary>Subscribed, or borrowing a subscription until it releases: counts as subscribed in the usage block and the quota.</summary>
+    public bool Paid(StubDevice dev) => dev.Subscribed || Borrowing(dev);
 
     /// <summary>The usage fields of one device, as <c>GET /usage</c> and the transcription replies carry them (caller holds the device's lock).</summary>
     public Dictionary<string, object?> Usage(StubDevice dev)

@@ -1,10 +1,12 @@
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
 using VoiceInput.Core;
 using VoiceInput.Core.Account;
 using VoiceInput.Core.Device;
 using VoiceInput.Core.Sync;
 using VoiceInput.Core.Terms;
+using VoiceInput.Stubs;
 
 namespace VoiceInput.Tests;
 
@@ -62,16 +64,22 @@ public class AccountTests(StubFixture f) : IClassFixture<StubFixture>
 {
     private CloudAccountHttp Cloud(string dev) => new(Kit.Http, () => dev, f.BaseUrl);
 
-    [Fact]
-    public async Task Job9_GoogleSignInThroughController_ShowsAccountLinked()
+    /// <summary>The account controller of one device, joined as App.cs joins it.</summary>
+    private AccountController Controller(string dev)
     {
-        var cloud = Cloud("job9device000001");
+        var cloud = Cloud(dev);
         var session = Kit.Google(f.BaseUrl, cloud, new MemorySecretStore());
         var dir = Kit.TempDir();
         var sync = new DictSyncEngine(new DriveAppData(Kit.Http, session, f.BaseUrl),
             new TermsSyncSource(new TermsStore(Path.Combine(dir, "terms.json"))), new FileSyncMetaStore(Path.Combine(dir, "sync.json")),
             SystemClock.Instance, () => session.DriveGranted);
-        var ctl = new AccountController(new GoogleAccountService(session, cloud), new AppleSession(cloud, new FollowBrowser()), sync, cloud);
+        return new AccountController(new GoogleAccountService(session, cloud), new AppleSession(cloud, new FollowBrowser()), sync, cloud);
+    }
+
+    [Fact]
+    public async Task Job9_GoogleSignInThroughController_ShowsAccountLinked()
+    {
+        var ctl = Controller("job9device000001");
 
         await ctl.SignInGoogleAsync();
 
@@ -82,6 +90,29 @@ public class AccountTests(StubFixture f) : IClassFixture<StubFixture>
         var ui = AccountUiModel.Build(s);
         Assert.True(ui.GoogleSignedIn);
         Assert.Null(ui.Error);
+    }
+
+    [Fact]
+    public async Task Borrow_PcCountsAsSubscribedUntilItSignsOut()
+    {
+        // The phone on the same Google account is subscribed: billing is unpaid, so only this in-process call sets it.
+        var stub = f.App.Services.GetRequiredService<StubState>();
+        await Controller("borrowphone00001").SignInGoogleAsync();
+        stub.Devices["borrowphone00001"].Subscribed = true;
+        var pc = Controller("borrowpc00000001");
+        await pc.SignInGoogleAsync();
+        Assert.True(pc.Snapshot().Status.Subscribed);
+        Assert.Equal(BorrowStatus.Active, BorrowDisplay.From(pc.Snapshot().Status).Status);
+
+        // Past the free units, the borrowing PC is still transcribed.
+        stub.Devices["borrowpc00000001"].Units = DictationApi.FreeUnits;
+        var m4a = new DictationRig.M4aEncoder().Encode(DictationRig.Pcm(1, true)).Data!;
+        var client = new TranscribeClient(Kit.Http, f.BaseUrl, () => "borrowpc00000001");
+        Assert.Equal(TranscribeOutcome.Ok, (await client.TranscribeAsync(m4a, new RecIdent(), default)).Outcome);
+
+        await pc.SignOutGoogleAsync();
+        Assert.False(pc.Snapshot().Status.Subscribed);
+        Assert.Equal(402, (await client.TranscribeAsync(m4a, new RecIdent(), default)).HttpStatus);
     }
 
     [Theory]

@@ -24,6 +24,8 @@ public class DictationTests(StubFixture stub) : IClassFixture<StubFixture>
         Assert.Equal(0, rig.Deliverer.QueuedAtDelivery); // deleted before delivery
         Assert.Equal(text, rig.Recent.Load().Single().Text);
         Assert.Equal(4, rig.Usage!.UsedUnits);
+        Assert.Equal(4, rig.Usage.MonthUsedUnits);
+        Assert.Equal(4, rig.Usage.Report!.Units);
         Assert.True(rig.Lines.Has("recording end reason=pause"));
     }
 
