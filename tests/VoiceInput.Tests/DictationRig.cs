@@ -36,7 +36,7 @@ sealed class DictationRig : IDisposable
     static readonly HttpClient Http = new();
 
     /// <param name="sendUrl">Where dictation posts; <paramref name="flushUrl"/> is where the flusher resends.</param>
-    public DictationRig(string sendUrl, string? flushUrl = null, Func<DictationRig, SegmentationOptions>? seg = null)
+    public DictationRig(string sendUrl, string? flushUrl = null, Func<DictationRig, SegmentationOptions>? seg = null, Func<string?>? startGate = null)
     {
         Queue = new RecordingQueue(Path.Combine(Dir, "queue"), Time);
         Recent = new RecentStore(Path.Combine(Dir, "recent.json"), Time);
@@ -51,7 +51,7 @@ sealed class DictationRig : IDisposable
                 return Client.TranscribeAsync(a, i, ct);
             },
             Screen, Lines, Time, post: _posted.Enqueue, deliverer: Deliverer, card: ResultCard,
-            queue: Queue, recent: Recent, onUsage: u => Usage = u,
+            queue: Queue, recent: Recent, startGate: startGate, onUsage: u => Usage = u,
             resendAll: () => Flusher.FlushAsync(manual: true), segmentation: seg?.Invoke(this));
         Deliverer.Rig = this;
     }
@@ -102,7 +102,8 @@ sealed class DictationRig : IDisposable
     {
         public long Mono = 1_000_000;
         public long MonotonicMs => Mono;
-        public long WallMs => 1_700_000_000_000 + Mono;
+        static readonly long Wall0 = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1_000_000;
+        public long WallMs => Wall0 + Mono;
     }
 
     public sealed class Log : IDictationLog

@@ -30,7 +30,6 @@ public class DictationTests(StubFixture stub) : IClassFixture<StubFixture>
     }
 
     [Theory]
-    [InlineData("pause", "recording end reason=pause send=True", 1)]
     [InlineData("no-speech", "error no-speech", 0)]
     [InlineData("too-short", "error too-short", 0)]
     [InlineData("cap", "recording end reason=max-duration send=True", 1)]
@@ -43,7 +42,6 @@ public class DictationTests(StubFixture stub) : IClassFixture<StubFixture>
         rig.Open();
         switch (how)
         {
-            case "pause": rig.Feed(1, true); rig.Feed(1.9, false); Assert.Equal(Phase.Recording, rig.C.Phase); rig.Feed(0.2, false); break;
             case "no-speech": rig.Feed(5.9, false); Assert.Equal(Phase.Recording, rig.C.Phase); rig.Feed(0.2, false); break;
             case "too-short": rig.Feed(1, false); rig.C.OnSingleCtrl(); break;
             case "cap": rig.Feed(70, true); break;

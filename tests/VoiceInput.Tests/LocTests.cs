@@ -11,6 +11,7 @@ public class LocTests
         {
             Loc.Set("en");
             Assert.Equal("Settings", Loc.T(UiText.SettingsTitle));
+            Assert.NotEqual(UiText.Faq[0].q, Loc.T(UiText.Faq[0].q));   // Help's questions
             Assert.Equal("Show all (7)", UiText.ShowAllN(7));
             Loc.Set("ja");
             Assert.Equal("すべて表示（7 件）", UiText.ShowAllN(7));

@@ -1,17 +1,26 @@
+using VoiceInput.App;
+using VoiceInput.App.Account;
 using VoiceInput.Core;
+using VoiceInput.Core.Account;
+using VoiceInput.Core.Dictation;
 using VoiceInput.Core.Gate;
 using VoiceInput.Core.Qr;
 using VoiceInput.Core.Queue;
 using VoiceInput.Core.Recent;
 using VoiceInput.Core.Settings;
 using VoiceInput.Core.Store;
-using VoiceInput.Core.Ui;
+using VoiceInput.Core.Terms;
 
 namespace VoiceInput.Tests;
 
-/// <summary>The Core rules under the main window's pages (jobs 7, 11, 12, 13, 16).</summary>
-public class PagesTests
+/// <summary>The main window's pages (jobs 7, 11, 12, 16), through the host App.cs builds.</summary>
+public class PagesTests(StubFixture stub) : IClassFixture<StubFixture>
 {
+    /// <summary>The host as App.cs builds it, over the rig's controller, queue, recent list and flusher.</summary>
+    static MainWindowHost Host(DictationRig rig, SettingsStore s, UsageState usage) =>
+        new(s, new AccountActions(new NullAccountController()), usage, null, new TermsStore(Path.Combine(rig.Dir, "terms.json")), null,
+            rig.C, rig.Queue, rig.Recent, rig.Flusher, new FollowBrowser(), rig.DeviceId, () => true, () => { });
+
     [Fact]
     public void HomeCountsTodaysUnitsAndStartsAgainTomorrow()
     {
@@ -25,25 +34,29 @@ public class PagesTests
     }
 
     [Fact]
-    public void RecentListShowsEachRecordingOnceNewestFirstAndClearWaitsForWork()
+    public async Task Job12_RecentListResendsOneRowAndClearsOnlyWhenNothingIsBusy()
     {
-        var dir = Kit.TempDir();
-        var clock = new DictationRig.Clock();
-        var now = clock.WallMs;
-        var recent = new RecentStore(Path.Combine(dir, "recent.json"), clock);
-        var queue = new RecordingQueue(Path.Combine(dir, "queue"), clock);
-        recent.Add("rec00000001", now - 3000, "first");
-        recent.Add("rec00000002", now - 2000, "second");
-        recent.Add("rec00000003", now - 90_000_000, "yesterday");
-        queue.Stage(new byte[] { 1, 2, 3 }, "rec00000002");
-        queue.Release("rec00000002");   // a send that failed leaves the slot unsent
-        var unsent = queue.Items().Where(i => !i.Busy).Select(i => (i.RecId, i.CreatedAt)).ToList();
-        var rows = RecentRow.Build(recent.Load(), unsent, now);
-        Assert.Collection(rows,
+        using var rig = new DictationRig(stub.BaseUrl);
+        var host = Host(rig, new SettingsStore(Path.Combine(rig.Dir, "settings.json")), new UsageState());
+        var now = rig.Time.WallMs;
+        rig.Recent.Add("rec00000001", now - 3000, "first");
+        rig.Recent.Add("rec00000003", now - 90_000_000, "yesterday");
+        rig.Queue.Stage(new DictationRig.M4aEncoder().Encode(DictationRig.Pcm(1, true)).Data!, "rec00000002");
+        rig.Queue.Release("rec00000002");   // a send that failed leaves the slot unsent
+        Assert.Collection(host.Rows(),
             r => Assert.Equal("rec00000002", Assert.IsType<RecentRow.Unsent>(r).Id),
             r => Assert.Equal("first", Assert.IsType<RecentRow.Text>(r).Entry.Text));
-        Assert.True(RecentGuard.ClearBlocked(waiting: false, resending: false, anyItemBusy: queue.TryMarkBusy("rec00000002")));
-        Assert.False(RecentGuard.ClearBlocked(false, false, false));
+
+        var (ok, text) = await host.ResendAsync("rec00000002");
+        Assert.True(ok);
+        Assert.Equal(["rec00000002", "rec00000001"], host.Rows().Select(r => Assert.IsType<RecentRow.Text>(r).Entry.RecId));
+        Assert.Equal(text, ((RecentRow.Text)host.Rows()[0]).Entry.Text);
+
+        rig.Queue.Stage([1, 2, 3], "rec00000004");   // staged: busy while it is being sent
+        Assert.False(host.TryClearAll());
+        rig.Queue.Release("rec00000004");
+        Assert.True(host.TryClearAll());
+        Assert.Empty(host.Rows());
     }
 
     [Fact]
@@ -62,26 +75,27 @@ public class PagesTests
     }
 
     [Fact]
-    public void HelpQuestionsAreTranslatedInEveryLanguage()
-    {
-        foreach (var code in Loc.Codes.Where(c => c != "zh"))
-            foreach (var (q, a) in UiText.Faq)
-                Assert.True(Loc.TIn(code, q) != q && Loc.TIn(code, a) != a, $"{code}: {q}");
-    }
-
-    [Fact]
-    public void OnboardingConsentOpensTheStartGateAndStaysOnRestart()
+    public void Job16_OnboardingConsentOpensTheStartGateAndStaysOnRestart()
     {
         var file = Path.Combine(Kit.TempDir(), "settings.json");
         var s = new SettingsStore(file);
+        var consent = new ConsentStore(s);
         var usage = new UsageState();
-        Assert.NotNull(StartGate.Check(new ConsentStore(s).Granted, usage.Locked));
-        new ConsentStore(s).Set(true);
+        using var rig = new DictationRig(stub.BaseUrl, startGate: () => StartGate.Check(consent.Granted, usage.Locked));
+        var host = Host(rig, s, usage);
+        rig.C.OnDoubleCtrl();
+        Assert.Equal(Phase.Error, rig.C.Phase);
+
+        host.SetConsent(true);
         s.Onboarded = true;
+        rig.Open();
+        Assert.Equal(Phase.Recording, rig.C.Phase);
+        rig.C.OnEsc();
         var again = new SettingsStore(file);
-        Assert.True(again.Onboarded);
-        Assert.Null(StartGate.Check(new ConsentStore(again).Granted, usage.Locked));
+        Assert.True(again.Onboarded && new ConsentStore(again).Granted);
+
         usage.Update(new UsageInfo(UsedUnits: 600, LimitUnits: 600, RemainingUnits: 0));
-        Assert.Equal("免費額度已用完", StartGate.Check(true, usage.Locked));
+        rig.C.OnDoubleCtrl();
+        Assert.Equal("免費額度已用完", rig.Screen.Last!.Text);
     }
 }

@@ -7,13 +7,16 @@ namespace VoiceInput.Tests;
 public class PlatformAudioTests
 {
     // One second with the first channel at 0.5 and the others silent: mono must be their average.
+    // WASAPI's shared-mode mix format comes as WAVEFORMATEXTENSIBLE (float); the converter must take it.
     [Theory]
-    [InlineData(48000, 2, true)]
-    [InlineData(44100, 2, false)]
-    [InlineData(16000, 1, false)]
-    public void ConverterDownmixesByAverageAndResamplesTo16kS16(int rate, int channels, bool isFloat)
+    [InlineData(48000, 2, true, false)]
+    [InlineData(48000, 2, true, true)]
+    [InlineData(44100, 2, false, false)]
+    [InlineData(16000, 1, false, false)]
+    public void ConverterDownmixesByAverageAndResamplesTo16kS16(int rate, int channels, bool isFloat, bool extensible)
     {
-        var fmt = isFloat ? WaveFormat.CreateIeeeFloatWaveFormat(rate, channels) : new WaveFormat(rate, 16, channels);
+        var fmt = extensible ? new WaveFormatExtensible(rate, 32, channels)
+            : isFloat ? WaveFormat.CreateIeeeFloatWaveFormat(rate, channels) : new WaveFormat(rate, 16, channels);
         var bytesPerSample = isFloat ? 4 : 2;
         var data = new byte[rate * channels * bytesPerSample];
         for (var i = 0; i < rate; i++)

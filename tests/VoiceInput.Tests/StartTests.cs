@@ -43,11 +43,12 @@ public class StartTests
     [InlineData("clean 990", "app start prev=clean gap_s=10")]
     [InlineData("clean 1200", "app start prev=clean gap_s=0")]
     [InlineData("notes: clean 990", "app start prev=unknown gap_s=0")]
+    [InlineData("unreadable", "app start prev=unknown gap_s=0")]
     public void RunFlag_tells_how_the_last_run_ended(string? stored, string line)
     {
         string? file = stored;
         long now = 1000;
-        var flag = new RunFlag(() => file, s => file = s, () => now);
+        var flag = new RunFlag(() => file == "unreadable" ? throw new IOException("locked") : file, s => file = s, () => now);
         Assert.Equal(line, flag.Start());
         Assert.Equal("running 1000", file);
         now = 1100;
@@ -58,30 +59,21 @@ public class StartTests
         Assert.Equal("app start prev=clean gap_s=900", new RunFlag(() => file, s => file = s, () => now).Start());
     }
 
-    [Fact]
-    public void RunFlag_unreadable_marker_is_unknown_not_first()
-        => Assert.Equal("app start prev=unknown gap_s=0",
-            new RunFlag(() => throw new IOException("locked"), _ => { }, () => 5).Start());
-
     [Theory]
     [InlineData("dispatcher", "token=abc123 secret", "err stage=unhandled kind=dispatcher cls=InvalidOperationException")]
     [InlineData("task", null, "err stage=unhandled kind=task cls=TimeoutException")]
     [InlineData("user text here", null, "err stage=unhandled kind=other cls=InvalidOperationException")]
+    [InlineData("domain", "not an exception", "err stage=unhandled kind=domain cls=Other")]
+    [InlineData("domain", "odd", "err stage=unhandled kind=domain cls=Other")]
     public void UnhandledLog_keeps_only_kind_and_class(string kind, string? message, string line)
     {
-        Exception e = kind == "task"
-            ? new AggregateException(new TimeoutException("id_token=xyz"))
+        object e = kind == "task" ? new AggregateException(new TimeoutException("id_token=xyz"))
+            : message == "not an exception" ? message
+            : message == "odd" ? new Odd<int>()
             : new InvalidOperationException(message);
         var got = UnhandledLog.Line(kind, e);
         Assert.Equal(line, got);
         Assert.DoesNotContain("token", got);
-    }
-
-    [Fact]
-    public void UnhandledLog_non_exception_or_odd_name_is_other()
-    {
-        Assert.Equal("err stage=unhandled kind=domain cls=Other", UnhandledLog.Line("domain", "not an exception"));
-        Assert.Equal("err stage=unhandled kind=domain cls=Other", UnhandledLog.Line("domain", new Odd<int>()));
     }
 
     sealed class Odd<T> : Exception;

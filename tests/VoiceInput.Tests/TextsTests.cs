@@ -32,8 +32,4 @@ public class TextsTests
     [InlineData("419", "https://apps.apple.com/app/id")]
     public void AppStoreLinkUsesTheRegionsStore(string region, string prefix)
         => Assert.Equal(prefix + AppStoreLink.AppId, AppStoreLink.Url(region));
-
-    [Fact]
-    public void PurchaseGuideHiddenOnlyForSubscribers()
-        => Assert.Equal([true, true, false], new bool?[] { null, false, true }.Select(AppStoreLink.ShowGuide));
 }

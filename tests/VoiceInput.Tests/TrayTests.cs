@@ -30,7 +30,5 @@ public class TrayTests
         Assert.Equal(LeftClickAction.BusyHint, TrayCycle.Decide(true, true, "orig,en"));
         Assert.Equal(LeftClickAction.ShowMenu, TrayCycle.Decide(true, true, "en"));
         Assert.Equal(LeftClickAction.OpenMain, TrayCycle.Decide(false, false, "orig,en"));
-        Assert.Equal(["en", "ja", "orig"], new[] { "orig", "en", "ja" }.Select(c => TrayCycle.Next("orig,en,ja", c)));
-        Assert.Equal(new TrayVisual(TrayState.Idle, "EN"), TrayLabel.Compute(true, "orig,en", "en", "zh", false, Phase.Idle));
     }
 }

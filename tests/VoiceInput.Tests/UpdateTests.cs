@@ -90,18 +90,19 @@ public class UpdateTests
     [InlineData("signature")]
     [InlineData("rollback")]
     [InlineData("setup")]
+    [InlineData("size")]
     public async Task TamperedFeedIsRefused(string fault)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         await using var feed = await Feed.StartAsync();
-        var setup = fault == "setup" ? Setup.Reverse().ToArray() : Setup;
+        var setup = fault switch { "setup" => Setup.Reverse().ToArray(), "size" => Setup[..^1], _ => Setup };
         Publish(feed, key, TodaySerial, setup, fault == "signature" ? other : null);
         var (svc, s, l, _) = Service(feed, key);
         if (fault == "rollback") s.MaxSerial = TodaySerial + 1;
 
         var r = await svc.CheckIfDueAsync();
-        if (fault == "setup")
+        if (fault is "setup" or "size")
         {
             Assert.Equal(CheckResult.Offered, r);
             await svc.StartUpdateAsync();
