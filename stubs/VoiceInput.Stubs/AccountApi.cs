@@ -54,7 +54,7 @@ public static class AccountApi
             b["account_linked"] = l.Apple != null;
             b["account_devices"] = l.Apple == null ? 0 : links.Count(kv => kv.Value.Apple == l.Apple);
             b["account_pool_state"] = l.Apple == null ? "" : Subscribed(x => x.Apple == l.Apple) ? "valid" : "none";
-            b.TryAdd("subscribed", state.Paid(d));
+            b["subscribed"] = state.Paid(d);
         }
         state.UsageParts.Add(Fields);
         state.Borrowing = d => L(d).Borrow;

@@ -27,7 +27,6 @@ public static class DictationApi
             u["used_units"] = dev.Units;
             u["limit_units"] = FreeUnits;
             u["remaining_units"] = Math.Max(0, FreeUnits - dev.Units);
-            u["subscribed"] = state.Paid(dev);
             u["seg_asr"] = true;
             u["tr"] = new { on = true };
             var now = DateTimeOffset.UtcNow;
