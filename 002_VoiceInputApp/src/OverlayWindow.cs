@@ -402,10 +402,12 @@ public sealed class OverlayWindow : Window, IOverlay
         // height animations carry on.
         var bars = _recRow.Children[0];
         // Elements can have only one parent. The row is cleared before they are re-added, and the
-        // countdown and hint move between this row and the timer row.
+        // countdown and hint move between this row and the timer row, which is emptied when they
+        // come back.
         _recRow.Children.Clear();
         if (!on)
         {
+            (_countdown.Parent as Panel)?.Children.Clear();
             _recRow.Children.Add(bars);
             _countdown.FontSize = 16;
             _countdown.Margin = new Thickness(14, 0, 0, 0);

@@ -45,7 +45,7 @@ public static class AudioLimits
             // This is the first occurrence of "mvhd" anywhere, not a box-tree walk.
             int m = FindTag(bytes, "mvhd");
             // m points at the tag text, four bytes after the box size, so 32 bytes are needed to
-            // read version 0 fields.
+            // read version 0 fields and 36 for version 1.
             if (m < 0 || m + 32 > bytes.Length) return null;
             uint timescale;
             double duration;
@@ -53,6 +53,7 @@ public static class AudioLimits
             // timescale to offset 24 and duration to offset 28 from the tag.
             if (bytes[m + 4] == 1) // version 1: 64-bit times after timescale
             {
+                if (m + 36 > bytes.Length) return null;
                 timescale = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes[(m + 24)..]);
                 duration = System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(bytes[(m + 28)..]);
             }

@@ -81,6 +81,14 @@ public static class Downloader
             {
                 using var response = await http.SendAsync(
                     request, HttpCompletionOption.ResponseHeadersRead, stall.Token);
+                // Размер не известен, а часть уже целая (продолжать нечего): проверить её как файл
+                // этого размера, без сети.
+                if (expectedSize <= 0 && resumedFrom > 0
+                    && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                {
+                    await DownloadAsync(http, url, destination, resumedFrom, expectedSha256, progress, cancel);
+                    return;
+                }
                 response.EnsureSuccessStatusCode();
 
                 // Сервер не умеет продолжать — начинаем сначала.
@@ -97,8 +105,9 @@ public static class Downloader
                 int read;
                 while ((read = await body.ReadAsync(buffer, stall.Token)) > 0)
                 {
-                    // Only the caller's token applies to the write, so a slow disk is not taken
-                    // for a stalled server.
+                    // Only the caller's token applies to the write and the stall timer is paused
+                    // meanwhile, so a slow disk is not taken for a stalled server.
+                    stall.CancelAfter(Timeout.InfiniteTimeSpan);
                     await file.WriteAsync(buffer.AsMemory(0, read), cancel);
                     // This reports the whole file length, resumed bytes included: 400 already on
                     // disk plus 100 just read gives 500.

@@ -107,8 +107,9 @@ public sealed class HotkeyChordTracker
     /// </summary>
     public HotkeyChordOutcome Sync(Func<int, bool> isPhysicallyDown)
     {
-        // -1 matches no key, so every tracked key is checked against the OS.
-        DropStaleKeys(-1, isPhysicallyDown);
+        // -1 matches no key, so every tracked key is checked against the OS, swallowed ones too:
+        // a key-up that never came is not waited for.
+        DropStaleKeys(-1, isPhysicallyDown, keepSwallowed: false);
 
         if (Active && !_binding.Keys.All(_boundDown.Contains))
         {
@@ -141,14 +142,14 @@ public sealed class HotkeyChordTracker
                && _modifiersDown.All(_binding.Contains);
     }
 
-    private void DropStaleKeys(int exceptVk, Func<int, bool> isPhysicallyDown)
+    private void DropStaleKeys(int exceptVk, Func<int, bool> isPhysicallyDown, bool keepSwallowed = true)
     {
         foreach (int vk in _boundDown.ToList())
         {
             if (vk == exceptVk) continue;
-            // Swallowed keys are kept even if reported up, so their eventual key-up is still
-            // swallowed.
-            if (_swallowedDown.Contains(vk)) continue;
+            // At press time swallowed keys are kept even if reported up, so their eventual key-up
+            // is still swallowed.
+            if (keepSwallowed && _swallowedDown.Contains(vk)) continue;
             if (!isPhysicallyDown(vk)) _boundDown.Remove(vk);
         }
         // Stale modifiers are dropped from both sets, since a bound modifier lives in each.

@@ -33,10 +33,13 @@ public sealed class LocalUsageQueue
             RecordedAt: recordedAt,
             IsSynced: false);
 
-        _queue.Enqueue(localEvent);
-        // Trimming drops from the head, so once 1000 records are held the oldest go first, pending
-        // or synced alike.
-        TrimQueue();
+        lock (_fileLock)
+        {
+            _queue.Enqueue(localEvent);
+            // Trimming drops from the head, so once 1000 records are held the oldest go first,
+            // pending or synced alike.
+            TrimQueue();
+        }
         SaveQueue();
     }
 
@@ -48,12 +51,11 @@ public sealed class LocalUsageQueue
 
     public void MarkSynced(Guid clientEventId)
     {
-        // The snapshot and rebuild are not atomic with Enqueue, so a record added between them can
-        // be lost when the queue is cleared.
-        var items = _queue.ToArray().Select(e => 
-            e.ClientEventId == clientEventId ? e with { IsSynced = true } : e).ToList();
+        // The snapshot and rebuild hold the lock Enqueue takes, so no record added meanwhile is lost.
         lock (_fileLock)
         {
+            var items = _queue.ToArray().Select(e => 
+                e.ClientEventId == clientEventId ? e with { IsSynced = true } : e).ToList();
             _queue.Clear();
             foreach (var item in items)
                 _queue.Enqueue(item);
@@ -69,18 +71,18 @@ public sealed class LocalUsageQueue
     /// </summary>
     private void CleanupSynced()
     {
-        var synced = _queue.Where(e => e.IsSynced)
-            .OrderByDescending(e => e.RecordedAt)
-            .Skip(100)
-            .ToList();
-
-        if (synced.Count == 0) return;
-
-        var syncedIds = synced.Select(e => e.ClientEventId).ToHashSet();
-        var newQueue = _queue.Where(e => !syncedIds.Contains(e.ClientEventId)).ToList();
-        
         lock (_fileLock)
         {
+            var synced = _queue.Where(e => e.IsSynced)
+                .OrderByDescending(e => e.RecordedAt)
+                .Skip(100)
+                .ToList();
+
+            if (synced.Count == 0) return;
+
+            var syncedIds = synced.Select(e => e.ClientEventId).ToHashSet();
+            var newQueue = _queue.Where(e => !syncedIds.Contains(e.ClientEventId)).ToList();
+
             _queue.Clear();
             foreach (var item in newQueue)
                 _queue.Enqueue(item);

@@ -162,9 +162,6 @@ public sealed class NetTiming : IDisposable
             // recording.
             long pre = p.Kind == "t" ? PreMs(_stopAt, p.T0) : -1;
             long audio = p.Kind == "t" && pre >= 0 ? _audioMs : -1;
-            // This is written before the pending record is swapped in, so a NoteInserted call
-            // arriving meanwhile can still find the rid and attempt.
-            if (p.Ok && p.Kind == "t") Volatile.Write(ref _lastOk, new LastOk(p.Rid, p.Attempt, p.T0));
 
             if (p.Ok && p.Kind == "t")
             {
@@ -173,6 +170,9 @@ public sealed class NetTiming : IDisposable
                 // Only one success waits for an insert at a time. A newer success forces the older
                 // one out with ins_ms=-1, so no record is lost.
                 Interlocked.Exchange(ref _pending, pending)?.Flush(-1);  // 上一条强制发出
+                // Written after the pending record is swapped in, so a NoteInserted call for an
+                // earlier insert cannot take this success before its record waits.
+                Volatile.Write(ref _lastOk, new LastOk(p.Rid, p.Attempt, p.T0));
                 // If no insert arrives within PendingTimeoutMs (8000 by default), the record is
                 // sent with ins_ms=-1.
                 pending.StartTimeout(PendingTimeoutMs, _disposed.Token);

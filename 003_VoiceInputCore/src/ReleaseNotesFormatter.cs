@@ -79,9 +79,12 @@ public static class ReleaseNotesFormatter
                 continue;
 
             var start = headers[i].Index;
-            // Section runs to the next header of any level 1 to 3, so subheadings inside a release
-            // end it early.
-            var end = i + 1 < headers.Count ? headers[i + 1].Index : markdown.Length;
+            // Section runs to the next header of the same or a higher level, so its own
+            // subheadings stay inside it.
+            var level = headers[i].Value.TakeWhile(c => c == '#').Count();
+            var next = i + 1;
+            while (next < headers.Count && headers[next].Value.TakeWhile(c => c == '#').Count() > level) next++;
+            var end = next < headers.Count ? headers[next].Index : markdown.Length;
             return markdown[start..end].Trim();
         }
 

@@ -110,12 +110,13 @@ public static class ResilientDownload
 
         if (existing > 0 && response.StatusCode != HttpStatusCode.PartialContent)
         {
+            // A 200 reply is accepted as a full restart; an error status throws here and keeps the
+            // partial for the next attempt.
+            if (response.StatusCode != HttpStatusCode.OK)
+                response.EnsureSuccessStatusCode();
             // Server ignored the Range: discard the partial.
             TryDelete(partialPath);
             existing = 0;
-            // A 200 reply is accepted as a full restart; any other status throws here.
-            if (response.StatusCode != HttpStatusCode.OK)
-                response.EnsureSuccessStatusCode();
         }
         else
         {
@@ -147,8 +148,9 @@ public static class ResilientDownload
             if (read <= 0)
                 break;
 
-            // Writes use the caller's token only, so a stall never interrupts a write already
-            // started.
+            // Writes use the caller's token only and the stall timer is paused meanwhile, so a slow
+            // write is never taken for a stalled server.
+            stall.CancelAfter(Timeout.InfiniteTimeSpan);
             await output.WriteAsync(buffer.AsMemory(0, read), ct);
             totalRead += read;
 

@@ -43,7 +43,7 @@ static class Kit
         });
 
     /// <summary>One signed-in device with its own word list and sync engine (debounce never fires by itself).</summary>
-    public static async Task<(GoogleSession Session, TermsStore Terms, DictSyncEngine Engine)> Device(
+    public static async Task<(GoogleSession Session, TermsStore Terms, DictSyncEngine Engine, string Dir)> Device(
         string url, string file, Func<ISyncSource, ISyncSource>? wrap = null)
     {
         var cloud = new CloudAccountHttp(Http, () => Guid.NewGuid().ToString("N")[..16], url);
@@ -56,7 +56,7 @@ static class Kit
             SystemClock.Instance, () => s.State == GoogleSignInState.SignedIn && s.DriveGranted,
             options: new DictSyncOptions { FileName = file, Delay = (_, ct) => Task.Delay(Timeout.Infinite, ct) });
         e.SetEnabled(true);
-        return (s, terms, e);
+        return (s, terms, e, dir);
     }
 }
 

@@ -37,6 +37,12 @@ public class DiagTests(StubFixture fx) : IClassFixture<StubFixture>
         Assert.Equal((DiagOutcome.Ok, r.Code, true), (again.Outcome, again.Code, again.Dup));
     }
 
+    [Theory]
+    [InlineData("2024-05-01 12:00:00.000 app /home/alice/notes start=1")]
+    [InlineData("2024-05-01 12:00:00.000 error http=500 Alice wrote hello")]
+    public void UserTextNeverLeavesInALine(string raw)
+        => Assert.DoesNotContain("alice", DiagFilter.Filter(raw).Line ?? "", StringComparison.OrdinalIgnoreCase);
+
     [Fact]
     public async Task OfflineKeepsTheBodyForTheNextOpen()
     {

@@ -134,12 +134,13 @@ sealed class DictationRig : IDisposable
         public DictationRig Rig = null!;
         public readonly TaskCompletionSource<string> Text = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public int QueuedAtDelivery = -1;
+        public HeldReason? Held;
         public void CaptureTarget() { }
         public Task<DeliverResult> DeliverAsync(string text, CancellationToken ct = default)
         {
             QueuedAtDelivery = Rig.Queue.Items().Count;
             Text.TrySetResult(text);
-            return Task.FromResult(new DeliverResult(DeliverKind.Pasted, null, "test"));
+            return Task.FromResult(new DeliverResult(Held is null ? DeliverKind.Pasted : DeliverKind.Held, Held, "test"));
         }
     }
 

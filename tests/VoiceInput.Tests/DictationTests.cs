@@ -29,6 +29,20 @@ public class DictationTests(StubFixture stub) : IClassFixture<StubFixture>
         Assert.True(rig.Lines.Has("recording end reason=pause"));
     }
 
+    [Fact]
+    public async Task PasswordPasteLeavesNoRecentEntry_EvenWhenTheQueueIsFull()
+    {
+        using var rig = new DictationRig(stub.BaseUrl);
+        for (int i = 0; i < VoiceInput.Core.Queue.RecordingQueue.MaxItems; i++) rig.Queue.Stage([1], RetryPolicy.NewRecId());
+        rig.Deliverer.Held = VoiceInput.Core.Delivery.HeldReason.Password;
+        rig.Open();
+        rig.Feed(1.5, speech: true);
+        rig.Feed(3, speech: false);
+        await rig.DeliveredAsync();
+        Assert.False(rig.StagedAtPost);
+        Assert.Empty(rig.Recent.Load());
+    }
+
     [Theory]
     [InlineData("no-speech", "error no-speech", 0)]
     [InlineData("too-short", "error too-short", 0)]

@@ -1,5 +1,6 @@
 using System.Text;
 using VoiceInput.Core.Sync;
+using VoiceInput.Core.Terms;
 
 namespace VoiceInput.Tests;
 
@@ -34,6 +35,30 @@ public class SyncTests(StubFixture f) : IClassFixture<StubFixture>
         await a.Engine.SyncNowAsync();
         await b.Engine.SyncNowAsync();
         Assert.DoesNotContain("BoardGo", b.Terms.All());
+    }
+
+    [Fact]
+    public async Task FailedAttemptRetriesLater_SwitchOffDuringAttemptStaysOff()
+    {
+        HookSource? hook = null;
+        var d = await Kit.Device(f.BaseUrl, "off.json", s => hook = new HookSource(s));
+        hook!.Once = () => throw new IOException("terms file held");
+        Assert.Equal(SyncState.RetryLater, (await d.Engine.SyncNowAsync()).State);
+
+        hook.Once = () => d.Engine.SetEnabled(false);
+        await d.Engine.SyncNowAsync();
+        Assert.Contains("\"enabled\":false", File.ReadAllText(Path.Combine(d.Dir, "sync.json")));
+    }
+
+    [Fact]
+    public void HeldTermsFileIsNeitherOverwrittenNorReportedSaved()
+    {
+        var file = Path.Combine(Kit.TempDir(), "terms.json");
+        var terms = new TermsStore(file);
+        terms.AddManual("alpha");
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.False(terms.AddManual("beta"));
+        Assert.Equal(["alpha"], terms.All());
     }
 
     [Fact]

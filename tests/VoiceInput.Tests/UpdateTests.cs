@@ -83,6 +83,8 @@ public class UpdateTests
         Assert.Equal(UpdateService.InstallerArgs, call.Args);
         Assert.Equal(Setup, call.Bytes);
         Assert.Single(exits);
+        Assert.False(svc.TryInstallPending());
+        Assert.Single(l.Calls);
         Assert.Equal(TodaySerial, s.MaxSerial);
     }
 

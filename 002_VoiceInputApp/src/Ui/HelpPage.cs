@@ -188,8 +188,8 @@ public static class HelpPage
 
         void copy(object _, MouseButtonEventArgs __)
         {
-            // A failing clipboard call is ignored, and the confirmation text is shown anyway.
-            try { Clipboard.SetText(code); } catch { }
+            // A failing clipboard call shows no confirmation.
+            try { Clipboard.SetText(code); } catch { return; }
             tb.Text = Loc.T("已複製");
             // Each click starts its own timer. With two quick clicks both timers restore the code,
             // and the first one to fire cuts the second confirmation short.

@@ -231,9 +231,9 @@ public static class Kit
         DispatcherTimer? t = null;
         b.Click += (_, _) =>
         {
-            // Clipboard access can throw when another process holds the clipboard; the failure is
-            // swallowed and the label still switches to the done text.
-            try { Clipboard.SetText(getText()); } catch { }
+            // Clipboard access can throw when another process holds the clipboard; the label then
+            // keeps its idle text.
+            try { Clipboard.SetText(getText()); } catch { return; }
             tb.Text = done;
             AutomationProperties.SetName(b, done);
             // Stopping the previous timer before creating a new one means repeated clicks restart
@@ -263,7 +263,7 @@ public static class Kit
         };
         // A non-clickable pill stays a plain Border that carries the accessible name; a clickable
         // one is wrapped in a button instead.
-        if (click is null) { AutomationProperties.SetName(b, text); return b; }
+        if (click is null) { AutomationProperties.SetName(b, VoiceInput.Core.Ui.Loc.T(text)); return b; }
         return Plain(b, click, text);
     }
 

@@ -146,8 +146,8 @@ public static class MinePage
             var drafted = tb.Text;
             // 先判箭頭（TermsStore.HasArrow）：教會詞是「直接輸入正確的詞」
             if (TermsStore.HasArrow(drafted)) { TermsMsg = "直接輸入正確的詞就好，不用箭頭。"; TermsDraft = drafted; rebuild(); return; }
-            // AddManual returning false covers empty, too-long and quoted input. Only success
-            // clears the draft and the message.
+            // AddManual returning false covers empty, too-long and quoted input, and a terms file
+            // that could not be saved. Only success clears the draft and the message.
             if (h.Terms.AddManual(drafted)) { TermsDraft = ""; TermsMsg = ""; }
             else { TermsMsg = "不能空白、不能超過 24 字，也不要用引號。"; TermsDraft = drafted; }
             // Every path ends in a rebuild, because the chip list, the draft and the message are
@@ -255,9 +255,9 @@ public static class MinePage
         System.Windows.Threading.DispatcherTimer? restore = null;
         b.Click += (_, _) =>
         {
-            // The clipboard can throw when another process holds it. The failure is swallowed and
-            // the label still switches to the copied state.
-            try { System.Windows.Clipboard.SetText(url); } catch { }
+            // The clipboard can throw when another process holds it; the label then stays as it
+            // was.
+            try { System.Windows.Clipboard.SetText(url); } catch { return; }
             tb.Text = Loc.T("已複製"); AutomationProperties.SetName(b, Loc.T("已複製"));
             // The previous timer is stopped first, so a quick second click does not get its label
             // restored early by the first timer.

@@ -146,11 +146,12 @@ public sealed class AppleSession
     {
         lock (_lock)
         {
-            // Checked and _cts assigned under the same lock so two concurrent callers cannot both
-            // pass the busy check.
+            // Checked, and State and _cts assigned, under the same lock so two concurrent callers
+            // cannot both pass the busy check.
             if (State is AppleLoginState.Starting or AppleLoginState.WaitingBrowser or AppleLoginState.Redeeming)
                 return (new AppleLoginResult(false, AppleLoginError.Busy, null, Status), null);
             _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            State = AppleLoginState.Starting;
         }
         var token = _cts.Token;
         var state = Pkce.NewState(_rnd);

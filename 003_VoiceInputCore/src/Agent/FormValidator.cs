@@ -192,12 +192,17 @@ public static class FormValidator
         {
             return value;
         }
-        // A string holding a fraction such as "3.0" does not parse as long and falls back to 0.
         if (value is string str && long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed))
         {
             return parsed;
         }
-        // Unconvertible input yields 0, including a double like 3.0 that passed validation.
+        // A whole-valued double or a string such as "3.0" passed validation and keeps its value.
+        if (value is double d) return (long)Math.Round(d);
+        if (value is string s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var whole))
+        {
+            return (long)Math.Round(whole);
+        }
+        // Unconvertible input yields 0.
         return 0;
     }
 

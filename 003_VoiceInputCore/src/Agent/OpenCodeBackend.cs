@@ -278,6 +278,7 @@ public sealed class OpenCodeBackend : IAgentBackend, IAsyncDisposable
                     // numbers numeric and arrays arrays.
                     JsonNode? value = kv.Value switch
                     {
+                        null => null,
                         string s => s,
                         int i => i,
                         long l => l,

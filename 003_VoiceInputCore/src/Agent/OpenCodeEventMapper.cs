@@ -49,8 +49,9 @@ public sealed class OpenCodeEventMapper
         {
             if (!_texts.TryGetValue(partId, out var state) || !state.IsAssistant)
                 continue;
-            // Empty parts add no blank-line separator. Each remaining part is trimmed on its own.
-            if (state.Text.Length == 0)
+            // Empty or blank parts add no blank-line separator. Each remaining part is trimmed on
+            // its own.
+            if (string.IsNullOrWhiteSpace(state.Text))
                 continue;
             if (sb.Length > 0)
                 sb.Append("\n\n");

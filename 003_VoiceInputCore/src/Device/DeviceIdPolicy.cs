@@ -95,11 +95,13 @@ public static class DeviceIdPolicy
                 return (backup!, DeviceIdSource.BackupRestoredToPrimary);
             }
             var fresh = generate().ToLowerInvariant();
-            try { st.WritePrimary(fresh); }
+            var saved = false;
+            try { saved = st.WritePrimary(fresh); }
             catch { }
-            try { st.WriteBackup(fresh); }
+            try { saved |= st.WriteBackup(fresh); }
             catch { }
-            return (fresh, DeviceIdSource.New);
+            // An id that neither write stored is only temporary.
+            return (fresh, saved ? DeviceIdSource.New : DeviceIdSource.TemporaryNotSaved);
         }
 
         // Transient here: an existing (unreadable) device must not become a new one.

@@ -58,8 +58,8 @@ public static class DiagFilter
         };
 
     /// <summary>
-    /// Words that mark a line as carrying upload data. A kept line whose
-    /// first word is one of these is flagged <c>Net</c>.
+    /// Words that mark a line as carrying upload data. A kept line with one
+    /// of these among its head words is flagged <c>Net</c>.
     /// </summary>
     public static readonly IReadOnlySet<string> NetWords = new HashSet<string>(
         StringComparer.Ordinal)
@@ -196,8 +196,8 @@ public static class DiagFilter
         @"^[A-Z][A-Za-z0-9]*(Exception|Error)$", RegexOptions.Compiled);
 
     /// <param name="Line">Null when nothing usable survived.</param>
-    /// <param name="Net">True when the kept line sits under a
-    /// <see cref="NetWords"/> first word.</param>
+    /// <param name="Net">True when a head word of the kept line is one of
+    /// <see cref="NetWords"/>.</param>
     /// <param name="Masked">True when anything on the line was dropped,
     /// cut or masked.</param>
     public readonly record struct Result(string Line, bool Net, bool Masked);
@@ -289,7 +289,7 @@ public static class DiagFilter
         {
             // Trim the punctuation Rust's emit writes between words
             // ('(segs=18)' is one token as far as we're concerned).
-            var w = words[i].Trim('(', ')', ',', ';', ':').ToLowerInvariant().TrimStart('/').Replace('/', '_');
+            var w = words[i].Trim('(', ')', ',', ';', ':').ToLowerInvariant();
             if (w.Length > 0) heads.Add(w);   // `multiline=1` yields an empty head
         }
         string head;
@@ -346,11 +346,8 @@ public static class DiagFilter
                 pairs.Add(key + "=" + val);
                 continue;
             }
-            var standalone = part.Trim('(', ')', ',', ';', ':');
-            // A bare word in the body becomes a flag pair, e.g. "Retry" becomes "retry=1"; other
-            // bare tokens are dropped.
-            if (LooseWordRe.IsMatch(standalone)) pairs.Add(standalone.ToLowerInvariant() + "=1");
-            else ingredientsNote = true;
+            // A bare word in the body is free text (a name, a message): it is dropped.
+            ingredientsNote = true;
         }
         // With no pairs left the line still needs one to pass IsCloudShape, so a placeholder is
         // added.
@@ -369,16 +366,15 @@ public static class DiagFilter
         // happens only as a co-length floor at line level and only at a token
         // boundary; the lightweight form keeps the batch a bundle that
         // fits a phone without cutting in the middle of a value.
-        if (line.Length > MaxLineChars) line = CutAtToken(line);
+        if (line.Length > MaxLineChars) { line = CutAtToken(line); note = true; }
 
         // Machine-checkable proof that the compatible-fields whitelist holds
         // after masking: a token whitelist means every token past the word prefix must
         // be key=value and no prefix word may carry '='.
         if (!IsCloudShape(line)) return Drop;
 
-        // Net follows only the first head word, so "google drive ..." is not flagged even though
-        // "drive" is a net word.
-        return new Result(line, NetWords.Contains(head), note);
+        // Any head word can mark the line, so "google drive ..." is flagged by "drive".
+        return new Result(line, heads.Any(NetWords.Contains), note);
     }
 
     /// <summary>

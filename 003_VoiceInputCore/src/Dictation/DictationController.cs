@@ -845,9 +845,11 @@ public sealed class DictationController
                     return;
                 }
                 // Whole-success / delivery-outcome-unknown: text exists, never park (v1.29.22).
+                // Delivery gets the recent entry's id, so a paste into a password field removes it.
+                string recentId = recId ?? RetryPolicy.NewRecId();
                 if (text.Length > 0)
                 {
-                    try { _recent?.Add(recId ?? RetryPolicy.NewRecId(), _clock.WallMs, text, _queue?.UnsentCount() ?? 0); } catch { }
+                    try { _recent?.Add(recentId, _clock.WallMs, text, _queue?.UnsentCount() ?? 0); } catch { }
                 }
                 // Once text exists, the queue item is deleted before delivery, so a failed paste
                 // never re-sends. A held paste shows the text on the card instead.
@@ -856,7 +858,7 @@ public sealed class DictationController
                 if (_deliverer is null) { Done(text.Length); return; }
                 // Fire-and-forget keeps Pipeline completing at transcription. DeliverAsync catches
                 // delivery exceptions itself.
-                DeliverAsync(text, recId, resent: false); // v1.29.0: fire-and-forget
+                DeliverAsync(text, recentId, resent: false); // v1.29.0: fire-and-forget
                 return;
 
             case TranscribeOutcome.QuotaExceeded:

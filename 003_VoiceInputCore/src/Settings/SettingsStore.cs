@@ -31,12 +31,14 @@ public sealed class SettingsStore : IAutoStartSettings, IUpdateSettings
         // The parsed object is cached for the life of the store, so edits made to the file by
         // another process are not seen after the first read.
         if (_cache != null) return _cache;
-        // A missing file, unreadable text or a non-object root all start from an empty object, and
-        // every getter then returns its default.
+        // A missing file, corrupt text or a non-object root all start from an empty object, and
+        // every getter then returns its default. A file that exists but cannot be read right now
+        // gives an empty object that is not cached, so it is read again next time.
         try
         { _cache = File.Exists(_file)
             ? JsonNode.Parse(File.ReadAllText(_file)) as JsonObject ?? new JsonObject()
             : new JsonObject(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return new JsonObject(); }
         catch { _cache = new JsonObject(); }
         return _cache;
     }
@@ -69,6 +71,8 @@ public sealed class SettingsStore : IAutoStartSettings, IUpdateSettings
         lock (_lock)
         {
             var obj = Load();
+            // A file that could not be read is not written over.
+            if (obj != _cache) return;
             // Values are cloned because a JsonNode can have only one parent; attaching the
             // caller's node directly would fail if it already belongs to another tree.
             foreach (var (key, value) in kvs) obj[key] = value?.DeepClone();

@@ -171,6 +171,10 @@ public sealed class DictSyncEngine
             try { outcome = await SyncCoreAsync(ct).ConfigureAwait(false); }
             catch (DriveException e) when (e.Kind == DriveFailure.Auth) { outcome = new(SyncState.NeedsRelink, false, false, 0, 0); }
             catch (DriveException) { outcome = new(SyncState.RetryLater, false, false, 0, 0); }
+            // A newer change, a switch-off or an account change cancelled it: settle, and let the
+            // next run (if any) take over.
+            catch (OperationCanceledException) { SetState(Enabled ? SyncState.Idle : SyncState.Off); throw; }
+            catch (Exception) { outcome = new(SyncState.RetryLater, false, false, 0, 0); }
             if (outcome.State == SyncState.Synced) { LastSyncWallMs = _clock.WallMs; LastRemoteItems = outcome.FileItems; }
             SetState(outcome.State);
             // Only transient failures re-arm; NeedsRelink and RemoteUnreadable wait for a local
@@ -254,7 +258,9 @@ public sealed class DictSyncEngine
             // remote already == merged and the set is converged (single file)
             if (docs.Count > 0 && oldText == outText && docs.Count <= 1)
             {
-                meta.Dirty = false; SaveMeta(meta);
+                // The sidecar is saved only while sync stays on: a switch-off or an account change
+                // during the attempt already wrote (or deleted) it.
+                meta.Dirty = false; if (Enabled) SaveMeta(meta);
                 return new(SyncState.Synced, false, localChanged, merged.FileItems.Count, merged.All.Count);
             }
 
@@ -281,7 +287,7 @@ public sealed class DictSyncEngine
             // Recorded only after a real write; the no-op Synced path does not restart the write
             // gap.
             _lastWriteEndMono = _clock.MonotonicMs;
-            meta.Dirty = false; SaveMeta(meta);
+            meta.Dirty = false; if (Enabled) SaveMeta(meta);
             AuthLog.W(_log, $"sync wrote items={merged.FileItems.Count} del={merged.Del.Count}");
             return new(SyncState.Synced, true, localChanged, merged.FileItems.Count, merged.All.Count);
         }

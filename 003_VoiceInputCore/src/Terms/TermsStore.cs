@@ -59,18 +59,23 @@ public sealed class TermsStore
 
     private JsonObject Load()
     {
-        // A missing, unreadable or non-object file reads as an empty object, so a corrupt file is
-        // replaced on the next save rather than throwing.
+        // A missing, corrupt or non-object file reads as an empty object, so a corrupt file is
+        // replaced on the next save rather than throwing. A file that exists but cannot be read
+        // (another process holds it) also reads empty, and is marked so no save overwrites it.
+        _unreadable = false;
         try { return File.Exists(_file) ? (JsonNode.Parse(File.ReadAllText(_file)) as JsonObject ?? new()) : new(); }
-        catch { return new(); }
+        catch (Exception e) { _unreadable = e is IOException or UnauthorizedAccessException; return new(); }
     }
+    private bool _unreadable;
 
     // sync 寫回要帶 revision 證明它是對的；每次存檔都會前進這個數（spec-20260715-sync-and-history T2-5）
     private long _revision;
     public long Revision { get { lock (_lock) return _revision; } }
 
-    private void Save(JsonObject o)
+    /// <returns>Whether the file was written; callers report a failed save as not done.</returns>
+    private bool Save(JsonObject o)
     {
+        if (_unreadable) return false;
         // The revision advances even when the write below fails, so a sync that read before a
         // failed save is still rejected.
         _revision++;
@@ -82,8 +87,9 @@ public sealed class TermsStore
             var tmp = _file + ".tmp";
             File.WriteAllText(tmp, o.ToJsonString());
             File.Move(tmp, _file, overwrite: true);
+            return true;
         }
-        catch { }
+        catch { return false; }
     }
 
     private static List<string> List(JsonObject o, string key)
@@ -153,7 +159,7 @@ public sealed class TermsStore
             var del = o["terms.del"] as JsonObject ?? new JsonObject();
             del.Remove(norm);                                       // 再引用 → 墓碑作廢
             o["terms.del"] = del;
-            Save(o);
+            if (!Save(o)) return false;
         }
         // Changed is raised outside the lock so handlers can call back into the store without
         // deadlocking.
@@ -179,7 +185,7 @@ public sealed class TermsStore
             // current time.
             del[term] = now;
             o["terms.del"] = del;
-            Save(o);
+            if (!Save(o)) return;
         }
         Changed?.Invoke();
     }
@@ -195,7 +201,7 @@ public sealed class TermsStore
     }
 
     // 詞表合併寫回。Revision 不符代表讀取與寫回之間有本機變更 → false，呼叫方要重來一輪、
-    // 不可強蓋。ts / del 整批換掉。
+    // 不可強蓋；寫不進檔案也回 false。ts / del 整批換掉。
     public bool WriteFromSync(long expectedRevision, List<string> manual, List<string> learned, Dictionary<string, long> ts, Dictionary<string, long> del)
     {
         lock (_lock)
@@ -212,7 +218,7 @@ public sealed class TermsStore
             var delObj = new JsonObject();
             foreach (var kv in del) delObj[kv.Key] = kv.Value;
             o["terms.del"] = delObj;
-            Save(o);
+            if (!Save(o)) return false;
         }
         Changed?.Invoke();
         return true;

@@ -226,6 +226,7 @@ public sealed class UpdateService
             if (!VerifyFile(setup, o)) { TryDelete(setup); Fail("update recheck failed"); return false; }
             if (!_launcher.Launch(setup, InstallerArgs)) { Fail("update launch failed"); return false; }
             Log("update installer started build=" + o.Build);
+            lock (_lock) _setupPath = null;               // 已啟動：之後的輪詢不再重複啟動
             // 啟動安裝器後由呼叫端結束自己（Win→關程式；Mac 不傳）
             try { _requestExit?.Invoke(); } catch { /* swallow */ }
             return true;
