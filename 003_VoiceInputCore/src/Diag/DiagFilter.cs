@@ -112,14 +112,6 @@ public static class DiagFilter
     private static readonly Regex HeadWordRe = new(
         @"^[a-z0-9][a-z0-9_.+-]{0,23}$", RegexOptions.Compiled);
 
-    /// <summary>Loose word form: letters + digits/underscore, for per-segment
-    /// breakdown names like <c>segMaxRaw</c> that carry no protocol meaning
-    /// but ARE the useful signal for correlating an upload outlier with its
-    /// source segment.
-    /// </summary>
-    private static readonly Regex LooseWordRe = new(
-        @"^[A-Za-z][A-Za-z0-9_]{0,31}$", RegexOptions.Compiled);
-
     /// <summary>
     /// Generic tokenized-whitelist ingredients: something that looks like a
     /// word (keep, bounded length) versus a key=value pair (split, and the
