@@ -81,15 +81,17 @@ public static class ReleaseNotesFormatter
             var start = headers[i].Index;
             // Section runs to the next header of the same or a higher level, so its own
             // subheadings stay inside it.
-            var level = headers[i].Value.TakeWhile(c => c == '#').Count();
+            var level = Level(headers[i]);
             var next = i + 1;
-            while (next < headers.Count && headers[next].Value.TakeWhile(c => c == '#').Count() > level) next++;
+            while (next < headers.Count && Level(headers[next]) > level) next++;
             var end = next < headers.Count ? headers[next].Index : markdown.Length;
             return markdown[start..end].Trim();
         }
 
         return null;
     }
+
+    private static int Level(Match header) => header.Value.TakeWhile(c => c == '#').Count();
 
     private static bool HeaderContainsVersion(string headerLine, string version)
     {
