@@ -504,7 +504,7 @@ public sealed class OpenCodeBackend : IAgentBackend, IAsyncDisposable
     {
         // Surface what actually arrives: a truncated transcript is almost always an event that
         // reached us but was never mapped, and the log is the only place to see which one.
-        var type = (string?)null;
+        string? type = null;
         try
         {
             using var document = JsonDocument.Parse(json);

@@ -27,7 +27,7 @@ public sealed class OpenCodeInstaller
         _download = download ?? ResilientDownload.ToFileAsync;
     }
 
-    public string ExePath => OpenCodeRelease.ExePath(_localRoot, "1.19.5");
+    public string ExePath => OpenCodeRelease.ExePath(_localRoot, OpenCodeRelease.Version);
 
     public bool IsInstalled => IsUsableExe(ExePath);
 
@@ -99,10 +99,10 @@ public sealed class OpenCodeInstaller
             try
             {
                 ZipFile.ExtractToDirectory(zipPath, staging);
-                if (!IsUsableExe(Path.Combine(staging, "opencode.exe")))
+                if (!IsUsableExe(Path.Combine(staging, OpenCodeRelease.ExeName)))
                     throw new InvalidDataException("Agent package did not contain the expected program.");
 
-                var dest = OpenCodeRelease.InstallDirectory(_localRoot, "1.19.5");
+                var dest = OpenCodeRelease.InstallDirectory(_localRoot, OpenCodeRelease.Version);
                 // A leftover install folder, for example one without a usable program, is replaced
                 // whole.
                 if (Directory.Exists(dest))
@@ -117,7 +117,7 @@ public sealed class OpenCodeInstaller
             }
 
             TryDelete(zipPath);
-            CleanupOldVersions(agentRoot, "1.19.5");
+            CleanupOldVersions(agentRoot, OpenCodeRelease.Version);
             progress?.Report(new AgentSetupProgress(AgentReadiness.SettingUp, "Checking...", 0.97));
             return ExePath;
         }
