@@ -216,7 +216,7 @@ public sealed class AccountController : IAccountController
             var (ok, err) = await _a.DeleteAccountAsync().ConfigureAwait(false);
             lock (_lock)
             {
-                // Success goes back to Idle instead of a separate done state; the error is kept
+                // Success goes back to None instead of a separate done state; the error is kept
                 // either way for Snapshot.
                 _delete = ok ? DeleteProgress.None : DeleteProgress.Failed;
                 _deleteErr = err;

@@ -63,8 +63,8 @@ public sealed record AccountUiModel(
         // SignedIn, so delete and sync rules follow the link.
         var appleIn  = i.AppleState  == AppleLoginState.SignedIn || i.Status.AccountLinked;
         var googleBusy = i.GoogleState == GoogleSignInState.SigningIn;
-        // RedirectReady and Waiting both count as busy, so the Apple button stays hidden for the
-        // whole browser round trip, not just the request.
+        // Starting, WaitingBrowser and Redeeming all count as busy, so the Apple button stays hidden
+        // for the whole browser round trip, not just the request.
         var appleBusy  = i.AppleState is AppleLoginState.Starting or AppleLoginState.WaitingBrowser or AppleLoginState.Redeeming;
 
         var deleting = i.Delete == DeleteProgress.Deleting;
@@ -96,8 +96,8 @@ public sealed record AccountUiModel(
             error = LoginText.ForCloudError(claim, apple: true);
         if (error == null && i.GoogleBorrowError is { Length: > 0 } gborrow && !BorrowErrorPolicy.IsNothingToBorrow(gborrow))
             error = LoginText.ForCloudError(gborrow, apple: false);
-        // Any non-Idle delete, including Failed, clears the login error so the delete error is the
-        // only message shown.
+        // Any delete state other than None, including Failed, clears the login error so the delete
+        // error is the only message shown.
         if (googleBusy || appleBusy || i.Delete != DeleteProgress.None) error = null;
 
         // The card stays visible while a delete is running or has failed, even after sign-out

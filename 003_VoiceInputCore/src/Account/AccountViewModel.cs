@@ -100,7 +100,7 @@ public static class AccountText
         .ToList();
 }
 
-/// <summary>Everything the account column renders from. Pure data in, <see cref="AccountUi"/>
+/// <summary>Everything the account column renders from. Pure data in, <see cref="AccountUiModel"/>
 /// out — this is what makes the Settings surface testable without spinning up a window.</summary>
 public sealed record AccountUiInput(
     CloudAccountStatus Status,
