@@ -48,8 +48,8 @@ public sealed class QrCode
             var (N, g1c, g1k, g2c, g2k) = M[v];
             int cap = g1c * g1k + g2c * g2k;
             // 12 bits cover the 4-bit mode and an 8-bit length; version 10 widens the length field
-            // to 16 bits, hence the extra 8. Example: 20 bytes needs 172 bits, which fits version
-            // 1 (16 codewords = 128 bits)? No, so version 2 (224 bits) is chosen.
+            // to 16 bits, hence the extra 8. Example: 20 bytes needs 172 bits, which does not fit
+            // version 1 (16 codewords = 128 bits), so version 2 (224 bits) is chosen.
             int need = 12 + data.Length * 8 + (v >= 10 ? 8 : 0);
             if (need <= cap * 8) return new QrCode(v, data);
         }
