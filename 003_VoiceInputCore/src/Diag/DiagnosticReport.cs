@@ -308,7 +308,7 @@ public static class DiagText
         WriteExplain, WriteUs, CodeLabel, Intro, MsgFailed,
     };
 
-    public static readonly string[] NewKeys078 = {
+    public static readonly string[] PreviewKeys = {
         PreviewTitle, ComputerModel, DeviceCode4, TechLogs, NoContent,
         DeleteAfter, DoSend, TryAgain, RememberCode, CodeColon,
     };

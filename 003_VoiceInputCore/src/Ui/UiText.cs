@@ -99,7 +99,7 @@ public static class UiText
     public const string PlaceCard = "放字方式";
     public const string AutoStartLabel = "開機自動啟動語聲";
     public const string AutoCheckLabel = "自動檢查更新";
-    // 更新卡（074）
+    // 更新卡
     public const string UpdateNewVersion = "新版本 %@";
     public const string UpdateNow = "立即更新";
     public const string UpdateSkip = "略過此版";
@@ -117,7 +117,7 @@ public static class UiText
 
     public const string LangCard = "介面語言";
     public const string LangSub = "畫面和說話都用這個語言";
-    // 語言切換（059）
+    // 語言切換
     public const string OutLangCard = "輸出語言";
     public const string OutLangSub = "系統匣圖示的左鍵，依序切換這裡勾選的項目";
     /// <summary>
@@ -207,16 +207,16 @@ public static class UiText
     /// This groups the update-card strings into one list. Adding a new update string here keeps it
     /// with the others.
     /// </summary>
-    public static readonly string[] Update074 = {
+    public static readonly string[] UpdateTexts = {
         AutoCheckLabel,
         UpdateNewVersion, UpdateNow, UpdateSkip, UpdateLater,
         UpdateDownloading, UpdateFailed, UpdateWaitRecording,
         UpdateManual, UpdateSite
     };
     /// <summary>
-    /// This groups the output-language strings the same way as Update074.
+    /// This groups the output-language strings into one list.
     /// </summary>
-    public static readonly string[] OutLang059 = {
+    public static readonly string[] OutLangTexts = {
         OutLangSub, OutLangCount, OutLangOrderTitle, OutLangOrigNote,
         OutLangNone, OutLangOne
     };
@@ -240,8 +240,8 @@ public static class UiText
         ("關掉視窗後語聲不見了？", "關掉視窗只會縮到右下角的系統匣，語聲還在執行。點系統匣的語聲圖示就能再開；看不到圖示時，點工作列右下角的「^」展開。要結束請在圖示上按右鍵選「結束」。"),
     };
 
-    public static readonly string[] PinGuide058 = { PinGuideTitle, PinGuideBody1, PinGuideBody2, PinGuideOpen };
-    public static readonly string[] PinGuide060 = { PinGuideStay };
+    public static readonly string[] PinGuideTexts = { PinGuideTitle, PinGuideBody1, PinGuideBody2, PinGuideOpen };
+    public static readonly string[] PinGuideStayTexts = { PinGuideStay };
     public static readonly string[] Onb5Checks = { "熱鍵", "麥克風", "辨識", "放進游標" };
 
     public static string SidebarVersion => "v" + AppVersion.Display;
