@@ -98,7 +98,7 @@ public sealed class RunFlag
 
     /// <summary>
     /// Activity (successful transcription) refreshes the window during a long
-    /// session; at most one write per TouchIntervalSeconds (T11, F3/F1 bounded).
+    /// session; at most one write per TouchIntervalSeconds.
     /// Never resurrects a closed session.
     /// </summary>
     public void Touch()

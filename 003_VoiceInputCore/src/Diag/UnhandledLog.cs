@@ -11,7 +11,7 @@ public static class UnhandledLog
 {
     public static string Line(string kind, object? obj)
     {
-        // cls is bounded and redacted (F3/F1): only a plain identifier; the
+        // cls is bounded and redacted: only a plain identifier; the
         // message and stack never reach the log.
         var cls = "Other";
         try

@@ -9,9 +9,9 @@ using VoiceInput.Core.Ui;
 namespace VoiceInput.Core.Terms;
 
 // 自訂詞：純詞列（manual 在前）。每次 Add/Remove 重讀整份檔再寫，其他欄位保留
-// 無箭頭詞庫 spec-20260714-no-fix-in-clipboard-failsafe / T2-4
+// 無箭頭詞庫
 
-/// <summary>文案常數（ARCH-I1）。</summary>
+/// <summary>文案常數。</summary>
 public static class TermsText
 {
     public const string Collapsed = "我的詞庫";
@@ -22,7 +22,6 @@ public static class TermsText
     public const string Empty     = "還沒有詞。輸入常用詞，按「加入」。";
     public const string Placeholder = "輸入常用詞，例如 BoardGo、新竹";
     public const string Add       = "加入";
-    // spec-20260714-no-fix-in-clipboard-failsafe T6-3
     public const string ArrowHint = "直接輸入正確的詞就好，不用箭頭。";
     public const string Invalid   = "不能空白、不能超過 24 字，也不要用引號。";
     public const string Note      = "品牌、人名、地名都可以，直接輸入就好。AI 聽到發音相近、前後文又對得上時，會優先用你加的寫法。";
@@ -39,7 +38,7 @@ public sealed class TermsStore
     public const int MaxKeep   = 200;   // manual 上限
     public const int MaxSend   = 50;    // 送出詞數上限
     public const int MaxHeaderChars = 8000;   // sendable 上限
-    public const int MaxLen    = 24;   // spec-20260714-no-fix-in-clipboard-failsafe T2-4
+    public const int MaxLen    = 24;
     /// <summary>
     /// 30 days in milliseconds: 30 × 86,400,000 = 2,592,000,000.
     /// </summary>
@@ -68,7 +67,7 @@ public sealed class TermsStore
     }
     private bool _unreadable;
 
-    // sync 寫回要帶 revision 證明它是對的；每次存檔都會前進這個數（spec-20260715-sync-and-history T2-5）
+    // sync 寫回要帶 revision 證明它是對的；每次存檔都會前進這個數
     private long _revision;
     public long Revision { get { lock (_lock) return _revision; } }
 
@@ -134,7 +133,7 @@ public sealed class TermsStore
 
     /// <summary>加入手動詞。只讀寫「manual」「terms」「terms.ts」「terms.del」；其他欄位原樣保留。
     /// terms.ts 的時戳（毫秒）是同步判誰贏的依據；加入時一併撤掉該詞的墓碑（使用者明確教 = 撤銷刪除）。
-    /// spec-20260715-sync-and-history T1-7：清白才加，否則回 false。</summary>
+    /// 清白才加，否則回 false。</summary>
     /// <returns>是否已加入詞庫</returns>
     public bool AddManual(string raw)
     {
