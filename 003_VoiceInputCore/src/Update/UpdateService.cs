@@ -82,8 +82,8 @@ public sealed class UpdateService
         try
         {
             if (!UrlAllowed(_cfg.ManifestUrl)) { Log("update source not allowed"); return CheckResult.Failed; }
-            json = await _net.GetBytesAsync(_cfg.ManifestUrl, 64 * 1024, ct).ConfigureAwait(false);
-            sigFile = await _net.GetBytesAsync(_cfg.SignatureUrl, 1024, ct).ConfigureAwait(false);
+            json = await _net.GetBytesAsync(_cfg.ManifestUrl, UpdateRules.MaxManifestBytes, ct).ConfigureAwait(false);
+            sigFile = await _net.GetBytesAsync(_cfg.SignatureUrl, UpdateRules.MaxSignatureBytes, ct).ConfigureAwait(false);
         }
         catch (Exception ex) { Log("update fetch failed " + ex.GetType().Name); return CheckResult.Failed; }
 
