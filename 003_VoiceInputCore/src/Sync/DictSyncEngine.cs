@@ -239,7 +239,7 @@ public sealed class DictSyncEngine
                             && merged.Del.OrderBy(k => k.Key).SequenceEqual(snap.Del.OrderBy(k => k.Key));
             // Fixes are capped at 200 before being stored, matching the per-list cap applied to
             // terms.
-            var newFixes = merged.All.Where(i => i.IsFix).Take(200).ToList();
+            var newFixes = merged.All.Where(i => i.IsFix).Take(TermsStore.MaxKeep).ToList();
             if (!sameLocal || meta.Fixes.Count != newFixes.Count || BackfilledMissing(snap))
             {
                 _applying = true;

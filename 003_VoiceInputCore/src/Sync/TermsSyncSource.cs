@@ -13,7 +13,7 @@ public sealed class TermsSyncSource : ISyncSource
     private readonly TermsStore _store;
     private readonly int _keep;
     public event Action? LocalChanged;
-    public TermsSyncSource(TermsStore store, int keepPerList = 200)
+    public TermsSyncSource(TermsStore store, int keepPerList = TermsStore.MaxKeep)
     {
         _store = store; _keep = keepPerList;
         _store.Changed += () => LocalChanged?.Invoke();
