@@ -271,7 +271,7 @@ public static class DiagFilter
 
         // Pass 1: where does the key=value run start? Words before it are
         // the head; if nothing qualifies as head, the whole line is dropped.
-        var ingredientsNote = false;
+        var tokensChanged = false;
         // The first token containing '=' ends the head, so a head word after a pair is treated as
         // a body word.
         var kvStart = Array.FindIndex(words, t => t.Contains('='));
@@ -306,7 +306,7 @@ public static class DiagFilter
             // Words past the fifth are discarded rather than dropping the line, and the line is
             // marked as changed.
             heads = heads.Take(5).ToList();
-            ingredientsNote = true;
+            tokensChanged = true;
         }
 
         // Pass 2: everything after the first key=value token (and any
@@ -327,19 +327,19 @@ public static class DiagFilter
                 // A blocked or empty key drops just that pair, not the line.
                 if (key.Length == 0 || BlockedKeys.Contains(key))
                 {
-                    ingredientsNote = true;
+                    tokensChanged = true;
                     continue;
                 }
                 if (val.Length > MaxValueChars)
                 {
                     val = val[..MaxValueChars];
-                    ingredientsNote = true;
+                    tokensChanged = true;
                 }
                 pairs.Add(key + "=" + val);
                 continue;
             }
             // A bare word in the body is free text (a name, a message): it is dropped.
-            ingredientsNote = true;
+            tokensChanged = true;
         }
         // With no pairs left the line still needs one to pass IsCloudShape, so a placeholder is
         // added.
@@ -351,7 +351,7 @@ public static class DiagFilter
         var masked = Mask(body);
 
         var maskChanged = !string.Equals(masked, body, StringComparison.Ordinal);
-        var note = ingredientsNote || maskChanged;
+        var note = tokensChanged || maskChanged;
 
         var line = ts + " " + masked;
         // A line that can't be made safe in one move is dropped, not cut. Cutting

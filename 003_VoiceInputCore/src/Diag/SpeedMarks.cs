@@ -26,10 +26,10 @@ public static class SpeedMarks
         try
         {
             var u = new TraceUploader(http, device, baseUrl);
-            var net0 = new NetTiming(clock, u.AsUploadFunc(), appVersion);
+            var netTiming = new NetTiming(clock, u.AsUploadFunc(), appVersion);
             // When no network probe is supplied every timing is tagged "other"; the second
             // argument fixes the source tag to "main".
-            return (net0, net0.TimingFactory(net ?? (() => "other"), "main"));
+            return (netTiming, netTiming.TimingFactory(net ?? (() => "other"), "main"));
         }
         catch
         {

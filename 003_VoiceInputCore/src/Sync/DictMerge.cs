@@ -61,8 +61,8 @@ public static class DictMerge
             JsonObject e;
             if (i.IsFix)
             {
-                var a = i.Text.IndexOf('→');
-                fixes.Add(e = new JsonObject { ["from"] = i.Text[..a], ["to"] = i.Text[(a + 1)..] });
+                var arrow = i.Text.IndexOf('→');
+                fixes.Add(e = new JsonObject { ["from"] = i.Text[..arrow], ["to"] = i.Text[(arrow + 1)..] });
             }
             else terms.Add(e = new JsonObject { ["t"] = i.Text });
             e["src"] = i.Src;
