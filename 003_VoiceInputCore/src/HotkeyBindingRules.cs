@@ -116,7 +116,7 @@ public static class HotkeyBindingRules
         if (keys.Count == 0) return HotkeyValidation.Fail("Press the keys you want to use.");
         // The cap applies after de-duplication, so repeated or side-variant presses of one key
         // never push a combo over three.
-        if (keys.Count > 3) return HotkeyValidation.Fail("Use up to 3 keys.");
+        if (keys.Count > HotkeyBinding.MaxKeys) return HotkeyValidation.Fail("Use up to 3 keys.");
 
         // The first unsupported key wins; later keys are not reported.
         foreach (int vk in keys)
@@ -163,8 +163,8 @@ public static class HotkeyBindingRules
         {
             // These are the normalized side-free codes for Ctrl, Alt and Win, so either physical
             // side matches.
-            bool hasCtrl = modifiers.Contains(0x11), hasAlt = modifiers.Contains(0x12);
-            bool hasWin = modifiers.Contains(0x5B);
+            bool hasCtrl = modifiers.Contains(HotkeyBinding.VkControl), hasAlt = modifiers.Contains(HotkeyBinding.VkAlt);
+            bool hasWin = modifiers.Contains(HotkeyBinding.VkWin);
 
             // A bare typing key, e.g. A or Enter, is rejected first, before any modifier rule.
             if (modifiers.Count == 0)

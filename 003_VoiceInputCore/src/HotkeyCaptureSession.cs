@@ -82,7 +82,7 @@ public sealed class HotkeyCaptureSession
             {
                 // Past three keys the extra key is not recorded but still counted as down, so its
                 // release is still required before finishing.
-                if (_pressed.Count >= 3) _tooMany = true;
+                if (_pressed.Count >= HotkeyBinding.MaxKeys) _tooMany = true;
                 else _pressed.Add(vk);
             }
             Message = _tooMany ? "Use up to 3 keys" : "Press keys: " + HotkeyBinding.LabelForKeys(_pressed);

@@ -21,7 +21,7 @@ public sealed class NetTiming : IDisposable
     public const int QueueCapacity = 16;
     public const int UploadTimeoutMs = 3000;
     public const long DefaultPendingTimeoutMs = 8000;
-    public long PendingTimeoutMs { get; set; } = 8000;
+    public long PendingTimeoutMs { get; set; } = DefaultPendingTimeoutMs;
     private static readonly Regex RidRe = new(@"^[A-Za-z0-9_-]{1,8}$", RegexOptions.Compiled);
     private static readonly Regex ErrRe = new(@"^[A-Za-z0-9_]{1,24}$", RegexOptions.Compiled);
     private static readonly Regex AppRe = new(@"^[0-9A-Za-z._-]{1,16}$", RegexOptions.Compiled);
