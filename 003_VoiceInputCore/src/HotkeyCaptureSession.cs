@@ -127,17 +127,17 @@ public sealed class HotkeyCaptureSession
         }
 
         // Validation sees only the capped key list; the too-many case has already returned.
-        HotkeyValidation checked_ = _validate(_pressed);
-        if (!checked_.IsValid)
+        HotkeyValidation validation = _validate(_pressed);
+        if (!validation.IsValid)
         {
             State = HotkeyCaptureState.Rejected;
-            Message = checked_.Message;
+            Message = validation.Message;
             return;
         }
 
         State = HotkeyCaptureState.Committed;
-        Result = checked_.Binding;
+        Result = validation.Binding;
         // Result is non-null here because a valid validation always carries a binding.
-        Message = "Bound: " + checked_.Binding!.Label;
+        Message = "Bound: " + validation.Binding!.Label;
     }
 }

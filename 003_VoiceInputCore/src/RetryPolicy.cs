@@ -63,10 +63,10 @@ public static class RetryPolicy
     {
         if (retryIndex < 0 || retryIndex >= DelaysMs.Length) return null;
         rnd ??= Random.Shared;
-        long base_ = DelaysMs[retryIndex];
+        long baseDelay = DelaysMs[retryIndex];
         // ±20% 抖动
         double jit = 1.0 + (rnd.NextDouble() * 2 - 1) * Jitter;
-        long jittered = (long)(base_ * jit);
+        long jittered = (long)(baseDelay * jit);
         // The budget is measured from the first failed POST. Example: with 29,000 ms already used,
         // 1,000 remain, so any jittered delay above that stops retrying.
         long remaining = AutoBudgetMs - sinceFirstFailMs;
