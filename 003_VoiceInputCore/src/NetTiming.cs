@@ -79,14 +79,14 @@ public sealed class NetTiming : IDisposable
             var insMs = Math.Max(0, _clock.MonotonicMs - ok.T0);
             CompletePending(ok.Rid, ok.Attempt, insMs);
         }
-        catch { /* INV-10 */ }
+        catch { }
     }
 
     // --- 探针（每次尝试新建一个；各字段单次写/原子交换）---
     public Probe NewProbe(string kind, string rid, int attempt, string host, string net, long audioBytes)
         => new(this, kind, rid, attempt, host, net, audioBytes);
 
-    /// <summary>IRetryPolicy 用的计时工厂（每次调用新建一个探针）。net 仍是注入供应器。</summary>
+    /// <summary>TranscribeClient.Timing 用的计时工厂（每次调用新建一个探针）。net 仍是注入供应器。</summary>
     public Func<int, string, long, IAttemptTiming> TimingFactory(Func<string> net, string host = "main")
     {
         // The network type is read when each probe is created, not when the factory is built. A
@@ -183,7 +183,7 @@ public sealed class NetTiming : IDisposable
                 Enqueue(UploadBody(p, pre, -1, audio).ToJsonString());
             }
         }
-        catch { /* INV-10 */ }
+        catch { }
     }
 
     /// <summary>INSERT verified OK 事件：若 (rid,attempt) 仍是 _pending → CAS 出来闭合。</summary>
@@ -205,7 +205,7 @@ public sealed class NetTiming : IDisposable
             Interlocked.Increment(ref _inFlight);
             if (_queue.IsAddingCompleted || !_queue.TryAdd(json)) Interlocked.Decrement(ref _inFlight);
         }
-        catch { Interlocked.Decrement(ref _inFlight); } // INV-10
+        catch { Interlocked.Decrement(ref _inFlight); }
     }
 
     private void WorkerLoop()
@@ -303,7 +303,7 @@ public sealed class NetTiming : IDisposable
         public void ResponseHeader(int httpCode) { Http = httpCode; if (RespHeader < 0) RespHeader = Rel(); }
         public void ResponseDone() { if (RespDone < 0) RespDone = Rel(); }
 
-        /// <summary>仅首次有效（INV-4·CAS）。</summary>
+        /// <summary>仅首次有效（CAS）。</summary>
         public void Finish(bool ok, int outChars, string? errCategory)
         {
             // Only the first Finish counts, so a probe is processed and reported at most once.

@@ -44,7 +44,7 @@ public sealed class TraceUploader
             // body is never read. The status code is not checked, so an error status does not
             // throw.
             using var _ = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token)
-                                     .ConfigureAwait(false);   // INV-3
+                                     .ConfigureAwait(false);
         }
         finally { req.Dispose(); }
     }
