@@ -3,20 +3,14 @@ using System.Text.Json;
 
 namespace VoiceInput.Core;
 
-/// <summary>Account usage, parsed from the worker's <c>usage</c> block
-/// (dev/WORKER.md "Account usage display"). Unknown fields (<c>tr</c>,
-/// <c>diag_open</c>…) are ignored; <c>week_report</c> arrives RAW
-/// (docs/TIER_ADDITION.md §3-① + PRODUCT §3) and is derived LOCALLY —
-/// the worker never interprets it for display. <c>Tr</c>/<c>SegAsr</c>
-/// mirror the worker’s always-emitted <c>tr.on</c>/<c>seg_asr</c>
-/// (docs/WU_ADDITION.md A-7); <c>DiagOpen</c> is the worker’s
-/// authoritative flag (A-5). TRUSTED NUMBERS ONLY: integer units, 진짜
-/// 결제 출처 (PRODUCT 완료 단위 수), NO ms durations, NO request counts —
-/// TRUSTED-BY-CONSTRUCTION V-WU-1 (docs/WU_ADDITION.md Δ-10: the
-/// spoken_calls column was renamed Spoken_sec and is SECONDS; the client
-/// converts seconds→ms→ "N분 M초"). Renderers:
-/// <see cref="UsageFormat.AccFooter"/> (three-line footer, "N분 M초 말함"
-/// PRIMARY) / <see cref="UsageFormat.DevOne"/> (dev one-liner).</summary>
+/// <summary>Account usage, parsed from the worker's <c>usage</c> block.
+/// Fields not read here are ignored; <c>week_report</c> arrives RAW and is
+/// derived LOCALLY — the worker never interprets it for display.
+/// <c>TrOn</c>/<c>SegAsr</c> mirror the worker’s always-emitted
+/// <c>tr.on</c>/<c>seg_asr</c>; <c>DiagOpen</c> is the worker’s
+/// authoritative flag. TRUSTED NUMBERS ONLY: integer units, NO ms
+/// durations, NO request counts (the week report's spoken time is
+/// SECONDS).</summary>
 public sealed record UsageInfo(
     long UsedUnits = 0,
     long LimitUnits = 0,
@@ -96,11 +90,10 @@ public sealed record UsageInfo(
 }
 
 /// <summary>Raw week window report straight off the wire
-/// (<c>usage.week_report</c>). A Mit-5 latch: COMPUTED locally with NO 결제
-/// meaning, nothing more (PRODUCT §3 / V-TR-N2). N4: the saving minutes are
-/// DECLARED deduction bounds, displayed with a declared "약" — never a
-/// definitive measured figure. S3 (Δ-1): zero-unit reports are dropped at
-/// <see cref="UsageInfo.FromJson"/>, so this record is never meaningless.</summary>
+/// (<c>usage.week_report</c>), with NO billing meaning. The saving minutes
+/// are DECLARED deduction bounds — never a definitive measured figure.
+/// Zero-unit reports are dropped at <see cref="UsageInfo.FromJson"/>, so
+/// this record is never meaningless.</summary>
 public sealed record WeekReport(
     long Units,
     long UpPct,
@@ -110,14 +103,13 @@ public sealed record WeekReport(
     long TypingMin,
     long TotalSavedMin);
 /// <summary>What the worker sent back for one recording chunk. Raw server
-/// payloads (the success <c>text</c> AND <c>detail</c>) are processed
-/// in-memory ONLY (V-HI-N4); the <see cref="Hold"/> user messages are the
-/// SINGLE SOURCE for every UI string — UploadClient NEVER sets status or
-/// tray text. <see cref="ErrorCode"/> is the worker token or, on the fixed
-/// failure path, the PRODUCT §8 table's own Hold token (D-T1: for HTTP
-/// classes and timeout the token comes from <see cref="RetryPolicy.HoldFor"/>
-/// over <see cref="HttpClass"/> — never from a rendered sentence, so the
-/// SingleSource regex scanner ignores the line).</summary>
+/// payloads (the success <c>text</c>) are processed in-memory ONLY;
+/// TranscribeClient NEVER sets status or tray text. <see cref="ErrorCode"/>
+/// is the worker token or, when the worker sent none, a local token: for
+/// HTTP classes it comes from <see cref="RetryPolicy.HoldFor"/> over
+/// <see cref="HttpClass"/>, otherwise it is a short failure category
+/// (<see cref="TranscribeClient.ErrCategory"/>, "bad_reply", "cancelled")
+/// — never a rendered sentence.</summary>
 public sealed record TranscribeResult(
     TranscribeOutcome Outcome,
     string? Text,
@@ -129,22 +121,18 @@ public sealed record TranscribeResult(
     int Attempts,
     UsageInfo? Usage = null,
     /// <summary>The worker's server-side recording spec-validation label
-    /// (a worker change adds the SAME label to its request log; "" /
-    /// "(none)" = nothing detected). In-memory ONLY and NEVER rendered
-    /// (V-SPEC1x). Null on the pinned
-    /// error path (no worker observation exists then).</summary>
+    /// ("" / "(none)" = nothing detected). In-memory ONLY and NEVER
+    /// rendered. Null on the failure path (no worker observation exists
+    /// then).</summary>
     string? Spec = null,
-    /// <summary>The RAW 200 success body, for the DEV-ONLY diagnostic tee
-    /// (<c>raw_exchange.json</c>), and ONLY ever persisted when the flag
-    /// file exists at that moment (docs/RAW_EXCHANGE_DIAG_DESIGN.md §4).
-    /// NEVER null on a 200; NEVER set on a failure-path result.</summary>
+    /// <summary>The RAW 200 success body. NEVER null on a 200; NEVER set on
+    /// a failure-path result.</summary>
     string? RawJson = null,
     /// <summary>The worker diag <c>metrics.timing</c> object serialized
-    /// back to a compact JSON string (docs/segmiss_diag tee driver, (4)).
-    /// Null whenever the worker sent no <c>metrics.timing</c> (e.g. a B-3
-    /// pre-attempt 서비스 장애 failure JSON) — the tee then carries the
-    /// recursively literal sentinel <c>{"timing":"missing"}</c>. NEVER
-    /// rendered; the popover never shows metrics of any kind.</summary>
+    /// back to a compact JSON string, for the timing log
+    /// (<see cref="Dictation.TimingLog.TxLine"/>). Null whenever the worker
+    /// sent no <c>metrics.timing</c> (e.g. any failure result) — the log
+    /// line then reads <c>timing=missing</c>. NEVER rendered.</summary>
     string? TimingLine = null)
 {
     /// <summary>
@@ -160,13 +148,9 @@ public sealed record TranscribeResult(
 }
 
 /// <summary>Per-CHUNK recording identity: one id + one cumulative attempt
-/// counter across every upload and reconnect of that chunk (V-RC-N1).
-/// <c>MainActivity</c> gets its with the first-ever backlog upload or the
-/// first clip captured this session — never at recording start (any start
-/// beep can become a 0-byte no-speech identity). ONE per recording/diag test.
-/// <c>Multiline</c> selects the 재시도중 renderer ("… 중 (N/10)" vs " ·
-/// 재시도중 N/10"); it is sticky for the identity's whole life via
-/// <c>RequestTranscribeAsync</c>'s first-upload-only assignment (D.1 S1/Q5).</summary>
+/// counter across every upload and reconnect of that chunk. ONE per
+/// recording. <c>Multiline</c> is sent as the <c>X-Multiline</c> header; it
+/// is sticky for the identity's whole life.</summary>
 public sealed class RecIdent
 {
     /// <summary>
@@ -174,10 +158,9 @@ public sealed class RecIdent
     /// </summary>
     public string RecId { get; }
     public int Attempts { get; set; }
-    /// <summary>Set ONLY by <c>RequestTranscribeAsync</c>'s S1 block, atomically
-    /// with the <c>ident.Attempts = 0</c> reset on the first upload of this
-    /// identity, from the move-confirm-captured flag — never in
-    /// <c>MainActivity</c> (Δ-1).</summary>
+    /// <summary>Whether the field receiving the text keeps line breaks; set
+    /// when the identity is made (from the recording's field check, or the
+    /// queued item's stored flag).</summary>
     public bool Multiline { get; set; } = true;
 
     public RecIdent(string? recId = null, int attempts = 0)
