@@ -33,7 +33,7 @@ public sealed class TraceUploader
         try
         {
             req.Headers.TryAddWithoutValidation("X-Device-Id", _device.Value);
-            req.Headers.TryAddWithoutValidation("X-Platform", "windows");
+            req.Headers.TryAddWithoutValidation(ClientHeaders.PlatformName, ClientHeaders.PlatformValue);
             // A UTF-8 encoding with no byte-order mark keeps stray bytes out of the JSON body.
             req.Content = new StringContent(json, new UTF8Encoding(false), "application/json");
             // The content type is set explicitly so the header reads charset=utf-8 exactly.

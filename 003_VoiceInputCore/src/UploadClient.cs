@@ -64,7 +64,7 @@ public sealed record UsageInfo(
         long units = Long(w, "units");
         // A week_report with zero or negative units yields no report at all, so a
         // present-but-empty object reads the same as an absent one.
-        if (units <= 0) return null; // S3: a zero-unit week renders nothing
+        if (units <= 0) return null; // a zero-unit week renders nothing
         return new WeekReport(units, Long(w, "up_pct"), Long(w, "from"),
             Long(w, "to"), Long(w, "spoken_sec"), Long(w, "typing_min"),
             Long(w, "total_saved_min"));
