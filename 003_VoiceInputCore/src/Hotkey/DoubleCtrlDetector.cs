@@ -28,7 +28,7 @@ public sealed class DoubleCtrlDetector
         _downAt = null;
         long hold = tMs - down;
         // A dirty or long hold also forgets the earlier tap, so no double can span it.
-        if (_dirty || hold >= 350) { _lastUp = null; return HotkeyOutput.None; }
+        if (_dirty || hold >= HotkeyTiming.MaxTapHoldMs) { _lastUp = null; return HotkeyOutput.None; }
 
         if (Recording)
         {
@@ -36,18 +36,18 @@ public sealed class DoubleCtrlDetector
             _lastUp = null;
             // 停錄必須是錄音開始後的新按──否則放開「按開始那個 Ctrl」的那個 Up(它的 downAt 在開始前)
             // 會把剛開始的錄音馬上停掉。
-            if (SingleEndsRecording && tMs - RecStartMs >= 600 && down > RecStartMs)
+            if (SingleEndsRecording && tMs - RecStartMs >= HotkeyTiming.SingleIgnoreAfterRecStartMs && down > RecStartMs)
                 return new(HotkeyKind.Single);
             return HotkeyOutput.None;
         }
         if (_lastUp is { } prev)
         {
             long gap = tMs - prev;
-            if (gap < 450) { _lastUp = null; return new(HotkeyKind.Double, gap); }
+            if (gap < HotkeyTiming.MaxDoubleGapMs) { _lastUp = null; return new(HotkeyKind.Double, gap); }
             _lastUp = tMs;
             // A slow gap keeps this release as the new first tap, so a third quick tap can still
             // form a double.
-            return gap < 1500 ? new(HotkeyKind.Slow, gap) : HotkeyOutput.None;
+            return gap < HotkeyTiming.SlowLogGapMs ? new(HotkeyKind.Slow, gap) : HotkeyOutput.None;
         }
         _lastUp = tMs; return HotkeyOutput.None;
     }
