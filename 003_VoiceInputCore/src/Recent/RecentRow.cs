@@ -14,8 +14,8 @@ public abstract record RecentRow(string RecId, long CreatedAt)
         // its unsent row.
         var ids = unsent.Select(u => u.Id).ToHashSet();
         // Same cap as the store: 20 minus the unsent count, never below zero.
-        var limit = Math.Max(0, 20 - unsent.Count);
-        var rows = texts.Where(e => !ids.Contains(e.RecId) && now - e.CreatedAt <= 86400000L)
+        var limit = Math.Max(0, RecentPolicy.MaxItems - unsent.Count);
+        var rows = texts.Where(e => !ids.Contains(e.RecId) && now - e.CreatedAt <= RecentPolicy.MaxAgeMs)
             .OrderByDescending(e => e.CreatedAt).Take(limit).Select(e => (RecentRow)new Text(e))
             .Concat(unsent.Select(u => (RecentRow)new Unsent(u.Id, u.At)));
         // Unsent rows are never capped or age-filtered, only the stored texts are.

@@ -76,9 +76,9 @@ public sealed class RecentStore(string file, IClock clock)
         var now = clock.WallMs;
         // Unsent recordings share the cap of 20: with 5 unsent, at most 15 texts are kept; 25
         // unsent keeps none.
-        var limit = Math.Max(0, 20 - unsent);
+        var limit = Math.Max(0, RecentPolicy.MaxItems - unsent);
         // Entries exactly 86400000 ms (24 h) old are still kept.
-        return list.Where(e => now - e.CreatedAt <= 86400000L)
+        return list.Where(e => now - e.CreatedAt <= RecentPolicy.MaxAgeMs)
             .OrderByDescending(e => e.CreatedAt).Take(limit).ToList();
     }
 
