@@ -216,7 +216,7 @@ public sealed class RecordingQueue
     {
         // n stays 3 only when the edit throws before the assignment. A caller then sees the limit
         // as reached.
-        var n = 3;
+        var n = RetryPolicy.MaxServerTries;
         Edit(recId, o => o["serverTries"] = n = (o["serverTries"]?.GetValue<int?>() ?? 0) + 1);
         return n;
     }
