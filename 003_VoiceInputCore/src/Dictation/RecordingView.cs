@@ -8,14 +8,14 @@ namespace VoiceInput.Core.Dictation;
 public static class RecClock
 {
     /// <summary>狀態列的倒數：剩餘幾秒（無條件進位，限制在 0 到上限之間）。</summary>
-    public static int Remaining(double elapsedSec, double capSec = 120)
+    public static int Remaining(double elapsedSec, double capSec = DictationConstants.MaxRecordSec)
         => (int)Math.Clamp(Math.Ceiling(capSec - elapsedSec), 0, Math.Ceiling(capSec));
 
     /// <summary>時間字串，格式為「分:秒」（秒補足兩位）。</summary>
     public static string Mmss(int sec) => $"{sec / 60}:{sec % 60:D2}";
 
     /// <summary>剩餘 &lt;=10 秒才算急。</summary>
-    public static bool IsUrgent(int sec) => sec <= 10;
+    public static bool IsUrgent(int sec) => sec <= DictationConstants.UrgentSec;
 }
 
 /// <summary>
@@ -73,5 +73,5 @@ public sealed class LevelMeter
     }
 
     /// <summary>音量計高度 0..1：-50 dB→0、-10 dB→1。</summary>
-    public static double Level(double db) => Math.Clamp((db - (-50)) / 40, 0, 1);
+    public static double Level(double db) => Math.Clamp((db - DictationConstants.LevelFloorDb) / DictationConstants.LevelRangeDb, 0, 1);
 }
