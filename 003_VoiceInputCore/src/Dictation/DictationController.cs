@@ -51,7 +51,7 @@ public sealed class DictationController
     public bool PauseAutoSend { get; set; } = true;
 
     /// <summary>Ctrl is used as the hotkey, so the pause is a comfortable two seconds.</summary>
-    public double PauseSec { get; set; } = 2.0;
+    public double PauseSec { get; set; } = DictationConstants.PauseAutoSendSec;
 
     /// <summary>Resolved on every recording tick, so a settings change applies at once.</summary>
     public Func<string?> HintProvider { get; set; } =
@@ -172,7 +172,7 @@ public sealed class DictationController
         public readonly LevelMeter Meter = new();
         public readonly SpeechGate Gate = new();
         public long RetryAtMs = -1L;
-        public double MaxSec = 65.0;
+        public double MaxSec = DictationConstants.WholeMaxRecordSec;
         public volatile string Caption = "";   // 上傳回呼寫，Tick 讀（跨執行緒）
         public long EndMs = -1;                 // recording end, for lag analysis
     }
@@ -209,7 +209,7 @@ public sealed class DictationController
         _log.Write("segmentation " + (on ? "on" : "off"));
         if (!on) return;
         s.SegOn = true;
-        s.MaxSec = 120.0;
+        s.MaxSec = DictationConstants.MaxRecordSec;
         s.RecId = RetryPolicy.NewRecId();
         string script; try { script = _seg.Script(); } catch { script = "hant"; }
         SegmentUploader? up = null;
@@ -330,7 +330,7 @@ public sealed class DictationController
 
         // Any other engine failure: retry with the configured delays, give up at the third failure.
         s.Failures++;
-        if (s.Failures >= 3)
+        if (s.Failures >= DictationConstants.MicEngineMaxAttempts)
         {
             s.Ended = true;
             Fail(DictationText.MicFailed("裝置無法開啟"), "mic-start-failed:engine");
@@ -394,7 +394,7 @@ public sealed class DictationController
                 if (firstAt < 0)
                 {
                     // Still opening. Give up after eight seconds total.
-                    if (now - s.StartMs > 8000)
+                    if (now - s.StartMs > DictationConstants.MicGiveUpMs)
                     {
                         Abort(s);
                         Fail("麥克風沒有回應，請再按一次", "mic-no-response");
@@ -408,14 +408,14 @@ public sealed class DictationController
                         // A slow start is reopened at most once, 3 s after this attempt began. The
                         // first start is left running, and OnStartResult releases it when it
                         // finally reports.
-                        if (!s.Opened && !s.StartReopened && now - s.StartBeginMs >= 3000)
+                        if (!s.Opened && !s.StartReopened && now - s.StartBeginMs >= DictationConstants.MicStartReopenMs)
                         {
                             s.StartReopened = true;
                             s.Cap = null; // the slow attempt is abandoned (its late result is ignored)
                             _log.Write("mic start slow, reopen");
                             if (!BeginAttempt(s)) return;
                         }
-                        else if (s.Opened && now - s.OpenedMs >= 3000)
+                        else if (s.Opened && now - s.OpenedMs >= DictationConstants.MicDataRetryMs)
                         {
                             // The second no-data window after a reopen ends the session rather
                             // than reopening again. Both a slow start and a no-data stall
@@ -450,7 +450,7 @@ public sealed class DictationController
 
                 // Without any detected speech, the recording stops at 6 s of audio rather than
                 // running to the cap.
-                if (!s.Gate.SpeechSeen && elapsedSec > 6.0)
+                if (!s.Gate.SpeechSeen && elapsedSec > DictationConstants.NoSpeechCancelSec)
                 {
                     Abort(s);
                     Fail("沒有聽到聲音，已停止", "no-speech");
@@ -539,7 +539,7 @@ public sealed class DictationController
 
         // A legacy tap with no usable speech gets a friendly local message, just like
         // the port's >1.2 s and SpeechDetected rules (port v1.2.34).
-        if (!s.Gate.SpeechSeen && seconds <= 1.2)
+        if (!s.Gate.SpeechSeen && seconds <= DictationConstants.TooShortSec)
         {
             s.Up?.Cancel();
             Fail("太短了，沒有送出", "too-short");
@@ -780,7 +780,7 @@ public sealed class DictationController
         if (d.Kind == DeliverKind.Held)
         { _overlay.Hide(); SetPhase(Phase.Idle); _card?.ShowHeld(text, d.Reason!.Value, DeliverText.DefaultNote(d.Reason!.Value)); }
         else
-        { SetPhase(Phase.Done); _dismissAt = _clock.MonotonicMs + (resent ? 1400 : 800); _overlay.Show(new OverlayView(OverlayKind.Done, resent ? "重送成功，已貼上" : "已送出", 0, false, "", "")); _log.Write($"done chars={text.Length}"); }
+        { SetPhase(Phase.Done); _dismissAt = _clock.MonotonicMs + (resent ? DictationConstants.DoneShowMs : DictationConstants.SentShowMs); _overlay.Show(new OverlayView(OverlayKind.Done, resent ? "重送成功，已貼上" : "已送出", 0, false, "", "")); _log.Write($"done chars={text.Length}"); }
     }
 
     /// <summary>Stages the completed unit, reusing upload artifacts; false when unavailable (v1.7.1).</summary>
@@ -954,7 +954,7 @@ public sealed class DictationController
     private void Done(int chars)
     {
         SetPhase(Phase.Done);
-        _dismissAt = _clock.MonotonicMs + 1400;
+        _dismissAt = _clock.MonotonicMs + DictationConstants.DoneShowMs;
         _overlay.Show(new OverlayView(OverlayKind.Done, DictationText.Done(chars), 0, false, "", ""));
         _log.Write($"done chars={chars}");
     }
@@ -962,7 +962,7 @@ public sealed class DictationController
     private void Fail(string text, string why)
     {
         SetPhase(Phase.Error);
-        _dismissAt = _clock.MonotonicMs + 3000;
+        _dismissAt = _clock.MonotonicMs + DictationConstants.ErrorShowMs;
         _overlay.Show(new OverlayView(OverlayKind.Error, text, 0, false, "", ""));
         _log.Write("error " + why);
     }
