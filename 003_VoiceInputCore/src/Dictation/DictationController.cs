@@ -549,7 +549,7 @@ public sealed class DictationController
         try { OnRecordingStopped?.Invoke((long)Math.Round(seconds * 1000)); } catch { }
         // The multiline result is read before the phase changes. A detector that has not answered
         // yet defaults to true rather than delaying the send.
-        bool mulFin = MultilineOf(s);
+        bool multiline = MultilineOf(s);
         SetPhase(Phase.Thinking);
         _thinkText = "AI 思考中";
         _overlay.Show(new OverlayView(OverlayKind.Thinking, _thinkText, 0, false, "", ""));
@@ -557,8 +557,8 @@ public sealed class DictationController
         // The segmented path needs segmentation on, at least one cut, and no failed push. Anything
         // else, including a short recording with no cuts, goes as one whole file.
         Pipeline = (s.SegOn && s.Seg is { HasCuts: true } && !s.SegBroken)
-            ? RunSegmentedAsync(s, pcm, mulFin)
-            : RunPipelineAsync(pcm, s.RecId, mulFin);
+            ? RunSegmentedAsync(s, pcm, multiline)
+            : RunPipelineAsync(pcm, s.RecId, multiline);
     }
 
 
