@@ -601,13 +601,12 @@ public sealed class DictationController
                 try { _queue.Stage(data, recId, false, ident.Multiline); staged = true; QueueChanged?.Invoke(); }
                 catch (Exception e) { _log.Write($"queue stage failed {e.GetType().Name}"); }
             }
-            var enc = new EncodeResult(AudioEncodeError.None, data, null, null, 0, 0);
             long txStart = _clock.MonotonicMs;
-            TranscribeResult r = await _transcribe(enc.Data, ident, CancellationToken.None).ConfigureAwait(true);
+            TranscribeResult r = await _transcribe(data, ident, CancellationToken.None).ConfigureAwait(true);
             long ms = _clock.MonotonicMs - t0;
             _log.Write(TimingLog.Timeline(_lastEndMs, -1, -1, -1, -1, txStart, _clock.MonotonicMs));
-            _log.Write(TimingLog.TxLine(enc.Data.Length, r.TimingLine));
-            _log.Write($"transcribe outcome={r.Outcome} http={r.HttpStatus} chars={r.Text.Length} attempts={r.Attempts} ms={ms} bytes={enc.Data.Length} queued={staged}");
+            _log.Write(TimingLog.TxLine(data.Length, r.TimingLine));
+            _log.Write($"transcribe outcome={r.Outcome} http={r.HttpStatus} chars={r.Text.Length} attempts={r.Attempts} ms={ms} bytes={data.Length} queued={staged}");
             var usage = r.Usage;
             if (usage is not null) { try { _onUsage?.Invoke(usage); } catch { } }
             // A recId is passed only when the item was staged. Complete and KeepInQueue then
@@ -681,8 +680,7 @@ public sealed class DictationController
             long tTx0 = -1, tEnd = -1;
             if (complete)
             {
-                bool stagedS = await StageForSegmentedAsync(recId, longRec, up, te.Data, tail.Silent, we, multiline).ConfigureAwait(true);
-                staged = stagedS;
+                staged = await StageForSegmentedAsync(recId, longRec, up, te.Data, tail.Silent, we, multiline).ConfigureAwait(true);
                 var payload = new SegPayload(up.Items, tail.Silent);
                 tTx0 = _clock.MonotonicMs;
                 var r = await opt.Transcribe(te.Data, ident, payload, CancellationToken.None).ConfigureAwait(true);
