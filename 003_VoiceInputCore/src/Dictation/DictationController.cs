@@ -465,7 +465,7 @@ public sealed class DictationController
                     return;
                 }
 
-                // Duration cap counts only recorded audio, measured from the first chunk (P0-3).
+                // Duration cap counts only recorded audio, measured from the first chunk.
                 if (elapsedSec >= s.MaxSec)
                 {
                     // Auto-send at the cap rather than discard speech the user already gave us
@@ -652,7 +652,7 @@ public sealed class DictationController
                 return;
             }
 
-            // Both full-recording encodes run while the segments finish (P0-5 overlap).
+            // Both full-recording encodes run while the segments finish.
             var tailEncT = _encoder.EncodeAsync(tail.Pcm);
             // The whole-file encode is skipped for long recordings, since no whole path exists for
             // them. A long recording therefore leaves we null.
@@ -713,7 +713,7 @@ public sealed class DictationController
                 return;
             }
 
-            // Incomplete upload set: never send a prefix (truncation invariant, 項目 0.6).
+            // Incomplete upload set: never send a prefix (truncation invariant).
             var failure = up.Failure ?? new SegFailure(SegFailKind.Timeout, 0, null);
             if (!longRec)
             {
@@ -726,8 +726,8 @@ public sealed class DictationController
                 Fail("錄音處理失敗，請再試一次", "encode-failed:whole");
                 return;
             }
-            // Long recordings have no whole fallback (項目 0.6): the tail encodes locally and
-            // the 0.5 recovery resends it as upload parts later — never dropped, never truncated.
+            // Long recordings have no whole fallback: the tail encodes locally and
+            // the recovery resends it as upload parts later — never dropped, never truncated.
             bool stagedL = te.Success && te.Data is not null;
             if (stagedL) stagedL = await StageForSegmentedAsync(recId, longRec: true, up, te.Data, tail.Silent, null, multiline).ConfigureAwait(true);
             staged = stagedL;
