@@ -127,7 +127,7 @@ public sealed partial class SegmentSession
         {
             // 硬顶兜底：超过软封顶后，当前段已够 TailGuardFrames 长时，
             // 从 _lastCutFrame+156（≈5s）起取概率最低的帧强制切段。
-            int begin = _lastCutFrame + 156;
+            int begin = _lastCutFrame + SegmentCutter.QuietFrom;
             // The lowest-probability frame is the quietest point to cut at. Taking the earliest
             // such frame on ties keeps the forced segment as short as possible.
             int best = begin;
