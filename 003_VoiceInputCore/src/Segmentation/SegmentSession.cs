@@ -21,9 +21,9 @@ public sealed partial class SegmentSession
     /// <summary>绝对安全顶：超过软封顶后只为防语音被困才切，至多 20 段。</summary>
     public const int HardMaxSegs = 20;
     /// <summary>已处理样本超过该数（125s @16k）后不再按常规切新段。</summary>
-    public const long StopCutAfterSamples = 16000L * 125;
+    public const long StopCutAfterSamples = PcmFormat.SampleRate * 125L;
     /// <summary>收尾尾段最少样本（0.3s @16k）——不足则补零。</summary>
-    public const int MinTailSamples = 16000 * 3 / 10;
+    public const int MinTailSamples = PcmFormat.SampleRate * 3 / 10;
     /// <summary>硬顶兜底最小段长（≈40s）：超顶后用它判断是否该强制再切段。</summary>
     public const int TailGuardFrames = 1250;
     /// <summary>有声概率阈。</summary>
@@ -43,7 +43,7 @@ public sealed partial class SegmentSession
     /// Holds every sample since the session began, because segments are copied out of it by
     /// absolute sample offset.
     /// </summary>
-    private short[] _buf = new short[16000 * 30]; // 预留 30s @16k
+    private short[] _buf = new short[PcmFormat.SampleRate * 30]; // 预留 30s @16k
     private long _total, _processed;     // 总样本数 / 已过帧的样本界
     private int _gateAccum, _frameAccum; // AdaptiveGate/FrameLevelMeter 各消费多少
     private int _frames;                 // 已消费帧数（512 sample/帧）
@@ -59,7 +59,7 @@ public sealed partial class SegmentSession
 
     public int CutCount { get; private set; }
     public bool HasCuts => CutCount > 0;
-    public double TotalSeconds => _total / 16000.0;
+    public double TotalSeconds => _total / (double)PcmFormat.SampleRate;
     public double Threshold => _thr;
 
     /// <summary>
@@ -183,7 +183,7 @@ public sealed partial class SegmentSession
             bool has = false;
             for (int f = _lastCutFrame; f < _probs.Count; f++)
                 if (_probs[f] >= VoiceProb) { has = true; break; }
-            return new SegTail(pcm, !has, tailSamples / 16000.0); // Silent = !has
+            return new SegTail(pcm, !has, tailSamples / (double)PcmFormat.SampleRate); // Silent = !has
         }
     }
 }
