@@ -180,10 +180,10 @@ public sealed partial class SegmentSession
             byte[] pcm = new byte[len * 2];
             if (tailSamples > 0)
                 System.Buffer.BlockCopy(_buf, (int)(_lastCutSample * 2), pcm, 0, (int)(tailSamples * 2));
-            bool has = false;
+            bool voiced = false;
             for (int f = _lastCutFrame; f < _probs.Count; f++)
-                if (_probs[f] >= VoiceProb) { has = true; break; }
-            return new SegTail(pcm, !has, tailSamples / (double)PcmFormat.SampleRate); // Silent = !has
+                if (_probs[f] >= VoiceProb) { voiced = true; break; }
+            return new SegTail(pcm, !voiced, tailSamples / (double)PcmFormat.SampleRate); // Silent = !voiced
         }
     }
 }
