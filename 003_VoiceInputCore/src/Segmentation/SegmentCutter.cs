@@ -9,7 +9,7 @@ public sealed class SegmentCutter
     /// <summary>
     /// 16000 / 512 = 31.25 frames per second, so 93 frames is about 3 s and 312 about 10 s.
     /// </summary>
-    public const double Fps = 3_000_000.0 / 96_000.0;  // 31.25
+    public const double Fps = (double)PcmFormat.SampleRate / SegmentSession.FrameSize;  // 31.25
     public const int MinSeg = 93;     // shortest segment, about 3 s
     public const int Natural = 12;    // gap confirming a cut immediately
     public const int ShortPause = 12; // candidate-gap floor
