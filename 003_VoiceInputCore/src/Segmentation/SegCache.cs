@@ -15,23 +15,23 @@ public sealed class SegCache
 
     private readonly IClock _clock;
     private readonly object _lock = new();
-    private readonly Dictionary<(string, int), (SegItem Item, long At)> _d = new();
+    private readonly Dictionary<(string, int), (SegItem Item, long At)> _entries = new();
 
     public SegCache(IClock? clock = null) => _clock = clock ?? SystemClock.Instance;
 
     public void Set(string recId, int idx, SegItem item)
     {
         // A later Set for the same key replaces the entry and restarts its age.
-        lock (_lock) _d[(recId, idx)] = (item, _clock.MonotonicMs);   // monotonic: wall-clock steps must not evict a live entry
+        lock (_lock) _entries[(recId, idx)] = (item, _clock.MonotonicMs);   // monotonic: wall-clock steps must not evict a live entry
     }
 
     public SegItem? Get(string recId, int idx)
     {
         lock (_lock)
         {
-            if (!_d.TryGetValue((recId, idx), out var e)) return null;
+            if (!_entries.TryGetValue((recId, idx), out var e)) return null;
             // Expired entries are removed only on read, so unread ones stay until Remove.
-            if (_clock.MonotonicMs - e.At > TtlMs) { _d.Remove((recId, idx)); return null; }
+            if (_clock.MonotonicMs - e.At > TtlMs) { _entries.Remove((recId, idx)); return null; }
             return e.Item;
         }
     }
@@ -42,7 +42,7 @@ public sealed class SegCache
         {
             // ToList copies the keys first, since the dictionary cannot change while it is
             // enumerated.
-            foreach (var k in _d.Keys.Where(k => k.Item1 == recId).ToList()) _d.Remove(k);
+            foreach (var k in _entries.Keys.Where(k => k.Item1 == recId).ToList()) _entries.Remove(k);
         }
     }
 }
