@@ -12,7 +12,7 @@ public static class FocusClassifier
     // Control types that are clearly not a writable text entry. Listed positively
     // because everything *not* listed here (Edit/Document/ComboBox/…) goes through
     // the value probes instead.
-    private static readonly HashSet<string> Clearly = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> ClearlyNotEditable = new(StringComparer.Ordinal)
     {
         "ControlType.Button", "ControlType.CheckBox", "ControlType.RadioButton",
         "ControlType.MenuItem", "ControlType.Menu", "ControlType.MenuBar",
@@ -37,7 +37,7 @@ public static class FocusClassifier
 
         // A known non-text type wins over the probes, so a button reporting a writable value still
         // reads as NotEditable.
-        if (controlType is not null && Clearly.Contains(controlType))
+        if (controlType is not null && ClearlyNotEditable.Contains(controlType))
             return FocusKind.NotEditable;
 
         // From here on the type is unlisted or null; a writable value pattern is enough to paste.
