@@ -24,7 +24,7 @@ public sealed class AudioInputDataEventArgs : EventArgs
 /// </summary>
 public sealed class WasapiAudioInput : IAudioInput, IDisposable
 {
-    private readonly Func<MMDevice> _deviceFactory;
+    private readonly Func<MMDevice>? _deviceFactory;
     private WasapiCapture? _capture;
     private MMDeviceEnumerator? _enumerator;
 
@@ -40,7 +40,7 @@ public sealed class WasapiAudioInput : IAudioInput, IDisposable
     public WaveFormat Format { get; private set; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
 
     /// <summary>非 null 時用它拿裝置；null 走預設裝置。</summary>
-    public WasapiAudioInput(Func<MMDevice>? deviceFactory = null) => _deviceFactory = deviceFactory!;
+    public WasapiAudioInput(Func<MMDevice>? deviceFactory = null) => _deviceFactory = deviceFactory;
 
     public event EventHandler<AudioInputDataEventArgs>? DataAvailable;
     public event EventHandler<Exception?>? Stopped;
