@@ -125,12 +125,12 @@ public sealed class AudioCapture : IAudioCapture, IDisposable
     public AudioCapture()
         : this(() => new WasapiAudioInput()) { }
 
-    public AudioCapture(Func<IAudioInput> inputFactory, double maxSeconds = 120)
+    public AudioCapture(Func<IAudioInput> inputFactory, double maxSeconds = AudioLimits.MaxRecordSec)
     {
         _inputFactory = inputFactory;
         // Requests above 120 seconds are clamped to 120. At 16 kHz mono 16-bit that is 32,000
         // bytes a second, or 3,840,000 bytes in all.
-        _maxBytes = PcmFormat.BytesOf(Math.Min(maxSeconds, 120));
+        _maxBytes = PcmFormat.BytesOf(Math.Min(maxSeconds, AudioLimits.MaxRecordSec));
     }
 
     public event EventHandler<PcmChunkEventArgs>? PcmAvailable;

@@ -90,7 +90,7 @@ public sealed class MediaFoundationAacEncoder : IAudioEncoder
         try
         {
             // 16k mono s16 → float → 重採樣到 48k → 16-bit → AAC。
-            var inFmt = new WaveFormat(16000, 16, 1);
+            var inFmt = new WaveFormat(PcmFormat.SampleRate, PcmFormat.BitsPerSample, PcmFormat.Channels);
             using var src = new RawSourceWaveStream(new MemoryStream(pcm.ToArray()), inFmt);
             var sampleProvider = new WdlResamplingSampleProvider(src.ToSampleProvider(), EncoderSampleRate);
             var to16 = new SampleToWaveProvider16(sampleProvider);

@@ -42,7 +42,7 @@ public sealed class PcmFormatConverter
         ISampleProvider s = _buffer.ToSampleProvider();            // raw → IEEE float
         if (s.WaveFormat.Channels > 1) s = new DownmixSampleProvider(s);   // (L+R)/2，不拿左聲道
         // Downmixing runs before resampling, so the resampler only has to handle one channel.
-        if (s.WaveFormat.SampleRate != 16000) s = new WdlResamplingSampleProvider(s, 16000);
+        if (s.WaveFormat.SampleRate != PcmFormat.SampleRate) s = new WdlResamplingSampleProvider(s, PcmFormat.SampleRate);
         _chain = s;
     }
 
