@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using VoiceInput.Core.Delivery;
+using VoiceInput.Core.Hotkey;
 
 namespace VoiceInput.Platform.Delivery;
 
@@ -52,7 +53,7 @@ public static class PasteKeystroke
         INPUT K(ushort vk, bool up) => new()
         {
             type = INPUT_KEYBOARD,
-            Key = new KEYBDINPUT { wVk = vk, dwFlags = up ? KEYEVENTF_KEYUP : 0, dwExtraInfo = 0x56494E50 }
+            Key = new KEYBDINPUT { wVk = vk, dwFlags = up ? KEYEVENTF_KEYUP : 0, dwExtraInfo = (nuint)SyntheticInput.Marker }
         };
         // Order matters: Ctrl goes down before V and comes up after it, so the target sees V while
         // Ctrl is held. Send reports 4 only when all four events were inserted.
