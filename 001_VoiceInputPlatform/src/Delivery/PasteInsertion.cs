@@ -230,7 +230,7 @@ public sealed class TextInserter : ITextDeliverer
         // 漸進式探焦：每輪有時間預算，探到結果就提前收手；逾時視為 Unknown。
         // 探針的 COM 呼叫不吃 CancellationToken，所以用 WhenAny 限時。
         var focus = FocusKind.Unknown;
-        var probeSw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var probeSw = Stopwatch.GetTimestamp();
         var probes = 0;
         for (var i = 0; i < ProbeBudgetsMs.Length; i++)
         {
@@ -251,25 +251,25 @@ public sealed class TextInserter : ITextDeliverer
         if (focus == FocusKind.NotEditable) return Hold(text, HeldReason.NotEditable, "probe");
         if (focus == FocusKind.Password) return Hold(text, HeldReason.Password, "probe");
 
-        var swBackup = System.Diagnostics.Stopwatch.GetTimestamp();
+        var stepSw = Stopwatch.GetTimestamp();
         var backup = ClipboardService.Backup();                        // RX-2
-        var backupMs = Ms(swBackup);
-        swBackup = System.Diagnostics.Stopwatch.GetTimestamp();
+        var backupMs = Ms(stepSw);
+        stepSw = Stopwatch.GetTimestamp();
         var seq = ClipboardService.SetText(text, true);
-        var setMs = Ms(swBackup);
+        var setMs = Ms(stepSw);
         // A zero sequence number is treated as a failed clipboard write, and nothing is pasted.
         // The -1 values mark the Ctrl wait and send steps as not reached.
         if (seq == 0) { LogTiming(probeMs, probes, backupMs, setMs, -1, -1); return new DeliverResult(DeliverKind.Held, HeldReason.PasteFailed, "clipboard-write"); }
 
         // RX-7 Ctrl 競態：等使用者放手再送；逾時就照送。
-        swBackup = System.Diagnostics.Stopwatch.GetTimestamp();
+        stepSw = Stopwatch.GetTimestamp();
         PasteKeystroke.WaitCtrlReleased();
-        var ctrlMs = Ms(swBackup);
+        var ctrlMs = Ms(stepSw);
 
-        swBackup = System.Diagnostics.Stopwatch.GetTimestamp();
+        stepSw = Stopwatch.GetTimestamp();
         var injected = PasteKeystroke.Send();
         // 放在 if 之外 —— 送出失敗時也要留下計時紀錄。
-        LogTiming(probeMs, probes, backupMs, setMs, ctrlMs, Ms(swBackup));
+        LogTiming(probeMs, probes, backupMs, setMs, ctrlMs, Ms(stepSw));
         // Anything short of all four events counts as failure. The text is already on the
         // clipboard from the successful SetText.
         if (injected != 4)
