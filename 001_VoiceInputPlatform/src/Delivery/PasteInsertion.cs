@@ -275,7 +275,7 @@ public sealed class TextInserter : ITextDeliverer
         if (injected != 4)
             return new DeliverResult(DeliverKind.Held, HeldReason.PasteFailed, "sendinput:" + injected);
 
-        // Only a confirmed Ready focus restores the old clipboard; in every other case the text
+        // Only a confirmed Editable focus restores the old clipboard; in every other case the text
         // stays on it.
         if (focus == FocusKind.Editable)
         {
