@@ -85,8 +85,8 @@ public static class ClipboardService
 
     public static ClipboardBackup Backup()
     {
-        var b = new ClipboardBackup();
-        if (!Open()) { b.Unsafe = true; return b; }
+        var backup = new ClipboardBackup();
+        if (!Open()) { backup.Unsafe = true; return backup; }
         try
         {
             var formats = new List<uint>();
@@ -97,22 +97,22 @@ public static class ClipboardService
             {
                 if (hasDib && f is CF_BITMAP or CF_PALETTE) continue;
                 if (f is CF_BITMAP or CF_PALETTE or CF_METAFILEPICT or CF_ENHMETAFILE or CF_OWNERDISPLAY
-                    or CF_DSPBITMAP or CF_DSPMETAFILEPICT or CF_DSPENHMETAFILE or (>= 0x200 and <= 0x3FF)) { b.Unsafe = true; continue; }
+                    or CF_DSPBITMAP or CF_DSPMETAFILEPICT or CF_DSPENHMETAFILE or (>= 0x200 and <= 0x3FF)) { backup.Unsafe = true; continue; }
                 var h = GetClipboardData(f);
                 var size = h == 0 ? 0 : (int)GlobalSize(h);
                 var p = size == 0 ? 0 : GlobalLock(h);
-                if (p == 0) { b.Unsafe = true; continue; }
+                if (p == 0) { backup.Unsafe = true; continue; }
                 try
                 {
                     var data = new byte[size];
                     Marshal.Copy(p, data, 0, size);
-                    b.Items.Add((f, data));
+                    backup.Items.Add((f, data));
                 }
                 finally { GlobalUnlock(h); }
             }
         }
         finally { CloseClipboard(); }
-        return b;
+        return backup;
     }
 
     /// <summary>剪貼簿序號仍是 seq（沒人改過）才把備份放回去。</summary>
