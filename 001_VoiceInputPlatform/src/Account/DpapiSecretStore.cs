@@ -62,9 +62,9 @@ public sealed class DpapiSecretStore : ISecretStore
             if (!ok) return null;
             try
             {
-                var out2 = new byte[outp.cbData];
-                Marshal.Copy(outp.pbData, out2, 0, outp.cbData);
-                return out2;
+                var result = new byte[outp.cbData];
+                Marshal.Copy(outp.pbData, result, 0, outp.cbData);
+                return result;
             }
             finally { LocalFree(outp.pbData); }
         }
@@ -93,9 +93,9 @@ public sealed class DpapiSecretStore : ISecretStore
     {
         try
         {
-            var p = PathOf(name);
+            var path = PathOf(name);
             // A missing file and a file that no longer decrypts both give null.
-            return File.Exists(p) ? Run(false, File.ReadAllBytes(p)) : null;
+            return File.Exists(path) ? Run(false, File.ReadAllBytes(path)) : null;
         }
         catch { return null; }
     }
