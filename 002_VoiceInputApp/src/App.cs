@@ -141,7 +141,7 @@ public sealed class App : Application
             () => flusher.FlushAsync(true), seg, new MultilineDetector(probe));
         dictation.OnTextInserted = _runFlag.Touch;
         dictation.HintProvider = () => settings.EndMode switch { EndMode.Ctrl => DictationText.HintCtrl, EndMode.Pause => DictationText.HintPause, _ => DictationText.Hint };
-        var tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+        var tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(DictationConstants.TickMs) };
         tick.Tick += (_, _) => dictation.Tick();
         tick.Start();
 
