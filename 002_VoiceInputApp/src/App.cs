@@ -80,14 +80,14 @@ public sealed class App : Application
         // 帳號與同步
         var cloud = new CloudAccountHttp(http, () => deviceId, server, log);
         var api = cloud.BaseUrl;
-        var g0 = new GoogleSignInOptions();
+        var googleDefaults = new GoogleSignInOptions();
         var googleOptions = new GoogleSignInOptions
         {
             Cloud = new CloudTokenExchange(cloud),
             Client = () => new GoogleClientConfig(settings.GoogleClientId),
-            AuthEndpoint = server is null ? g0.AuthEndpoint : server + "/google/auth",
-            TokenEndpoint = server is null ? g0.TokenEndpoint : server + "/google/token",
-            RevokeEndpoint = server is null ? g0.RevokeEndpoint : server + "/google/revoke",
+            AuthEndpoint = server is null ? googleDefaults.AuthEndpoint : server + "/google/auth",
+            TokenEndpoint = server is null ? googleDefaults.TokenEndpoint : server + "/google/token",
+            RevokeEndpoint = server is null ? googleDefaults.RevokeEndpoint : server + "/google/revoke",
         };
         var google = new GoogleAccountService(new GoogleSession(http, secrets, browser, clock, log: log, options: googleOptions), cloud);
         var apple = new AppleSession(cloud, browser, clock, log: log);
