@@ -298,12 +298,12 @@ public partial class MainWindow : Window
         // An empty code shows a placeholder and offers no copy link, because there is nothing to
         // copy.
         string code = _h.DeviceCode.Length > 0 ? _h.DeviceCode : "連線後顯示";
-        var code_tb = Kit.Mono(code, 12);
-        code_tb.Foreground = Theme.Text;
-        code_tb.Margin = new Thickness(0, 4, 0, 0);
+        var codeBlock = Kit.Mono(code, 12);
+        codeBlock.Foreground = Theme.Text;
+        codeBlock.Margin = new Thickness(0, 4, 0, 0);
         // The automation name includes the code itself, so screen readers announce its value.
-        System.Windows.Automation.AutomationProperties.SetName(code_tb, Loc.T("裝置代碼") + " " + code);
-        sp.Children.Add(code_tb);
+        System.Windows.Automation.AutomationProperties.SetName(codeBlock, Loc.T("裝置代碼") + " " + code);
+        sp.Children.Add(codeBlock);
         if (_h.DeviceCode.Length > 0)
         {
             var copy = Kit.CopyLink("複製", "已複製", () => _h.DeviceCode, 1500, 12);
@@ -359,16 +359,16 @@ public partial class MainWindow : Window
             page.Measure(new Size(w - 221, double.PositiveInfinity));
             // The export is never shorter than the visible window.
             double ph = Math.Max(h, page.DesiredSize.Height);
-            var full_g = new Grid { Width = w, Height = ph, Background = Theme.Bg };
-            full_g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
-            full_g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1) });
-            full_g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            full_g.Children.Add(new Border { Child = Sidebar(), Background = Theme.Side });
+            var fullGrid = new Grid { Width = w, Height = ph, Background = Theme.Bg };
+            fullGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+            fullGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1) });
+            fullGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            fullGrid.Children.Add(new Border { Child = Sidebar(), Background = Theme.Side });
             var line = new Border { Background = Theme.Line };
-            Grid.SetColumn(line, 1); full_g.Children.Add(line);
-            Grid.SetColumn(page, 2); full_g.Children.Add(page);
-            full_g.Measure(new Size(w, ph)); full_g.Arrange(new Rect(0, 0, w, ph)); full_g.UpdateLayout();
-            visual = full_g; h = ph;
+            Grid.SetColumn(line, 1); fullGrid.Children.Add(line);
+            Grid.SetColumn(page, 2); fullGrid.Children.Add(page);
+            fullGrid.Measure(new Size(w, ph)); fullGrid.Arrange(new Rect(0, 0, w, ph)); fullGrid.UpdateLayout();
+            visual = fullGrid; h = ph;
         }
         // The bitmap renders at 144 DPI, 1.5 times 96, so an 800×600 layout becomes a 1200×900
         // pixel PNG.
