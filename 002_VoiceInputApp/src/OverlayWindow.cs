@@ -203,7 +203,7 @@ public sealed class OverlayWindow : Window, IOverlay
         }
         // These pixel sizes match PanelW and PanelH at 96 dpi, so the image is one pixel per
         // logical unit.
-        var bmp = new Media.Imaging.RenderTargetBitmap(640, 230, 96, 96, Media.PixelFormats.Pbgra32);
+        var bmp = new Media.Imaging.RenderTargetBitmap((int)PanelW, (int)PanelH, 96, 96, Media.PixelFormats.Pbgra32);
         bmp.Render(visual);
         var enc = new Media.Imaging.PngBitmapEncoder();
         enc.Frames.Add(Media.Imaging.BitmapFrame.Create(bmp));
