@@ -172,7 +172,7 @@ public sealed class ResultCardWindow : Window, IResultCard
         return tpl;
     }
 
-    private Button Close()
+    private Button CloseButton()
     {
         var button = new Button
         {
@@ -193,7 +193,7 @@ public sealed class ResultCardWindow : Window, IResultCard
         CurrentText = text;
         var panel = new StackPanel();
         var header = new DockPanel();
-        var close = Close();
+        var close = CloseButton();
         DockPanel.SetDock(close, Dock.Right);
         header.Children.Add(close);
         header.Children.Add(Label(DeliverText.Title(reason), Orange, 15, FontWeights.Bold));
@@ -231,7 +231,7 @@ public sealed class ResultCardWindow : Window, IResultCard
         CurrentText = null;
         var panel = new StackPanel();
         var header = new DockPanel();
-        var close = Close();
+        var close = CloseButton();
         DockPanel.SetDock(close, Dock.Right);
         header.Children.Add(close);
         header.Children.Add(Label(title, Orange, 15, FontWeights.Bold));
