@@ -82,10 +82,10 @@ public sealed class ResultCardWindow : Window, IResultCard
     {
         try
         {
-            GetCursorPos(out var points);
+            GetCursorPos(out var point);
             // Flag 2 picks the nearest monitor, so a pointer between screens still yields a
             // monitor.
-            var mon = MonitorFromPoint(points, 2);
+            var mon = MonitorFromPoint(point, 2);
             var mi = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
             if (!GetMonitorInfo(mon, ref mi)) return;
             // Placement is done in physical pixels, so WPF units are scaled by the monitor DPI; at
