@@ -7,11 +7,11 @@ namespace VoiceInput.App;
 /// <summary>辨識事件寫到記錄檔（超過 512KB 時留尾 256KB）。鎖內呼叫、失敗吞掉。</summary>
 public sealed class FileLog : IDictationLog
 {
+    public string Path { get; }
     /// <summary>
     /// Appends are serialised by the lock, so only one writer at a time can trim or append within
     /// this process.
     /// </summary>
-    public string Path { get; }
     private readonly object _lock = new();
     public FileLog(string path) => Path = path;
 
