@@ -9,8 +9,8 @@ using VoiceInput.Core.Ui;
 namespace VoiceInput.App.Ui;
 
 /// <summary>Help (news-page.tsx): three framed instruction cards, a collapsible FAQ (one
-/// open at a time), an expandable disclosure of the verbatim open-source license text
-/// (#52.5), and a footer (version, device code, website link) whose device
+/// open at a time), an expandable disclosure of the verbatim open-source license text,
+/// and a footer (version, device code, website link) whose device
 /// code copies on click (the web's navigator.clipboard.writeText analogue).</summary>
 public static class HelpPage
 {
@@ -19,7 +19,7 @@ public static class HelpPage
     /// survives the page being rebuilt from scratch on every click.
     /// </summary>
     public static int OpenFaq = -1;
-    public static bool OpenLicense; // the footer's license disclosure (#52.5), collapsed by default
+    public static bool OpenLicense; // the footer's license disclosure, collapsed by default
 
     /// <summary>
     /// Builds the whole page fresh on every call. Toggles change only the static state and then
@@ -93,7 +93,7 @@ public static class HelpPage
             });
         }
 
-        // The project's open-source attribution (#52.5): the verbatim license text.
+        // The project's open-source attribution: the verbatim license text.
         // A disclosure row like the FAQ above; collapsed by default, only when asked.
         var licOpen = OpenLicense;
         var licStack = new StackPanel();
@@ -125,7 +125,7 @@ public static class HelpPage
             Child = licStack, Margin = new Thickness(0, 12, 0, 0),
         });
 
-        // Board fix (8.17.23): the device code must show here so a person can hold it
+        // The device code must show here so a person can hold it
         // and compare while walking a remote session through the test sheet — the
         // same connection dlg.tsx's About modal has.
         var footer = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 22, 0, 8) };
@@ -172,7 +172,7 @@ public static class HelpPage
     private static ControlTemplate PlainT() => (ControlTemplate)System.Windows.Markup.XamlReader.Parse(
         "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'><ContentPresenter/></ControlTemplate>");
 
-    /// <summary>The device code, tap-to-copy. Board fix (8.17.23): take the click on a
+    /// <summary>The device code, tap-to-copy. Take the click on a
     /// Border, not the TextBlock — the TextBlock is transparent to hit-testing, so the
     /// 連線後顯示→code swap left the border unable to receive the actual click (a tap
     /// on the code did nothing). Auto clears after 1.5 s, the way the web's copy

@@ -5,7 +5,7 @@ using VoiceInput.Core.Update;
 
 namespace VoiceInput.App.Ui;
 
-/// <summary>更新橫幅（074）：UpdateService 有提議時顯示版本、說明與「立即更新 / 略過此版 / 稍後」；
+/// <summary>更新橫幅：UpdateService 有提議時顯示版本、說明與「立即更新 / 略過此版 / 稍後」；
 /// 沒有提議回 null。狀態改變由主視窗訂閱 Update.Changed 重建。</summary>
 public static class UpdateCard
 {
