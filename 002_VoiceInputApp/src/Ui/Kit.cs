@@ -376,7 +376,7 @@ public static class Kit
             });
         }
         else g.Children.Add(new Ellipse { Stroke = Theme.CheckOff, StrokeThickness = 2 });
-        // Only the done state sets an accessible name; the step circle itself has none.
+        // Both states set an accessible name; the numbered step circle has none.
         AutomationProperties.SetName(g, done ? "已完成" : "未完成");
         return g;
     }
