@@ -143,9 +143,9 @@ public static class HelpPage
         // not stop the page from building.
         try
         {
-            var dc = h.Diag?.State.RecentCode();
-            if (dc is { Length: > 0 })
-                footer.Children.Add(Center(Kit.Gray(Loc.T("診斷代碼") + "  " + dc, 15, new Thickness(0, 6, 0, 0))));
+            var diagCode = h.Diag?.State.RecentCode();
+            if (diagCode is { Length: > 0 })
+                footer.Children.Add(Center(Kit.Gray(Loc.T("診斷代碼") + "  " + diagCode, 15, new Thickness(0, 6, 0, 0))));
         }
         catch { }
         var link = Kit.Link("voicemaker.example/voiceinput", () => { h.OpenUrl("https://voicemaker.example/voiceinput"); }, false, 15);
