@@ -127,7 +127,7 @@ public static class HomePage
         usage.Children.Add(grid);
         col.Children.Add(usageCard);
 
-        var (card3, last) = Kit.Card();
+        var (lastCard, last) = Kit.Card();
         last.Children.Add(Kit.CardHead("最近一句"));
         // Takes the first text row; other row kinds are skipped. With no text rows the empty-state
         // prompt is shown.
@@ -146,7 +146,7 @@ public static class HomePage
             r.Children.Add(Kit.Text(t.Entry.Text, 15));
             last.Children.Add(r);
         }
-        col.Children.Add(card3);
+        col.Children.Add(lastCard);
         return col;
     }
 }
