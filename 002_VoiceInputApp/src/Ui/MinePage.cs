@@ -287,10 +287,10 @@ public static class MinePage
         var usage = h.Usage;
         // Developer wins over the weekly plan: a developer on a weekly plan gets the monthly
         // count, not the bar.
-        bool weekShined = usage?.WeeklyPlan == true && usage?.Developer != true;
+        bool showWeekBar = usage?.WeeklyPlan == true && usage?.Developer != true;
         string headTitle = usage == null ? "我的方案"
             : usage.Developer ? "本月已用"
-            : weekShined ? "本週已用"
+            : showWeekBar ? "本週已用"
             : "我的方案";
         panel.Children.Add(Kit.CardHead(headTitle));
         // With no usage data, the card shows loading when online and unavailable when offline, and
@@ -300,18 +300,18 @@ public static class MinePage
             panel.Children.Add(Kit.Gray(h.Online ? "讀取中…" : "暫時無法取得"));
             return box;
         }
-        if (weekShined)
+        if (showWeekBar)
         {
             // Clamped at 0 so a remaining value above the limit shows as nothing used, never a
             // negative amount.
-            long usedU = Math.Max(0, usage.WeekLimitUnits - usage.WeekRemainingUnits);
+            long usedUnits = Math.Max(0, usage.WeekLimitUnits - usage.WeekRemainingUnits);
             // The ratio is clamped to 0–1 so the bar never overflows the track. For example, 300
             // used of 1000 gives 0.3.
             double ratio = usage.WeekLimitUnits > 0
-                ? Math.Clamp(usedU / (double)usage.WeekLimitUnits, 0, 1)
+                ? Math.Clamp(usedUnits / (double)usage.WeekLimitUnits, 0, 1)
                 : 0;                     // 額度尚未告訴 App（WeekLimit=0）先填空
             panel.Children.Add(Bar(ratio));
-            var usedText = UiText.UsageUsedOf(usedU, usage.WeekLimitUnits);
+            var usedText = UiText.UsageUsedOf(usedUnits, usage.WeekLimitUnits);
             if (usage.WeekResetsAtMs > 0)
             {
                 var reset = DateTimeOffset.FromUnixTimeMilliseconds(usage.WeekResetsAtMs);
@@ -370,9 +370,9 @@ public static class MinePage
         // 清除二次確認
         if (ConfirmClear && rows.Count > 0)
         {
-            var (boxA, a) = Kit.Alert();
-            boxA.Margin = new(0, 0, 0, 10);
-            a.Children.Add(Kit.Text("清除全部？未送達的錄音也會一起刪除。", 14, true, null, null, true));
+            var (confirmBox, confirm) = Kit.Alert();
+            confirmBox.Margin = new(0, 0, 0, 10);
+            confirm.Children.Add(Kit.Text("清除全部？未送達的錄音也會一起刪除。", 14, true, null, null, true));
             var act = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new(0, 10, 0, 0) };
             var cancel = Kit.Secondary("取消", () => { ConfirmClear = false; rebuild(); }, compact: true);
             cancel.Margin = new(0, 0, 10, 0); act.Children.Add(cancel);
@@ -384,8 +384,8 @@ public static class MinePage
                 if (!h.TryClearAll()) ClearNote = "有一段正在送出，請稍後再清除";
                 rebuild();
             }, compact: true));
-            a.Children.Add(act);
-            panel.Children.Add(boxA);
+            confirm.Children.Add(act);
+            panel.Children.Add(confirmBox);
         }
         if (ClearNote != null) panel.Children.Add(Kit.Text(ClearNote, 13, false, Theme.Orange, new(0, 0, 0, 8), true));
         if (rows.Count == 0) { panel.Children.Add(Kit.Gray("沒有紀錄")); return box; }
@@ -399,16 +399,16 @@ public static class MinePage
             panel.Children.Add(Row(rows[i], h, rebuild, now));
         }
         if (rows.Count > 5)
-            panel.Children.Add(Wrap(Kit.Link(ShowAll ? "收合" : UiText.ShowAllN(rows.Count), () => { ShowAll = !ShowAll; rebuild(); }, false, 13)));
+            panel.Children.Add(LeftAligned(Kit.Link(ShowAll ? "收合" : UiText.ShowAllN(rows.Count), () => { ShowAll = !ShowAll; rebuild(); }, false, 13)));
         return box;
     }
 
     // 「全部」連結靠左，與上方列隔開
-    static FrameworkElement Wrap(FrameworkElement l)
+    static FrameworkElement LeftAligned(FrameworkElement link)
     {
-        l.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-        l.Margin = new(0, 8, 0, 0);
-        return l;
+        link.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        link.Margin = new(0, 8, 0, 0);
+        return link;
     }
 
     // 一列：時間｜內容或「未送達」｜複製／重送。
@@ -430,12 +430,12 @@ public static class MinePage
             left.Children.Add(Kit.Gray(RecentText.Chars(t.Entry.Chars), 12));
             // Only entries longer than 70 characters get an expand link. Shorter ones show whole
             // or are trimmed to 40 px with no toggle.
-            bool long_ = t.Entry.Text.Length > 70;
+            bool isLong = t.Entry.Text.Length > 70;
             bool expanded = Expanded.Contains(row.RecId);
             var body = Kit.Text(t.Entry.Text, 14, false, selectable: true);
             if (!expanded) { body.MaxHeight = 40; body.TextTrimming = System.Windows.TextTrimming.CharacterEllipsis; }
             mid.Children.Add(body);
-            if (long_)
+            if (isLong)
             {
                 var id = row.RecId;
                 // Remove returns false when the id was not expanded, so this single call toggles
