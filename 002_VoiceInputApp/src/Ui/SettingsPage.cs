@@ -72,7 +72,7 @@ public static class SettingsPage
             names.Children.Add(nameText);
             if (it == "orig") names.Children.Add(Kit.Gray("說什麼寫什麼，不翻譯", 12));
             row.Children.Add(names);
-            var row2 = new Border
+            var rowBox = new Border
             {
                 MinHeight = 36, CornerRadius = new CornerRadius(8),
                 Background = isSel ? Theme.OrangeTint(0.10) : System.Windows.Media.Brushes.Transparent,
@@ -80,7 +80,7 @@ public static class SettingsPage
                 Opacity = busy ? 0.45 : 1,
                 Child = row
             };
-            var btn = PlainBtn(row2, Loc.T("勾選") + " " + name, () => Toggle(it));
+            var btn = PlainBtn(rowBox, Loc.T("勾選") + " " + name, () => Toggle(it));
             btn.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             stack.Children.Add(btn);
         }
@@ -162,9 +162,9 @@ public static class SettingsPage
         var (talkCard, talk) = Kit.Card();
         talk.Children.Add(Kit.Heavy("說話", 15, margin: new(0, 0, 0, 6)));
         var keyRow = new DockPanel { Margin = new(0, 4, 0, 4) };
-        var keyCapBtn = Kit.Gray("按兩下 Ctrl（固定）", 15);
-        DockPanel.SetDock(keyCapBtn, Dock.Right);
-        keyRow.Children.Add(keyCapBtn);
+        var keyCap = Kit.Gray("按兩下 Ctrl（固定）", 15);
+        DockPanel.SetDock(keyCap, Dock.Right);
+        keyRow.Children.Add(keyCap);
         keyRow.Children.Add(Kit.Text("錄音按鍵", 15));
         talk.Children.Add(keyRow);
         talk.Children.Add(Kit.Divider());
@@ -241,12 +241,12 @@ public static class SettingsPage
         stack.Children.Add(pasteCard);
 
         // 開機啟動與更新
-        var (startCard, gs) = Kit.Card();
-        gs.Children.Add(Kit.ToggleRow("開機自動啟動語聲", null, s.AutoStart, v => s.AutoStart = v));
-        gs.Children.Add(Kit.Divider(new(0, 6, 0, 6)));
+        var (startCard, start) = Kit.Card();
+        start.Children.Add(Kit.ToggleRow("開機自動啟動語聲", null, s.AutoStart, v => s.AutoStart = v));
+        start.Children.Add(Kit.Divider(new(0, 6, 0, 6)));
         // AutoCheck triggers a rebuild, while AutoStart does not, because the update banner at the
         // top depends on this setting.
-        gs.Children.Add(Kit.ToggleRow("自動檢查更新", null, s.AutoCheck, v => { s.AutoCheck = v; rebuild(); }));
+        start.Children.Add(Kit.ToggleRow("自動檢查更新", null, s.AutoCheck, v => { s.AutoCheck = v; rebuild(); }));
         stack.Children.Add(startCard);
 
         // 輸出語言：翻譯功能開了才出現（由 h.Usage 提供）
@@ -306,7 +306,7 @@ public static class SettingsPage
         // 隱私與權限
         var (privacyCard, pp) = Kit.Card();
         pp.Children.Add(Kit.Heavy("隱私與權限", 15, margin: new(0, 0, 0, 6)));
-        var r1 = new DockPanel { Margin = new(0, 6, 0, 6) };
+        var consentRow = new DockPanel { Margin = new(0, 6, 0, 6) };
         var consentBtn = Kit.Link(s.Consent ? "已同意 · 改成不同意" : "未同意 · 改成同意", () =>
         {
             // Consent changes go through the host instead of setting s directly. The link text is
@@ -315,16 +315,16 @@ public static class SettingsPage
             rebuild();
         });
         DockPanel.SetDock(consentBtn, Dock.Right);
-        r1.Children.Add(consentBtn);
-        r1.Children.Add(Kit.Text("語音送雲端辨識", 15));
-        pp.Children.Add(r1);
+        consentRow.Children.Add(consentBtn);
+        consentRow.Children.Add(Kit.Text("語音送雲端辨識", 15));
+        pp.Children.Add(consentRow);
         pp.Children.Add(Kit.Divider());
-        var r2 = new DockPanel { Margin = new(0, 6, 0, 2) };
+        var rerunRow = new DockPanel { Margin = new(0, 6, 0, 2) };
         var rerun = Kit.Link("開始 ›", () => h.RerunOnboarding());
         DockPanel.SetDock(rerun, Dock.Right);
-        r2.Children.Add(rerun);
-        r2.Children.Add(Kit.Text("重新跑一次設定引導", 15));
-        pp.Children.Add(r2);
+        rerunRow.Children.Add(rerun);
+        rerunRow.Children.Add(Kit.Text("重新跑一次設定引導", 15));
+        pp.Children.Add(rerunRow);
         stack.Children.Add(privacyCard);
 
         return stack;
