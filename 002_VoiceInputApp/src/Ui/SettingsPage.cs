@@ -52,7 +52,7 @@ public static class SettingsPage
             var cap = Kit.Text(shortCode, 12, true, isSel ? System.Windows.Media.Brushes.White : Theme.Gray, null, false, FontWeights.ExtraBold);
             // Sets the text again after Kit.Text, which may translate its input; an item code must
             // show as given. The same holds for nameText below.
-            cap.Text = Tr.ShortCode(it, code) ?? it;
+            cap.Text = shortCode;
             cap.VerticalAlignment = VerticalAlignment.Center;
             cap.HorizontalAlignment = HorizontalAlignment.Center;
             var tag = new Border
@@ -286,9 +286,7 @@ public static class SettingsPage
             translate: false);
         foreach (var code in Loc.Codes)
         {
-            // The loop variable is copied before the click lambda captures it.
-            var c = code;
-            LangCell(Loc.NativeName(c), s.Language == c, () => { s.Language = c; rebuild(); },
+            LangCell(Loc.NativeName(code), s.Language == code, () => { s.Language = code; rebuild(); },
                 translate: false);
         }
         ls.Children.Add(lg);
