@@ -187,10 +187,10 @@ public static class AccountCards
     private static void SignedInRow(StackPanel body, string title, string source, Action signOut)
     {
         DockPanel r = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
-        Button out_ = Kit.Link("登出", signOut, true, 14);
-        DockPanel.SetDock(out_, Dock.Right);
-        out_.VerticalAlignment = VerticalAlignment.Center;
-        r.Children.Add(out_);
+        Button signOutLink = Kit.Link("登出", signOut, true, 14);
+        DockPanel.SetDock(signOutLink, Dock.Right);
+        signOutLink.VerticalAlignment = VerticalAlignment.Center;
+        r.Children.Add(signOutLink);
         StackPanel who = new StackPanel();
         who.Children.Add(Kit.Heavy(title, 15));
         who.Children.Add(Kit.Gray(source, 12, new Thickness(0, 2, 0, 0)));
@@ -499,8 +499,8 @@ public static class AccountCards
         // hidden, but the flag remains set.
         if (ConfirmDeleteRemote && m.ShowDeleteRemote)
         {
-            (Border c2, StackPanel inner) = Kit.Alert();
-            c2.Margin = new Thickness(0, 6, 0, 0);
+            (Border confirmBox, StackPanel inner) = Kit.Alert();
+            confirmBox.Margin = new Thickness(0, 6, 0, 0);
             inner.Children.Add(Kit.Heavy("要刪除雲端詞庫嗎？", 15));
             inner.Children.Add(Kit.Text("只會刪除你 Google 帳號裡的同步檔，這台電腦上的詞庫不會變。", 13,
                 false, null, new Thickness(0, 4, 0, 0)));
@@ -513,7 +513,7 @@ public static class AccountCards
             // button row again, whatever the outcome of the delete.
             r.Children.Add(Kit.Secondary("刪除雲端詞庫", () => { ConfirmDeleteRemote = false; h.Account.DeleteCloudLexicon(); }));
             inner.Children.Add(r);
-            body.Children.Add(c2);
+            body.Children.Add(confirmBox);
         }
 
         return card;
