@@ -194,14 +194,14 @@ public static class UiText
     public const string Onb3Recheck = "重新檢查";
     public const string Onb3Foot = "授權後按「重新檢查」會自動打勾。Windows 沒有其他權限要開，只要麥克風開著就能用。";
     public const string Onb3NeedMic = "麥克風要開";
-    public const string Onb5Title = "試一次";
-    public const string Onb5Sub = "一次確認熱鍵、麥克風、辨識、放字都正常。";
-    public const string Onb5Hint = "點一下下面的框，按兩下 Ctrl，說「測試一下」。";
-    public const string Onb5NoHotkey = "按兩下 Ctrl 沒反應？確認沒有其他軟體也在聽 Ctrl 連按，或重開語聲。";
-    public const string Onb5NoSound = "沒收到聲音？確認麥克風權限，或換一支麥克風。";
-    public const string Onb5Waiting = "等一下辨識結果…；沒網路會在浮條上說明。";
-    public const string Onb5NoText = "辨識好了但字沒進框：點一下框再試一次。";
-    public const string Onb5AllOk = "全部正常！設定都在右下角系統匣的語聲圖示裡（關掉視窗語聲還在）。";
+    public const string Onb4Title = "試一次";
+    public const string Onb4Sub = "一次確認熱鍵、麥克風、辨識、放字都正常。";
+    public const string Onb4Hint = "點一下下面的框，按兩下 Ctrl，說「測試一下」。";
+    public const string Onb4NoHotkey = "按兩下 Ctrl 沒反應？確認沒有其他軟體也在聽 Ctrl 連按，或重開語聲。";
+    public const string Onb4NoSound = "沒收到聲音？確認麥克風權限，或換一支麥克風。";
+    public const string Onb4Waiting = "等一下辨識結果…；沒網路會在浮條上說明。";
+    public const string Onb4NoText = "辨識好了但字沒進框：點一下框再試一次。";
+    public const string Onb4AllOk = "全部正常！設定都在右下角系統匣的語聲圖示裡（關掉視窗語聲還在）。";
 
     /// <summary>
     /// This groups the update-card strings into one list. Adding a new update string here keeps it
@@ -242,7 +242,7 @@ public static class UiText
 
     public static readonly string[] PinGuideTexts = { PinGuideTitle, PinGuideBody1, PinGuideBody2, PinGuideOpen };
     public static readonly string[] PinGuideStayTexts = { PinGuideStay };
-    public static readonly string[] Onb5Checks = { "熱鍵", "麥克風", "辨識", "放進游標" };
+    public static readonly string[] Onb4Checks = { "熱鍵", "麥克風", "辨識", "放進游標" };
 
     public static string SidebarVersion => "v" + AppVersion.Display;
 
