@@ -41,7 +41,7 @@ public sealed record UsageInfo(
 
     /// <summary>The always-emitted <c>tr.on</c> GUARANTEE flag: only a TRUE
     /// value counts as "on"; a missing <c>tr</c> or <c>on</c> (a future
-    /// wire) reads FALSE (A-7 — never optimistic).</summary>
+    /// wire) reads FALSE (never optimistic).</summary>
     static bool TrOf(JsonElement j)
     {
         // Only a JSON true counts; a string "true", a number, a missing tr or a non-object tr all

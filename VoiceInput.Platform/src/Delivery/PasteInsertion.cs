@@ -60,7 +60,7 @@ public static class PasteKeystroke
         return new[] { K(VK_CONTROL, false), K(VK_V, false), K(VK_V, true), K(VK_CONTROL, true) };
     }
 
-    /// <summary>RX-7：貼上前放手。Ctrl 還被使用者按住時，他按住的 Ctrl 與我們的 Ctrl
+    /// <summary>貼上前放手。Ctrl 還被使用者按住時，他按住的 Ctrl 與我們的 Ctrl
     /// 會疊在一起。等到 VK_CONTROL up，逾時就硬送。</summary>
     public static void WaitCtrlReleased(int maxMs = 600)
     {
@@ -182,7 +182,7 @@ public sealed class TextInserter : ITextDeliverer
 
     private DeliverResult Hold(string text, HeldReason r, string method)
     {
-        ClipboardService.SetText(text, false);                    // RX-3：一律留在剪貼簿
+        ClipboardService.SetText(text, false);                    // 一律留在剪貼簿
         return new DeliverResult(DeliverKind.Held, r, method);
     }
 
@@ -252,7 +252,7 @@ public sealed class TextInserter : ITextDeliverer
         if (focus == FocusKind.Password) return Hold(text, HeldReason.Password, "probe");
 
         var stepSw = Stopwatch.GetTimestamp();
-        var backup = ClipboardService.Backup();                        // RX-2
+        var backup = ClipboardService.Backup();
         var backupMs = Ms(stepSw);
         stepSw = Stopwatch.GetTimestamp();
         var seq = ClipboardService.SetText(text, true);
@@ -261,7 +261,7 @@ public sealed class TextInserter : ITextDeliverer
         // The -1 values mark the Ctrl wait and send steps as not reached.
         if (seq == 0) { LogTiming(probeMs, probes, backupMs, setMs, -1, -1); return new DeliverResult(DeliverKind.Held, HeldReason.PasteFailed, "clipboard-write"); }
 
-        // RX-7 Ctrl 競態：等使用者放手再送；逾時就照送。
+        // Ctrl 競態：等使用者放手再送；逾時就照送。
         stepSw = Stopwatch.GetTimestamp();
         PasteKeystroke.WaitCtrlReleased();
         var ctrlMs = Ms(stepSw);
